@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Dalrarel.Access.Backups;
+using Kodomo.Access.Backups;
 using RenroVo.App;
 using RenroVo.Core.Common;
 using RenroVo.Core.Dtos;

@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using Dalrarel.Access;
+using Kodomo.Access;
 
 namespace RenroVo.Services
 {

@@ -1,5 +1,5 @@
 using System.Text;
-using Dalrarel.Access;
+using Kodomo.Access;
 
 namespace RenroVo.Services
 {

@@ -1,6 +1,6 @@
 using Dapper;
-using Dalrarel.Access;
-using Dalrarel.Access.Transfers;
+using Kodomo.Access;
+using Kodomo.Access.Transfers;
 
 namespace RenroVo.Data.Repositories
 {

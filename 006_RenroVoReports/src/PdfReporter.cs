@@ -27,10 +27,11 @@ namespace RenroVo.Reports
             doc.Info.Title = "Reporte de ventas";
             doc.Info.Author = negocioNombre ?? "Mi Carnicería";
 
-            XFont fTitulo = new XFont("Arial", 16, XFontStyle.Bold);
-            XFont fSub = new XFont("Arial", 11, XFontStyle.Bold);
-            XFont fNormal = new XFont("Arial", 9, XFontStyle.Regular);
-            XFont fNegrita = new XFont("Arial", 9, XFontStyle.Bold);
+            PdfFontResolver.Registrar(); // PDFsharp 6 no trae fuentes: se instala una vez antes de dibujar.
+            XFont fTitulo = new XFont("Arial", 16, XFontStyleEx.Bold);
+            XFont fSub = new XFont("Arial", 11, XFontStyleEx.Bold);
+            XFont fNormal = new XFont("Arial", 9, XFontStyleEx.Regular);
+            XFont fNegrita = new XFont("Arial", 9, XFontStyleEx.Bold);
 
             PdfPage page = doc.AddPage();
             XGraphics gfx = XGraphics.FromPdfPage(page);
