@@ -160,7 +160,10 @@ namespace RenroVo.UI.Forms
                     return;
                 if (!AbrirAperturaCaja()) return;
             }
-            Abrir(new VentaForm(_s));
+            var venta = new VentaForm(_s);
+            Abrir(venta);
+            // "Cerrar sesión" en la venta termina la sesión igual que el botón de este menú.
+            if (venta.CerrarSesionSolicitado) { CerrarSesionSolicitado = true; Close(); }
         }
 
         private bool AbrirAperturaCaja()

@@ -33,7 +33,7 @@ namespace RenroVo.Services
         /// <summary>Todos los clientes que deben algo, del que más debe al que menos.</summary>
         public List<Cliente> Deudores()
         {
-            var lista = _clientes.ListarConSaldo(soloConSaldo: true);
+            var lista = _clientes.ListarConSaldo(soloConDeuda: true);
             // The comparison is b against a, which gives descending order: the largest balance
             // comes first.
             lista.Sort((a, b) => b.Saldo.CompareTo(a.Saldo));
@@ -41,7 +41,7 @@ namespace RenroVo.Services
         }
 
         /// <summary>Todos los clientes con su saldo, los que deben y los que no.</summary>
-        public List<Cliente> TodosConSaldo() => _clientes.ListarConSaldo(soloConSaldo: false);
+        public List<Cliente> TodosConSaldo() => _clientes.ListarConSaldo(soloConDeuda: false);
 
         /// <summary>Lo que todos los clientes deben en conjunto.</summary>
         public decimal TotalPorCobrar() => _cuentas.TotalPorCobrar();

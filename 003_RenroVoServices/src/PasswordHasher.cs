@@ -11,7 +11,7 @@ namespace RenroVo.Services.Security
     {
         private const int TamañoSal = 16;
         private const int TamañoHash = 32;
-        private const int Iteraciones = 100000;
+        private const int Iteraciones = 10000;
 
         public static void CrearHash(string password, out string hash, out string salt)
         {

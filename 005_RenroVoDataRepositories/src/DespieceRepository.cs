@@ -130,7 +130,7 @@ namespace RenroVo.Data.Repositories
                 cn.Execute(
                     @"INSERT INTO inventario_movimientos (producto_id, tipo, cantidad, existencia_resultante, motivo, referencia, usuario_id, fecha)
                       VALUES (@id, 'despiece_origen', @cantidad, @restanteOrigen, 'Despiece: entra a corte', @referencia, @usuarioId, @ahora)",
-                    new { id = d.ProductoOrigenId, cantidad = -d.CantidadOrigen, restanteOrigen, referencia, d.UsuarioId, ahora }, tx);
+                    new { id = d.ProductoOrigenId, cantidad = -d.CantidadOrigen, restanteOrigen, referencia, usuarioId = d.UsuarioId, ahora }, tx);
 
                 // Cada corte entra al inventario
                 foreach (var s in d.Salidas)
@@ -155,7 +155,7 @@ namespace RenroVo.Data.Repositories
                     cn.Execute(
                         @"INSERT INTO inventario_movimientos (producto_id, tipo, cantidad, existencia_resultante, motivo, referencia, usuario_id, fecha)
                           VALUES (@id, 'despiece_corte', @cantidad, @nueva, 'Despiece: sale como corte', @referencia, @usuarioId, @ahora)",
-                        new { id = s.ProductoId, cantidad = s.Cantidad, nueva, referencia, d.UsuarioId, ahora }, tx);
+                        new { id = s.ProductoId, cantidad = s.Cantidad, nueva, referencia, usuarioId = d.UsuarioId, ahora }, tx);
                 }
 
                 // Id is set on d only after Commit, so a failed save returns no id.

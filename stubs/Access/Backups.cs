@@ -15,6 +15,16 @@ namespace Kodomo.Access.Backups
         public string Token { get; set; }
         public long Expires { get; set; }
         public string State { get; set; }
+        // Replies other than the account's use these.
+        public string Message { get; set; }
+        /// <summary>Request a mailed code belongs to.</summary>
+        public string RequestId { get; set; }
+        public CloudBranch Branch { get; set; }
+        public List<CloudBranch> Branches { get; set; }
+        public string DeviceId { get; set; }
+        public string DeviceToken { get; set; }
+        /// <summary>A backup package, base64.</summary>
+        public string Data { get; set; }
     }
 
     public sealed class CloudBranch

@@ -48,5 +48,6 @@ namespace RenroVo.Core.Dtos
         public decimal Tarjeta { get; set; }
         public decimal Transferencia { get; set; }
         public decimal Credito { get; set; }
+        public decimal Total => Efectivo + Tarjeta + Transferencia + Credito;
     }
 }

@@ -14,7 +14,7 @@ namespace RenroVo.Core.Models
         public decimal CantidadOrigen { get; set; }
         /// <summary>Costo total de la pieza.</summary>
         public decimal CostoOrigen { get; set; }
-        public int UsuarioId { get; set; }
+        public int? UsuarioId { get; set; }
         public string UsuarioNombre { get; set; }
         public int? ProveedorId { get; set; }
         public string ProveedorNombre { get; set; }

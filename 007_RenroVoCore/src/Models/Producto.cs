@@ -73,7 +73,7 @@ namespace RenroVo.Core.Models
         public string UsuarioNombre { get; set; }
         public string Accion { get; set; }
         public string Entidad { get; set; }
-        public int? EntidadId { get; set; }
+        public string EntidadId { get; set; }
         public string Detalle { get; set; }
         public DateTime Fecha { get; set; }
     }

@@ -1,0 +1,141 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using RenroVo.App;
+using RenroVo.Core.Interfaces;
+using RenroVo.Core.Models;
+using RenroVo.Data;
+using RenroVo.Printing;
+using RenroVo.Services;
+using RenroVo.UI.Forms;
+
+namespace RenroVo
+{
+    /// <summary>
+    /// Arranque de RenroVo.exe: una sola instancia, primer uso, inicio de sesión y menú principal.
+    /// </summary>
+    internal static class Program
+    {
+        // El actualizador revisa este mutex para saber si el punto de venta sigue abierto.
+        private const string MutexNombre = "Global\\Dalrarel.RenroVo.POS";
+        private const string ArchivoEnlace = "enlace-acceso.txt";
+
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            var enlace = args.FirstOrDefault(a => a.StartsWith("renrovo://", StringComparison.OrdinalIgnoreCase));
+            using (var mutex = new Mutex(true, MutexNombre, out bool nuevo))
+            {
+                // Mono no comparte los mutex con nombre entre procesos: el archivo con el id del
+                // proceso abierto cubre ese caso.
+                var pid = Path.Combine(AppPaths.DataDirectory, "renrovo.pid");
+                if (!nuevo || OtraInstanciaAbierta(pid))
+                {
+                    // El enlace del correo se entrega al programa que ya está abierto.
+                    if (enlace != null) File.WriteAllText(Path.Combine(AppPaths.DataDirectory, ArchivoEnlace), enlace);
+                    else MessageBox.Show("Mi Carnicería ya está abierto en este equipo.", "Mi Carnicería", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return 1;
+                }
+                File.WriteAllText(pid, Process.GetCurrentProcess().Id.ToString());
+                try { return Ejecutar(enlace, args.Contains("--demo")); }
+                finally { try { File.Delete(pid); } catch { } }
+            }
+        }
+
+        private static bool OtraInstanciaAbierta(string pidArchivo)
+        {
+            try
+            {
+                int id = int.Parse(File.ReadAllText(pidArchivo).Trim());
+                using (var p = Process.GetProcessById(id)) return id != Process.GetCurrentProcess().Id && !p.HasExited;
+            }
+            catch { return false; }
+        }
+
+        internal static int Ejecutar(string enlace, bool demo)
+        {
+            ITicketPrinter impresora = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? (ITicketPrinter)new ThermalTicketPrinter() : new CupsTicketPrinter();
+            AppServices s;
+            try { s = AppServices.Crear(impresora); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("No se pudo iniciar Mi Carnicería.\n\n" + ex.Message, "Mi Carnicería", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 1;
+            }
+            UiTheme.AplicarTema(s.Config.Get(ConfigKeys.UiTema, "azul"));
+            UiTheme.MonedaSimbolo = s.Config.MonedaSimbolo;
+            OfrecerEnlace(enlace);
+            using (VigilarEnlaces())
+            {
+                var primerUso = new FirstRunService(s.Factory);
+                while (primerUso.Pendiente)
+                {
+                    using (var eleccion = new InstallationChoiceForm())
+                    {
+                        if (eleccion.ShowDialog() != DialogResult.OK) return 0;
+                        if (eleccion.Recover)
+                        {
+                            // Recuperar reemplaza la base recién creada y arranca de nuevo sobre la recuperada.
+                            if (Recuperar(s)) return Ejecutar(null, demo);
+                            continue;
+                        }
+                        if (eleccion.AddBranch)
+                            using (var cuenta = new AccountCloudForm(s, null, null))
+                                if (cuenta.ShowDialog() != DialogResult.OK || s.Nube.State()?.Branch == null) continue;
+                    }
+                    primerUso.MarcarCompletado();
+                }
+                s.Auth.AsegurarUsuarioAdmin();
+                if (demo) DemoSeeder.Sembrar(s);
+                if (s.ErrorRespaldoAutomatico != null)
+                    MessageBox.Show(s.ErrorRespaldoAutomatico, "Mi Carnicería", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                while (true)
+                {
+                    using (var login = new LoginForm(s))
+                        if (login.ShowDialog() != DialogResult.OK) return 0;
+                    using (var menu = new MainForm(s))
+                    {
+                        menu.ShowDialog();
+                        if (!menu.CerrarSesionSolicitado) return 0;
+                    }
+                    s.Session.Cerrar();
+                }
+            }
+        }
+
+        private static bool Recuperar(AppServices s)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>renrovo://restablecer?solicitud=…&amp;codigo=… pasa al canal que lee la recuperación por correo.</summary>
+        private static void OfrecerEnlace(string enlace)
+        {
+            if (string.IsNullOrEmpty(enlace)) return;
+            var solicitud = Regex.Match(enlace, "[?&]solicitud=([^&]+)");
+            var codigo = Regex.Match(enlace, "[?&]codigo=([^&]+)");
+            if (solicitud.Success && codigo.Success)
+                AccessLinkChannel.Offer(Uri.UnescapeDataString(solicitud.Groups[1].Value), Uri.UnescapeDataString(codigo.Groups[1].Value));
+        }
+
+        /// <summary>Recoge los enlaces que otra instancia deja en la carpeta de datos.</summary>
+        private static FileSystemWatcher VigilarEnlaces()
+        {
+            var vigia = new FileSystemWatcher(AppPaths.DataDirectory, ArchivoEnlace) { EnableRaisingEvents = true };
+            FileSystemEventHandler leer = (o, e) =>
+            {
+                try { OfrecerEnlace(File.ReadAllText(e.FullPath).Trim()); File.Delete(e.FullPath); } catch (IOException) { }
+            };
+            vigia.Created += leer;
+            vigia.Changed += leer;
+            return vigia;
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Reflection;
+using RenroVo.App;
+using RenroVo.Core.Models;
+using RenroVo.Data;
+using RenroVo.Data.Database;
+using RenroVo.Printing;
+using Xunit;
+
+// AppPaths guarda la carpeta de datos en un campo estático: las pruebas corren una tras otra.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RenroVo.Tests
+{
+    /// <summary>Bases y carpetas temporales para las pruebas.</summary>
+    internal static class Ayudantes
+    {
+        public static string CarpetaTemporal()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "renrovo-pruebas", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Una base nueva ya inicializada, como la deja el arranque.</summary>
+        public static SqliteConnectionFactory BaseNueva(out string ruta)
+        {
+            ruta = Path.Combine(CarpetaTemporal(), "renrovo.db");
+            var factory = new SqliteConnectionFactory(ruta);
+            DbInitializer.Inicializar(factory);
+            return factory;
+        }
+
+        /// <summary>AppPaths decide la carpeta de datos una vez por proceso; cada prueba usa la suya.</summary>
+        public static string UsarCarpetaDeDatos(string dir = null)
+        {
+            dir = dir ?? CarpetaTemporal();
+            typeof(AppPaths).GetField("_dataDir", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, dir);
+            return dir;
+        }
+
+        /// <summary>
+        /// Los servicios como los arma el arranque, sobre una carpeta de datos nueva. Sin nube de
+        /// prueba, las URL apuntan a un puerto cerrado de este equipo.
+        /// </summary>
+        public static AppServices Servicios(string dir = null)
+        {
+            if (Environment.GetEnvironmentVariable("RENROVO_CLOUD_URL") == null)
+                Environment.SetEnvironmentVariable("RENROVO_CLOUD_URL", "http://127.0.0.1:9/");
+            UsarCarpetaDeDatos(dir);
+            return AppServices.Crear(new CupsTicketPrinter());
+        }
+
+        /// <summary>Admin con sesión iniciada y caja abierta, listo para vender.</summary>
+        public static Usuario Vendedor(AppServices s, decimal fondo = 500m)
+        {
+            s.Auth.AsegurarUsuarioAdmin();
+            var u = s.Auth.Login("admin", "admin123");
+            s.Session.Iniciar(u, s.Auth.ObtenerPermisos(u.Id));
+            s.Session.CajaActual = s.Caja.AbrirCaja(u.Id, fondo);
+            return u;
+        }
+
+        public static Producto Producto(AppServices s, string clave, decimal precio, decimal existencia, string unidad = "kg")
+        {
+            var p = new Producto { Clave = clave, CodigoBarras = "75" + clave, Nombre = "Producto " + clave, PrecioVenta = precio, Costo = precio / 2, Existencia = existencia, Unidad = unidad };
+            p.Id = s.Productos.Crear(p);
+            return p;
+        }
+    }
+}
