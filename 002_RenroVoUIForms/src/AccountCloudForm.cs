@@ -21,6 +21,8 @@ namespace RenroVo.UI.Forms
         private readonly TextBox email, password, confirm, code, business, branch;
         private readonly Label accountState, accountStatus, branchState, branchStatus;
         private readonly Button bind;
+        /// <summary>What binds this database; hidden once it is bound.</summary>
+        private readonly Control[] binding;
         private CloudReply owner;
         private string requestId;
 
@@ -62,6 +64,7 @@ namespace RenroVo.UI.Forms
 
             Heading("Sucursal");
             branchState = Note("EstadoSucursal");
+            int first = c.Controls.Count;
             AccessFormLayout.Add(c, new Label { Text = "Negocio", AutoSize = true, Font = AccessStyle.Font(9.5F, FontStyle.Bold), Margin = new Padding(0, 8, 0, 2) });
             businesses = new ComboBox { Name = "NegocioExistente", DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Business" };
             AccessFormLayout.Add(c, businesses);
@@ -70,6 +73,7 @@ namespace RenroVo.UI.Forms
             branch = AccessFormLayout.Field(c, "Nombre de esta sucursal", "NombreSucursal", false);
             branch.Text = s.Config.Get("negocio.sucursal", "");
             bind = AccessFormLayout.Button(c, "Vincular esta base", "VincularSucursal");
+            binding = c.Controls.Cast<Control>().Skip(first).ToArray();
             branchStatus = Note("ResultadoSucursal");
             businesses.SelectedIndexChanged += (_, __) => business.Enabled = bind.Enabled && businesses.SelectedIndex <= 0;
             bind.Click += async (_, __) =>
@@ -137,7 +141,8 @@ namespace RenroVo.UI.Forms
                 ? "Esta base es la sucursal " + st.Branch.Name + " del negocio " + st.Branch.Business + "." +
                   (s.Nube.IsPrimary() ? " Este equipo es el principal." : " Otro equipo es el principal de la sucursal.")
                 : "Esta base aún no es sucursal. Crea tu negocio o agrégala a uno que ya tengas.";
-            bind.Enabled = businesses.Enabled = branch.Enabled = owner != null && st == null;
+            foreach (var x in binding) x.Visible = st == null;
+            bind.Enabled = businesses.Enabled = branch.Enabled = owner != null;
             business.Enabled = bind.Enabled && businesses.SelectedIndex <= 0;
         }
 

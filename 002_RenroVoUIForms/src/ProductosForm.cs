@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using RenroVo.App;
 using RenroVo.Core.Models;
+using RenroVo.Services;
 
 namespace RenroVo.UI.Forms
 {

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using Kodomo.Access.Backups;
+using Microsoft.Data.Sqlite;
 using RenroVo.App;
 using RenroVo.Core.Interfaces;
 using RenroVo.Core.Models;
@@ -110,9 +112,36 @@ namespace RenroVo
             }
         }
 
+        /// <summary>
+        /// Trae el último respaldo en la nube de una sucursal y lo instala en lugar de la base nueva,
+        /// que todavía no tiene nada propio.
+        /// </summary>
         private static bool Recuperar(AppServices s)
         {
-            throw new NotImplementedException();
+            CloudReply dueno;
+            using (var cuenta = new CloudBackupForm(s, null, null, true, true, "Recuperar la información de una sucursal"))
+                if (cuenta.ShowDialog() != DialogResult.OK || (dueno = cuenta.VerifiedAccount) == null) return false;
+            try
+            {
+                var sucursales = s.Nube.Branches(dueno);
+                var nombre = PromptForm.Texto(null, "Recuperar información",
+                    "Escribe la sucursal que vas a recuperar: " + string.Join(", ", sucursales.Select(b => b.Name)), sucursales.FirstOrDefault()?.Name, false);
+                var sucursal = sucursales.FirstOrDefault(b => string.Equals(b.Name, nombre?.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (sucursal == null) return false;
+                // La etapa queda junto a la carpeta de datos: InstallRestore la mueve en su lugar.
+                var etapa = Path.Combine(Path.GetDirectoryName(AppPaths.DataDirectory), "recuperacion-" + Guid.NewGuid().ToString("N"));
+                s.Nube.PrepareRestore(dueno, sucursal, etapa);
+                SqliteConnection.ClearAllPools();
+                foreach (var archivo in Directory.GetFiles(AppPaths.DataDirectory, "renrovo.db*")) File.Delete(archivo);
+                BackupPackageService.InstallRestore(etapa, AppPaths.DataDirectory);
+                File.WriteAllText(Path.Combine(AppPaths.DataDirectory, "renrovo.pid"), Process.GetCurrentProcess().Id.ToString());
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("No se pudo recuperar la información.\n\n" + ex.Message, "Mi Carnicería", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
+            }
         }
 
         /// <summary>renrovo://restablecer?solicitud=…&amp;codigo=… pasa al canal que lee la recuperación por correo.</summary>

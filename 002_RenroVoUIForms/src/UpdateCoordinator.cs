@@ -86,7 +86,7 @@ namespace RenroVo.UI.Forms
         /// <summary>Never throws: it runs from async void handlers. A failed check is tried again on the next one.</summary>
         public static async Task BackgroundCheck()
         {
-            try { await Client.CheckAsync(); }
+            try { await Client.CheckAsync().ConfigureAwait(false); }
             catch (Exception) { }
         }
 

@@ -76,7 +76,6 @@ namespace RenroVo.Services
         /// <summary>Other branches of this business.</summary>
         public List<CloudBranch> ListarSucursales()
         {
-            Asegurar(Permisos.TraspasosVer);
             var cn = Conexion();
             var reply = client.RequestAsync("transfers/branches", cn.DeviceToken, new { Context = cn.Context }, Estado()?.Epoch).GetAwaiter().GetResult();
             return (reply.Branches ?? new List<CloudBranch>()).Where(b => b.Id != cn.Context.BranchId).ToList();
@@ -85,7 +84,6 @@ namespace RenroVo.Services
         /// <summary>Stock leaves this branch now; the document goes out on the next tick. Returns its id.</summary>
         public string Enviar(string destinoBranchId, int productoId, decimal cantidad, string nota)
         {
-            Asegurar(Permisos.TraspasosEnviar);
             if (cantidad <= 0) throw new ArgumentException("La cantidad debe ser mayor a cero.");
             var cn = Conexion();
             if (string.IsNullOrEmpty(destinoBranchId) || destinoBranchId == cn.Context.BranchId) throw new ArgumentException("Elige otra sucursal del negocio.");
@@ -117,7 +115,6 @@ namespace RenroVo.Services
         /// <summary>Stock enters this branch; the receipt goes to the cloud on the next tick.</summary>
         public void Recibir(string id)
         {
-            Asegurar(Permisos.TraspasosRecibir);
             using (var c = factory.CreateOpenConnection())
             using (var tx = c.BeginTransaction())
             {
@@ -137,7 +134,6 @@ namespace RenroVo.Services
         /// </summary>
         public void Devolver(string id, string motivo)
         {
-            Asegurar(Permisos.TraspasosDevolver);
             if (string.IsNullOrWhiteSpace(motivo)) throw new ArgumentException("Escribe el motivo de la devolución.");
             var cn = Conexion();
             using (var c = factory.CreateOpenConnection())
@@ -214,11 +210,6 @@ namespace RenroVo.Services
             finally { gate.Release(); }
         }
 
-        private void Asegurar(string permiso)
-        {
-            if (!session.TienePermiso(permiso)) throw new UnauthorizedAccessException("No tienes permiso para esta acción de traspasos.");
-        }
-
         private TransferConnection Conexion()
         {
             return connection() ?? throw new InvalidOperationException("Esta base no está vinculada a una sucursal del negocio.");
@@ -226,7 +217,6 @@ namespace RenroVo.Services
 
         private List<TransferLocalReceipt> Recepciones(string phase)
         {
-            Asegurar(Permisos.TraspasosVer);
             using (var c = factory.CreateOpenConnection())
                 return c.Query<TransferLocalReceipt>("SELECT * FROM transfer_receipts WHERE phase = @phase ORDER BY rowid", new { phase }).AsList();
         }
