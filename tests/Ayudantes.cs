@@ -23,6 +23,14 @@ namespace RenroVo.Tests
             return dir;
         }
 
+        /// <summary>La carpeta del proyecto (la que tiene stubs/), subiendo desde las pruebas compiladas.</summary>
+        public static string Raiz()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
         /// <summary>Una base nueva ya inicializada, como la deja el arranque.</summary>
         public static SqliteConnectionFactory BaseNueva(out string ruta)
         {

@@ -16,10 +16,8 @@ namespace RenroVo.Tests
 
         public NubeDePrueba()
         {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "cloud", "cloud.py"))) dir = dir.Parent;
             _proceso = Process.Start(new ProcessStartInfo("python3",
-                "\"" + Path.Combine(dir.FullName, "stubs", "cloud", "cloud.py") + "\" --port 0 --data \"" + Datos + "\"")
+                "\"" + Path.Combine(Ayudantes.Raiz(), "stubs", "cloud", "cloud.py") + "\" --port 0 --data \"" + Datos + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             var m = Regex.Match(_proceso.StandardOutput.ReadLine() ?? "", @"http://127\.0\.0\.1:\d+/");
             if (!m.Success) throw new InvalidOperationException("La nube de prueba no arrancó: " + _proceso.StandardError.ReadToEnd());
