@@ -32,6 +32,19 @@ namespace RenroVo.Tests
             return this;
         }
 
+        /// <summary>Contesta el siguiente diálogo de archivo (el de Mono) escribiendo la ruta y pulsando Guardar/Abrir.</summary>
+        public Pantalla ElegirArchivo(string ruta)
+        {
+            const BindingFlags privado = BindingFlags.NonPublic | BindingFlags.Instance;
+            _reglas.Add(new KeyValuePair<Func<Form, bool>, Action<Form>>(f => f.GetType().Name == "DialogForm", f =>
+            {
+                var dialogo = f.GetType().GetField("owner", privado).GetValue(f);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", privado).GetValue(dialogo)).Text = ruta;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", privado).GetValue(dialogo)).PerformClick();
+            }));
+            return this;
+        }
+
         private void Revisar()
         {
             // Una prueba atorada no detiene la corrida: pasado el límite se cierra todo.
