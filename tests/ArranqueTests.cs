@@ -16,7 +16,7 @@ namespace RenroVo.Tests
     public class ArranqueTests
     {
         [Fact]
-        public void ElArranqueLlegaAlLoginLaVentaCierraSesionYUnSegundoArranqueSeRechaza()
+        public void ElArranqueConDemoLlegaAlLoginLaVentaCierraSesionYUnSegundoArranqueSeRechaza()
         {
             // Como el programa portátil: los datos en "datos" junto a RenroVo.exe, que también lee
             // la segunda instancia.
@@ -64,14 +64,15 @@ namespace RenroVo.Tests
                     p.Cuando<LoginForm>(f => { logins++; Pantalla.Control<Button>(f, "Salir").PerformClick(); });
 
                     resultado = (int)typeof(AppServices).Assembly.GetType("RenroVo.Program")
-                        .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+                        .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--demo" } });
                 }
                 Assert.Equal(0, resultado);
                 Assert.Equal(2, logins);
                 Assert.Equal(1, salidaSegunda);
                 Assert.Equal("abc", enlace);
-                var usuarios = new UsuarioRepository(new SqliteConnectionFactory(Path.Combine(datos, "renrovo.db")));
-                Assert.NotNull(usuarios.ObtenerPorNombreUsuario("admin"));
+                var factory = new SqliteConnectionFactory(Path.Combine(datos, "renrovo.db"));
+                Assert.NotNull(new UsuarioRepository(factory).ObtenerPorNombreUsuario("admin"));
+                Assert.NotEmpty(new ProductoRepository(factory).Listar(true));
             }
             finally
             {

@@ -92,7 +92,7 @@ namespace RenroVo.UI.Forms
             {
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
                 using (var cuerpo = new StringContent(JsonConvert.SerializeObject(solicitud), Encoding.UTF8, "application/json"))
-                using (var respuesta = http.PostAsync(AppServices.CloudUrl(Servicio) + "tickets", cuerpo).GetAwaiter().GetResult())
+                using (var respuesta = http.PostAsync(Services.CloudBackupService.CloudUrl(Servicio) + "tickets", cuerpo).GetAwaiter().GetResult())
                 {
                     JObject r;
                     try { r = JObject.Parse(respuesta.Content.ReadAsStringAsync().GetAwaiter().GetResult()); }

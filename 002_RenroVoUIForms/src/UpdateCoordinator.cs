@@ -79,7 +79,7 @@ namespace RenroVo.UI.Forms
     public static class UpdateCoordinator
     {
         public static UpdateClient Client { get; } = new UpdateClient(
-            AppServices.CloudUrl("https://pos.example/carniceria-local-actualizaciones/api/v1/"),
+            Services.CloudBackupService.CloudUrl("https://pos.example/carniceria-local-actualizaciones/api/v1/"),
             Path.Combine(AppPaths.DataDirectory, "actualizaciones"),
             typeof(UpdateCoordinator).Assembly.GetName().Version);
 

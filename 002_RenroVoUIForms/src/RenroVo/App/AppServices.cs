@@ -147,7 +147,7 @@ namespace RenroVo.App
             CorreoAcceso = new EmailAccessService(
                 Factory, Auth, Session, Config,
                 client ?? new EmailAccessClient(
-                    CloudUrl("https://pos.example/carniceria-local-acceso/api/v1/")),
+                    CloudBackupService.CloudUrl("https://pos.example/carniceria-local-acceso/api/v1/")),
                 machine ?? RenroVo.Licensing.MachineFingerprint.ObtenerCodigo(),
                 modulus ??
                     "yJw0uHtCaPeH8/LLc7ibgKBGBt7LTcvo7GKfXW9Hkkj3V0zbo+UXGp5aL6Nc8eOk4T61xmQoW6CSfALOvhacg2DThltk4ib17GDmfT0K43fFjOsb6/MGMEF1m9Dh93vZV8psoRTOijHETsuBvwI8RKJsRtFGn/I5YBWwfXejA7BO3qq9a1sAX/fe63Yy3HgYmROoJJDHH97Wl1iCfZxadIuSw2pmQ1/55bwDGr8+6HzM4ATjE1PEVP4N/SI66BpEp79ij+SN+cN8r5dVUWCPGBBdRY+F16giejhttqulIc5qu+NQVcJaoCoaqA4gBtDOjqJUGyCYGVA4kFJhZ+zxjme41rdHoGsejSMT04GLTUYgF5fRwdQE87tdnBzG6GPOi6qNdcKJyAKOAWaFSzxHQhz9Gf5XkC8fUkYldpvw2wfS0nL47iPC+d9QsVo3RiowO8D+HF7KHhQDy9G8l0mVtYehGpwmtyLMJYCTBIGwjZW0mbqqAv9qb1yw8JmW79ux",
@@ -157,7 +157,7 @@ namespace RenroVo.App
             var reportKey = new ReportIdentity(AppPaths.DatabasePath);
             Informes = new EmailReportService(Factory, reportKey,
                 new EmailReportClient(
-                    CloudUrl("https://pos.example/carniceria-local-informes/api/v1/")),
+                    CloudBackupService.CloudUrl("https://pos.example/carniceria-local-informes/api/v1/")),
                 Session, RenroVo.Licensing.MachineFingerprint.ObtenerCodigo(),
                 !EmailReportLocation.IsLocalData(AppPaths.DataDirectory));
             // Nube gets IsLocalData as is, while Informes above gets its negation.
@@ -200,7 +200,7 @@ namespace RenroVo.App
         {
             Traspasos = new TransferService(Factory,
                 new TransferClient(null,
-                    CloudUrl("https://pos.example/carniceria-local-traspasos/api/v1/")),
+                    CloudBackupService.CloudUrl("https://pos.example/carniceria-local-traspasos/api/v1/")),
                 () =>
                 {
                     // Returns null while there is no cloud state or no branch. The lambda runs on
@@ -229,13 +229,5 @@ namespace RenroVo.App
             System.Threading.Tasks.Task.Run(() => Traspasos.TickAsync());
         }
         private System.Windows.Forms.Timer onlineTimer;
-
-        /// <summary>RENROVO_CLOUD_URL (a loopback address, e.g. the stub cloud) replaces the host of a service URL.</summary>
-        internal static string CloudUrl(string url)
-        {
-            Uri stand;
-            return Uri.TryCreate(Environment.GetEnvironmentVariable("RENROVO_CLOUD_URL"), UriKind.Absolute, out stand) && stand.IsLoopback
-                ? new Uri(stand, new Uri(url).AbsolutePath.TrimStart('/')).ToString() : url;
-        }
     }
 }
