@@ -80,5 +80,46 @@ namespace RenroVo.Tests
                 if (AccessLinkChannel.Peek != null) AccessLinkChannel.Clear(AccessLinkChannel.Peek);
             }
         }
+
+        [Fact]
+        public void ElPrimerUsoRecuperaElRespaldoEnLaNubeDeUnaSucursal()
+        {
+            using (var nube = new NubeDePrueba())
+            {
+                const string correo = "dueno@example.com", clave = "ClaveNube2026", codigo = @"Tu código para .* es (\d{6})";
+                var a = Ayudantes.Servicios();
+                Ayudantes.Vendedor(a);
+                new Services.FirstRunService(a.Factory).MarcarCompletado();
+                var dueno = a.CuentaCompartida.Confirm(a.CuentaCompartida.Start("register", correo, clave, clave).RequestId, nube.Codigo(codigo));
+                a.Nube.BindBranch(dueno, "Carnicería Prueba", "Centro");
+                Ayudantes.Producto(a, "ARR", 180m, 10m);
+                a.Nube.BackupNow();
+
+                var nueva = Ayudantes.UsarCarpetaDeDatos();
+                bool recuperada = false;
+                using (var p = new Pantalla())
+                {
+                    p.Cuando<InstallationChoiceForm>(f => Pantalla.Control<Button>(f, "RecuperarSucursalInicial").PerformClick());
+                    p.Cuando<CloudBackupForm>(f =>
+                    {
+                        Pantalla.Control<TextBox>(f, "CorreoCuenta").Text = correo;
+                        Pantalla.Control<TextBox>(f, "PasswordCuenta").Text = clave;
+                        Pantalla.Control<Button>(f, "EnviarCodigoCuenta").PerformClick();
+                        // El envío corre aparte: se espera a que termine, como quien espera el correo.
+                        for (int i = 0; i < 200 && Pantalla.Todos(f).OfType<Label>().Any(l => l.Text == "Conectando…"); i++) { Application.DoEvents(); Thread.Sleep(50); }
+                        Pantalla.Control<TextBox>(f, "CodigoCuenta").Text = nube.Codigo(codigo, 2);
+                        Pantalla.Control<Button>(f, "VerificarCuenta").PerformClick();
+                    });
+                    p.Cuando<PromptForm>(f => { Pantalla.Todos(f).OfType<TextBox>().First().Text = "Centro"; Pantalla.Boton(f, "Aceptar").PerformClick(); });
+                    p.Cuando<LoginForm>(f => { recuperada = true; Pantalla.Control<Button>(f, "Salir").PerformClick(); });
+                    var resultado = (int)typeof(AppServices).Assembly.GetType("RenroVo.Program")
+                        .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+                    Assert.True(recuperada, string.Join(" / ", p.Mensajes));
+                    Assert.Equal(0, resultado);
+                }
+                var productos = new ProductoRepository(new SqliteConnectionFactory(Path.Combine(nueva, "renrovo.db"))).Listar(true);
+                Assert.Equal(10m, productos.Single(x => x.Clave == "ARR").Existencia);
+            }
+        }
     }
 }

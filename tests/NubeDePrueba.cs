@@ -25,14 +25,14 @@ namespace RenroVo.Tests
             Environment.SetEnvironmentVariable("RENROVO_CLOUD_URL", Url);
         }
 
-        /// <summary>El último código que la nube "envió" por correo con ese patrón.</summary>
-        public string Codigo(string patron)
+        /// <summary>El último código que la nube "envió" por correo con ese patrón (espera a que haya tantos correos así).</summary>
+        public string Codigo(string patron, int correos = 1)
         {
             for (int i = 0; i < 50; i++)
             {
                 var bandeja = Path.Combine(Datos, "outbox.txt");
                 var ms = File.Exists(bandeja) ? Regex.Matches(File.ReadAllText(bandeja), patron) : null;
-                if (ms != null && ms.Count > 0) return ms[ms.Count - 1].Groups[1].Value;
+                if (ms != null && ms.Count >= correos) return ms[ms.Count - 1].Groups[1].Value;
                 Thread.Sleep(100);
             }
             throw new InvalidOperationException("No llegó el correo: " + patron);

@@ -89,8 +89,11 @@ namespace RenroVo
                             continue;
                         }
                         if (eleccion.AddBranch)
-                            using (var cuenta = new AccountCloudForm(s, null, null))
-                                if (cuenta.ShowDialog() != DialogResult.OK || s.Nube.State()?.Branch == null) continue;
+                        {
+                            // Sigue solo cuando la base quedó como sucursal del negocio.
+                            using (var cuenta = new AccountCloudForm(s, null, null)) cuenta.ShowDialog();
+                            if (s.Nube.State()?.Branch == null) continue;
+                        }
                     }
                     primerUso.MarcarCompletado();
                 }
@@ -119,7 +122,7 @@ namespace RenroVo
         private static bool Recuperar(AppServices s)
         {
             CloudReply dueno;
-            using (var cuenta = new CloudBackupForm(s, null, null, true, true, "Recuperar la información de una sucursal"))
+            using (var cuenta = new CloudBackupForm(s, null, null, false, true, "Recuperar la información de una sucursal"))
                 if (cuenta.ShowDialog() != DialogResult.OK || (dueno = cuenta.VerifiedAccount) == null) return false;
             try
             {

@@ -61,8 +61,10 @@ namespace RenroVo.Services
         /// </summary>
         public void Authorize(CloudReply owner)
         {
-            AccountVerified?.Invoke(owner, 1);
+            // The owner is remembered only for a local session; before sign-in (the first run)
+            // the caller keeps the reply it got.
             var user = session.UsuarioActual;
+            if (user != null) AccountVerified?.Invoke(owner, 1);
             audit?.Invoke(user?.Id, "Cuenta de nube verificada: " + owner.Email);
             if (enableTransfers != null && user != null && cloud.State()?.Branch != null && auth.ObtenerPermisos(user.Id).Contains(Permisos.TraspasosConfigurar))
                 enableTransfers(owner, user).GetAwaiter().GetResult();
