@@ -66,7 +66,7 @@ namespace RenroVo.Tests
         }
 
         [Fact]
-        public void LaSolicitudDeSoporteLlegaConElCodigoDelEquipo()
+        public void LaSolicitudDeSoporteLlegaConElCodigoDelEquipo() => Ayudantes.EnHiloDeVentanas(() =>
         {
             using (var nube = new NubeDePrueba())
             using (var p = new Pantalla())
@@ -87,6 +87,6 @@ namespace RenroVo.Tests
                 Assert.Contains("Equipo: " + MachineFingerprint.ObtenerCodigo() + "\n", soporte);
                 Assert.Contains("La báscula no marca", soporte);
             }
-        }
+        });
     }
 }

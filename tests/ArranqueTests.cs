@@ -16,7 +16,7 @@ namespace RenroVo.Tests
     public class ArranqueTests
     {
         [Fact]
-        public void ElArranqueConDemoLlegaAlLoginLaVentaCierraSesionYUnSegundoArranqueSeRechaza()
+        public void ElArranqueConDemoLlegaAlLoginLaVentaCierraSesionYUnSegundoArranqueSeRechaza() => Ayudantes.EnHiloDeVentanas(() =>
         {
             // Como el programa portátil: los datos en "datos" junto a RenroVo.exe, que también lee
             // la segunda instancia.
@@ -79,10 +79,10 @@ namespace RenroVo.Tests
                 File.Delete(Path.Combine(bin, "portable.flag"));
                 if (AccessLinkChannel.Peek != null) AccessLinkChannel.Clear(AccessLinkChannel.Peek);
             }
-        }
+        });
 
         [Fact]
-        public void ElPrimerUsoRecuperaElRespaldoEnLaNubeDeUnaSucursal()
+        public void ElPrimerUsoRecuperaElRespaldoEnLaNubeDeUnaSucursal() => Ayudantes.EnHiloDeVentanas(() =>
         {
             using (var nube = new NubeDePrueba())
             {
@@ -120,6 +120,6 @@ namespace RenroVo.Tests
                 var productos = new ProductoRepository(new SqliteConnectionFactory(Path.Combine(nueva, "renrovo.db"))).Listar(true);
                 Assert.Equal(10m, productos.Single(x => x.Clave == "ARR").Existencia);
             }
-        }
+        });
     }
 }

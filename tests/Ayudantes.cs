@@ -16,6 +16,35 @@ namespace RenroVo.Tests
     /// <summary>Bases y carpetas temporales para las pruebas.</summary>
     internal static class Ayudantes
     {
+        // Mono entrega las continuaciones async de todas las ventanas al hilo donde creó su contexto
+        // de sincronización, una vez por proceso: las pruebas con ventanas corren todas en este hilo,
+        // como el hilo principal del programa.
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action> ColaDeVentanas = IniciarHiloDeVentanas();
+
+        private static System.Collections.Concurrent.BlockingCollection<Action> IniciarHiloDeVentanas()
+        {
+            var cola = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var hilo = new System.Threading.Thread(() =>
+            {
+                System.Threading.SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+                foreach (var accion in cola.GetConsumingEnumerable()) accion();
+            }) { IsBackground = true };
+            hilo.SetApartmentState(System.Threading.ApartmentState.STA);
+            hilo.Start();
+            return cola;
+        }
+
+        public static void EnHiloDeVentanas(Action cuerpo)
+        {
+            Exception error = null;
+            using (var listo = new System.Threading.ManualResetEventSlim())
+            {
+                ColaDeVentanas.Add(() => { try { cuerpo(); } catch (Exception ex) { error = ex; } finally { listo.Set(); } });
+                listo.Wait();
+            }
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
         public static string CarpetaTemporal()
         {
             var dir = Path.Combine(Path.GetTempPath(), "renrovo-pruebas", Guid.NewGuid().ToString("N"));

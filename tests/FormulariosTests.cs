@@ -11,7 +11,7 @@ namespace RenroVo.Tests
     public class FormulariosTests
     {
         [Fact]
-        public void ElLoginRechazaUnaContrasenaEquivocadaYDejaEntrarAlAdmin()
+        public void ElLoginRechazaUnaContrasenaEquivocadaYDejaEntrarAlAdmin() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             s.Auth.AsegurarUsuarioAdmin();
@@ -36,10 +36,10 @@ namespace RenroVo.Tests
                 Assert.Equal("admin", s.Session.UsuarioActual.NombreUsuario);
                 Assert.NotNull(s.Auth.Login("admin", "ClaveNueva2026"));
             }
-        }
+        });
 
         [Fact]
-        public void ElCobroConEfectivoDeMasEntregaElPagoYElCambio()
+        public void ElCobroConEfectivoDeMasEntregaElPagoYElCambio() => Ayudantes.EnHiloDeVentanas(() =>
         {
             Ayudantes.Servicios();
             using (var p = new Pantalla())
@@ -57,10 +57,10 @@ namespace RenroVo.Tests
                 Assert.Equal(500m, cobro.EfectivoRecibido);
                 Assert.Equal(MetodoPago.Efectivo, cobro.Pagos.Single().Metodo);
             }
-        }
+        });
 
         [Fact]
-        public void SinElPermisoNiQuienAutoriceLaAccionSeNiega()
+        public void SinElPermisoNiQuienAutoriceLaAccionSeNiega() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             int id = s.Usuarios.Crear(new Usuario { Nombre = "Luis", NombreUsuario = "luis", RolId = 3 }, "ClaveLuis2026", "");
@@ -71,6 +71,6 @@ namespace RenroVo.Tests
                 Assert.False(PermisoHelper.Asegurar(s, null, Permisos.CajaSalida, "Retirar efectivo"));
                 Assert.StartsWith("No tienes permiso para: Retirar efectivo.", p.Mensajes.Single());
             }
-        }
+        });
     }
 }

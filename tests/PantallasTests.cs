@@ -19,7 +19,7 @@ namespace RenroVo.Tests
             Convert.ToString(Pantalla.Control<DataGridView>(f, grid).Rows[fila].Cells[0].Value);
 
         [Fact]
-        public void LaAperturaDejaLaCajaAbiertaConElFondo()
+        public void LaAperturaDejaLaCajaAbiertaConElFondo() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             s.Auth.AsegurarUsuarioAdmin();
@@ -35,10 +35,10 @@ namespace RenroVo.Tests
                 Assert.Equal(DialogResult.OK, r);
                 Assert.Equal(500m, s.Caja.ObtenerAbiertaDeUsuario(u.Id).MontoInicial);
             }
-        }
+        });
 
         [Fact]
-        public void UnaSalidaYElCorteConLoContadoGuardanLaDiferencia()
+        public void UnaSalidaYElCorteConLoContadoGuardanLaDiferencia() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             Ayudantes.Vendedor(s, 500m);
@@ -72,10 +72,10 @@ namespace RenroVo.Tests
                 Assert.Equal(-10m, corte.Diferencia);
                 Assert.Null(s.Caja.ObtenerAbierta());
             }
-        }
+        });
 
         [Fact]
-        public void UnProveedorNuevoApareceEnLaLista()
+        public void UnProveedorNuevoApareceEnLaLista() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             using (var p = new Pantalla())
@@ -96,10 +96,10 @@ namespace RenroVo.Tests
                 Assert.Equal("Ganadera del Norte", fila);
                 Assert.Equal("555-0101", s.Proveedores.Listar(true).Single().Telefono);
             }
-        }
+        });
 
         [Fact]
-        public void UnClienteNuevoApareceEnLaLista()
+        public void UnClienteNuevoApareceEnLaLista() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             using (var p = new Pantalla())
@@ -119,10 +119,10 @@ namespace RenroVo.Tests
                 Assert.Equal("Doña Rosa", fila);
                 Assert.Equal("Doña Rosa", s.Clientes.Listar(true).Single().Nombre);
             }
-        }
+        });
 
         [Fact]
-        public void ElReporteDelDiaSumaSusDosVentasYSeGuardaEnPdf()
+        public void ElReporteDelDiaSumaSusDosVentasYSeGuardaEnPdf() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             var u = Ayudantes.Vendedor(s);
@@ -150,10 +150,10 @@ namespace RenroVo.Tests
                 Assert.Equal("Reporte exportado.", p.Mensajes.Single());
                 Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
             }
-        }
+        });
 
         [Fact]
-        public void UnRespaldoHechoDesdeLaPantallaApareceEnSuLista()
+        public void UnRespaldoHechoDesdeLaPantallaApareceEnSuLista() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             using (var p = new Pantalla())
@@ -169,6 +169,6 @@ namespace RenroVo.Tests
                 Assert.True(File.Exists(ruta));
                 Assert.Equal(Path.GetFileName(ruta), fila);
             }
-        }
+        });
     }
 }

@@ -13,7 +13,7 @@ namespace RenroVo.Tests
     public class VentaTests
     {
         [Fact]
-        public void UnaVentaEnLaPantallaDeVentaImprimeSuTicketEnLaImpresora()
+        public void UnaVentaEnLaPantallaDeVentaImprimeSuTicketEnLaImpresora() => Ayudantes.EnHiloDeVentanas(() =>
         {
             var s = Ayudantes.Servicios();
             Ayudantes.Vendedor(s);
@@ -43,6 +43,6 @@ namespace RenroVo.Tests
             var ticket = File.ReadAllBytes(Directory.GetFiles(carpeta, "ticket-*.bin").Single());
             Assert.Contains("Producto 601", Encoding.ASCII.GetString(ticket));
             Assert.Equal(9m, s.Productos.ObtenerPorId(p.Id).Existencia);
-        }
+        });
     }
 }

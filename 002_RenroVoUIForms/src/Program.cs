@@ -46,7 +46,7 @@ namespace RenroVo
                 }
                 File.WriteAllText(pid, Process.GetCurrentProcess().Id.ToString());
                 try { return Ejecutar(enlace, args.Contains("--demo")); }
-                finally { try { File.Delete(pid); } catch { } }
+                finally { try { File.Delete(pid); } catch { } mutex.ReleaseMutex(); }
             }
         }
 
