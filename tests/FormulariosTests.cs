@@ -72,5 +72,48 @@ namespace RenroVo.Tests
                 Assert.StartsWith("No tienes permiso para: Retirar efectivo.", p.Mensajes.Single());
             }
         });
+
+        [Fact]
+        public void UnDescuentoEnPorcentajeATodaLaVentaSeLeeComoTal() => Ayudantes.EnHiloDeVentanas(() =>
+        {
+            using (var p = new Pantalla())
+            using (var descuento = new DescuentoForm(true, "Bistec"))
+            {
+                var r = p.Mostrar(descuento, f =>
+                {
+                    Pantalla.Todos(f).OfType<RadioButton>().First(b => b.Text == "Toda la venta").PerformClick();
+                    Pantalla.Todos(f).OfType<TextBox>().First().Text = "10";
+                    Pantalla.Boton(f, "Aplicar").PerformClick();
+                });
+                Assert.Equal(DialogResult.OK, r);
+                Assert.True(descuento.AToda);
+                Assert.True(descuento.EsPorcentaje);
+                Assert.Equal(10m, descuento.Valor);
+            }
+        });
+
+        [Fact]
+        public void LaRecuperacionPorCorreoAbreConElBotonDeEnvioHabilitado() => Ayudantes.EnHiloDeVentanas(() =>
+        {
+            var s = Ayudantes.Servicios();
+            using (var p = new Pantalla())
+            using (var recuperar = new EmailPasswordRecoveryForm(s))
+            {
+                bool habilitado = false;
+                string texto = null;
+                p.Mostrar(recuperar, f =>
+                {
+                    // Un tick del reloj de la ventana: la cuenta para reenviar aún no empieza.
+                    var reloj = (Timer)typeof(EmailPasswordRecoveryForm).GetField("timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
+                    typeof(Timer).GetMethod("OnTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(reloj, new object[] { EventArgs.Empty });
+                    var enviar = Pantalla.Control<Button>(f, "EnviarRecuperacion");
+                    habilitado = enviar.Enabled;
+                    texto = enviar.Text;
+                    f.Close();
+                });
+                Assert.True(habilitado);
+                Assert.Equal("Enviar correo", texto);
+            }
+        });
     }
 }

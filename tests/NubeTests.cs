@@ -65,10 +65,12 @@ namespace RenroVo.Tests
                 await s.Informes.GuardarConfig(Correo, "diario");
                 await s.Informes.Verificar(nube.Codigo(@"Código de confirmación: (\d{6})"));
                 var manana = DateTime.Today.AddDays(1);
-                for (int i = 0; i < 3; i++) { s.Informes.Tick(manana); Thread.Sleep(200); }
-                using (var c = s.Factory.CreateOpenConnection())
-                    Assert.Equal(new[] { DateTime.Today.ToString("yyyy-MM-dd") + "/" + DateTime.Today.ToString("yyyy-MM-dd") + " aceptado" },
-                        c.Query<string>("SELECT fecha || ' ' || estado FROM informes_envios").ToArray());
+                Func<string[]> envios = () => { using (var c = s.Factory.CreateOpenConnection()) return c.Query<string>("SELECT fecha || ' ' || estado FROM informes_envios").ToArray(); };
+                var aceptado = new[] { DateTime.Today.ToString("yyyy-MM-dd") + "/" + DateTime.Today.ToString("yyyy-MM-dd") + " aceptado" };
+                // El arranque también corre un Tick en segundo plano: se repite hasta que el envío queda aceptado, y una vez más.
+                for (int i = 0; i < 100 && !envios().SequenceEqual(aceptado); i++) { s.Informes.Tick(manana); Thread.Sleep(100); }
+                s.Informes.Tick(manana);
+                Assert.Equal(aceptado, envios());
                 Assert.Equal(1, nube.Correos("Informe diario"));
             }
         }

@@ -170,5 +170,31 @@ namespace RenroVo.Tests
                 Assert.Equal(Path.GetFileName(ruta), fila);
             }
         });
+
+        [Fact]
+        public void FiadoYDevolucionesCierranDespuesDeElegirUnaFila() => Ayudantes.EnHiloDeVentanas(() =>
+        {
+            var s = Ayudantes.Servicios();
+            var u = Ayudantes.Vendedor(s);
+            var producto = Ayudantes.Producto(s, "701", 100m, 10m, "pieza");
+            foreach (var nombre in new[] { "Doña Rosa", "Don Beto" })
+                s.Ventas.RegistrarVenta(new List<VentaLinea> { new VentaLinea { ProductoId = producto.Id, Nombre = producto.Nombre, Unidad = "pieza", PrecioUnitario = 100m, PrecioNormal = 100m, Cantidad = 1m } },
+                    new List<PagoInput> { new PagoInput(MetodoPago.Credito, 100m) }, 0m, u.Id, s.Session.CajaActual.Id, null,
+                    s.Clientes.Crear(new Cliente { Nombre = nombre, LimiteCredito = 1000m }), out decimal cambio);
+            using (var p = new Pantalla())
+            {
+                // Como en el menú: la ventana se cierra y luego se desecha.
+                using (var f = new CuentasForm(s))
+                    p.Mostrar(f, _ =>
+                    {
+                        var grid = Pantalla.Todos(f).OfType<DataGridView>().First(g => g.Columns.Contains("Cliente"));
+                        grid.CurrentCell = grid.Rows[1].Cells[0];
+                        Pantalla.Boton(f, "Actualizar").PerformClick();
+                        Pantalla.Boton(f, "Cerrar").PerformClick();
+                    });
+                using (var f = new DevolucionesForm(s))
+                    p.Mostrar(f, _ => Pantalla.Boton(f, "Cerrar").PerformClick());
+            }
+        });
     }
 }

@@ -72,7 +72,8 @@ namespace RenroVo.UI.Forms
             _gClientes.Columns.Add(Col("Saldo", "Debe", 100));
             _gClientes.Columns.Add(Col("Limite", "Límite", 100));
             _gClientes.Columns.Add(Col("Disponible", "Le queda", 100));
-            _gClientes.SelectionChanged += (_, __) => MostrarDetalle();
+            // Mono also raises SelectionChanged while the form is being disposed.
+            _gClientes.SelectionChanged += (_, __) => { if (!Disposing && !IsDisposed) MostrarDetalle(); };
 
             // --- Movimientos del cliente elegido ---
             _gMovs = Grid();

@@ -57,24 +57,30 @@ namespace RenroVo.UI.Forms
                 ForeColor = UiTheme.TextoSuave
             });
 
+            // Each pair of options sits in its own panel, so the two choices are independent.
+            var pnlDestino = new Panel { Left = 24, Top = 40, Width = 336, Height = 52 };
+            var pnlTipo = new Panel { Left = 24, Top = 126, Width = 336, Height = 26 };
+            Controls.Add(pnlDestino);
+            Controls.Add(pnlTipo);
+
             // The product option stays unchecked and disabled when there is no product, so AToda
             // is then always true.
             _rbProducto = new RadioButton
             {
                 Text = hayProducto ? "El producto: " + Recorta(nombreProducto) : "El producto seleccionado",
-                Left = 24, Top = 40, Width = 336,
+                Left = 0, Top = 0, Width = 336,
                 Checked = hayProducto,
                 Enabled = hayProducto
             };
-            Controls.Add(_rbProducto);
+            pnlDestino.Controls.Add(_rbProducto);
 
             _rbVenta = new RadioButton
             {
                 Text = "Toda la venta",
-                Left = 24, Top = 66, Width = 336,
+                Left = 0, Top = 26, Width = 336,
                 Checked = !hayProducto
             };
-            Controls.Add(_rbVenta);
+            pnlDestino.Controls.Add(_rbVenta);
 
             Controls.Add(new Label
             {
@@ -83,10 +89,10 @@ namespace RenroVo.UI.Forms
                 ForeColor = UiTheme.TextoSuave
             });
 
-            _rbPorc = new RadioButton { Text = "Porcentaje (%)", Left = 24, Top = 126, Width = 160, Checked = true };
-            _rbMonto = new RadioButton { Text = "Cantidad ($)", Left = 200, Top = 126, Width = 160 };
-            Controls.Add(_rbPorc);
-            Controls.Add(_rbMonto);
+            _rbPorc = new RadioButton { Text = "Porcentaje (%)", Left = 0, Top = 0, Width = 160, Checked = true };
+            _rbMonto = new RadioButton { Text = "Cantidad ($)", Left = 176, Top = 0, Width = 160 };
+            pnlTipo.Controls.Add(_rbPorc);
+            pnlTipo.Controls.Add(_rbMonto);
 
             Controls.Add(new Label { Text = "Valor:", Left = 20, Top = 170, Width = 60 });
             _txtValor = new TextBox { Left = 84, Top = 162, Width = 270, Height = 30, Font = UiTheme.FuenteGrande };

@@ -85,8 +85,8 @@ namespace RenroVo.UI.Forms
             _gridLista.Columns.Add(Col("Fecha", "Fecha", 190));
             _gridLista.Columns.Add(Col("Estado", "Estado", 120));
             // Each selection change fetches the full sale again, so the detail grid and
-            // _ventaActual always match the current row.
-            _gridLista.SelectionChanged += (a, b) => CargarDetalle();
+            // _ventaActual always match the current row. Mono also raises it while the form is being disposed.
+            _gridLista.SelectionChanged += (a, b) => { if (!Disposing && !IsDisposed) CargarDetalle(); };
 
             var lblDet = new Label
             {

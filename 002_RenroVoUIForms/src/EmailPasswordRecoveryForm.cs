@@ -67,7 +67,7 @@ namespace RenroVo.UI.Forms
             var back = AccessFormLayout.Link(c, "Volver al inicio de sesión"); back.Click += (_, __) => Close(); AcceptButton = send;
             // Seconds round up, so 2.1 s left shows "Reenviar en 3 s". Send stays disabled while
             // busy or counting.
-            timer.Tick += delegate { int seconds = Math.Max(0, (int)Math.Ceiling((resendAfter - DateTime.UtcNow).TotalSeconds)); send.Enabled = !busy && seconds == 0; send.Text = busy ? "Enviando…" : seconds > 0 ? "Reenviar en " + seconds + " s" : requestId == null ? "Enviar correo" : "Reenviar correo"; TakeLink(); };
+            timer.Tick += delegate { int seconds = (int)Math.Max(0, Math.Ceiling((resendAfter - DateTime.UtcNow).TotalSeconds)); send.Enabled = !busy && seconds == 0; send.Text = busy ? "Enviando…" : seconds > 0 ? "Reenviar en " + seconds + " s" : requestId == null ? "Enviar correo" : "Reenviar correo"; TakeLink(); };
             Shown += delegate { timer.Start(); TakeLink(); email.Focus(); };
             // Closing is refused during a request. Passwords are wiped on close.
             FormClosing += (_, e) => { if (busy) { e.Cancel = true; return; } timer.Stop(); password.Clear(); confirm.Clear(); };

@@ -71,8 +71,9 @@ namespace RenroVo.UI.Forms
         {
             var p = nuevo ? null : Seleccionado();
             if (!nuevo && p == null) { MessageBox.Show("Seleccione un proveedor.", "Mi Carnicería"); return; }
-            using (var f = new ProveedorEditForm(_s, p))
-                if (f.ShowDialog(this) == DialogResult.OK) Cargar();
+            // The list reloads even after Cancelar: a refused Guardar already wrote into the list's object.
+            using (var f = new ProveedorEditForm(_s, p)) f.ShowDialog(this);
+            Cargar();
         }
 
         private void Eliminar()
