@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using RenroVo.Licensing;
 using RenroVo.UI.Forms;
@@ -63,6 +64,38 @@ namespace RenroVo.Tests
                     Assert.Equal(0, proc.ExitCode);
                 }
             Assert.Empty(Directory.GetFileSystemEntries(pendiente));
+        }
+
+        [Fact]
+        public void ElActualizadorEsperaAQueCierreElProgramaQueNoInicio()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "001_RenroVoUpdater"))) dir = dir.Parent;
+            var exe = Path.Combine(dir.FullName, "001_RenroVoUpdater", "bin", "Debug", "net48", "RenroVo.Updater.exe");
+            var pendiente = Ayudantes.CarpetaTemporal();
+            var instalador = Encoding.ASCII.GetBytes("instalador 9.0.0");
+            File.WriteAllBytes(Path.Combine(pendiente, "RenroVo-Setup-9.0.0.exe"), instalador);
+            File.WriteAllText(Path.Combine(pendiente, "release.json"), "{\"Version\":\"9.0.0\",\"Size\":" + instalador.Length +
+                ",\"Sha256\":\"" + BitConverter.ToString(SHA256.Create().ComputeHash(instalador)).Replace("-", "") + "\"}");
+            string token = Guid.NewGuid().ToString("N"), listo = Path.Combine(pendiente, "ready-" + token);
+            // El "punto de venta" lo inicia la prueba, no el actualizador.
+            using (var programa = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+            {
+                var inicio = new ProcessStartInfo("mono", "\"" + exe + "\" " + programa.Id + " \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RenroVo.exe") +
+                    "\" \"" + pendiente + "\" " + token) { UseShellExecute = false, RedirectStandardError = true };
+                // Sin pantalla, el aviso con que termina el actualizador lo cierra sin esperar a nadie.
+                inicio.EnvironmentVariables.Remove("DISPLAY");
+                using (var actualizador = Process.Start(inicio))
+                    try
+                    {
+                        for (int i = 0; i < 200 && !File.Exists(listo); i++) Thread.Sleep(100);
+                        Assert.True(File.Exists(listo));
+                        Assert.False(actualizador.WaitForExit(2000));
+                        programa.Kill();
+                        Assert.True(actualizador.WaitForExit(20000));
+                    }
+                    finally { if (!actualizador.HasExited) actualizador.Kill(); }
+            }
         }
 
         [Fact]

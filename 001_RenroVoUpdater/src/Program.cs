@@ -42,7 +42,10 @@ namespace RenroVo.Updater
                         // This file is written only after the manifest and installer have passed
                         // the checks, and before waiting for the old process to exit.
                         File.WriteAllText(readyFile, "ready");
-                        if (!old.WaitForExit(120_000))
+                        // Under Mono WaitForExit returns at once for a process this one did not
+                        // start, so HasExited is polled for up to the same 120 s.
+                        for (var limit = DateTime.UtcNow.AddSeconds(120); !old.HasExited && DateTime.UtcNow < limit;) Thread.Sleep(200);
+                        if (!old.HasExited)
                             throw new IOException("El punto de venta sigue abierto. Se canceló la actualización.");
                     }
                     // From here on the old program has closed, so any failure must still reopen

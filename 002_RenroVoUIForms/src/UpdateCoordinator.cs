@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -128,7 +129,10 @@ namespace RenroVo.UI.Forms
                 instalar.Click += (a, b) => { if (Instalar(f, s)) f.DialogResult = DialogResult.OK; };
                 f.Controls.Add(instalar); f.Controls.Add(cerrar);
                 f.CancelButton = cerrar;
-                if (f.ShowDialog(owner) == DialogResult.OK) Application.Exit();
+                // Under Mono Application.Exit ends only the innermost dialog. Closing every open window,
+                // the innermost first, lets each ShowDialog return, so Program.Main ends as usual.
+                if (f.ShowDialog(owner) == DialogResult.OK)
+                    foreach (var abierta in Application.OpenForms.Cast<Form>().Reverse().ToList()) abierta.Close();
             }
         }
 
