@@ -3,8 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Dapper;
 using Microsoft.Data.Sqlite;
+using RenroVo.UI.Forms;
 using Xunit;
 
 namespace RenroVo.Tests
@@ -53,5 +55,23 @@ namespace RenroVo.Tests
                     Assert.Equal(6.5m, c.ExecuteScalar<decimal>("SELECT existencia FROM productos WHERE clave = 'ARR'"));
             }
         }
+
+        [Fact]
+        public void ConfiguracionAbreElRespaldoEnLaNubeDeEstaSucursal() => Ayudantes.EnHiloDeVentanas(() =>
+        {
+            using (var nube = new NubeDePrueba())
+            using (var p = new Pantalla())
+            {
+                var s = Ayudantes.Servicios();
+                Ayudantes.Vendedor(s);
+                var dueno = s.CuentaCompartida.Confirm(s.CuentaCompartida.Start("register", "dueno@example.com", "ClaveNube2026", "ClaveNube2026").RequestId,
+                    nube.Codigo(@"Tu código para .* es (\d{6})"));
+                s.Nube.BindBranch(dueno, "Carnicería Prueba", "Centro");
+                string estado = null;
+                p.Cuando<CloudBackupForm>(f => { estado = Pantalla.Control<Label>(f, "EstadoNube").Text; f.Close(); });
+                p.Mostrar(new ConfiguracionForm(s), f => { Pantalla.Control<Button>(f, "AbrirRespaldoNube").PerformClick(); f.Close(); });
+                Assert.Contains("Sucursal Centro de Carnicería Prueba. Este equipo es el principal", estado);
+            }
+        });
     }
 }

@@ -9,7 +9,8 @@ namespace RenroVo.UI.Forms
 {
     /// <summary>
     /// Online sections of the settings window: the signed-in user's recovery e-mail and the way
-    /// to the account and reports screens. They go below the last control of its scrolling panel.
+    /// to the account, reports and cloud backup screens. They go below the last control of its
+    /// scrolling panel.
     /// </summary>
     public static class OnlineSettingsSections
     {
@@ -63,6 +64,10 @@ namespace RenroVo.UI.Forms
             UiTheme.EstiloBoton(reports);
             account.Click += (_, __) => { using (var f = new AccountCloudForm(s, null, null)) f.ShowDialog(form); };
             reports.Click += (_, __) => { using (var f = new AccountCloudForm(s, null, "informes")) f.ShowDialog(form); };
+            // The cloud backup of this database: its state, "Respaldar ahora" and taking over as the main device.
+            var backup = Add(panel, new Button { Name = "AbrirRespaldoNube", Text = "Respaldo en la nube", Width = 246, Height = 34 }, ref y, 44);
+            UiTheme.EstiloBoton(backup);
+            backup.Click += (_, __) => { using (var f = new CloudBackupForm(s, null, null, true, false, null)) f.ShowDialog(form); };
         }
 
         private static void Title(Panel p, string text, ref int y)

@@ -201,7 +201,9 @@ def _transfer_branch(state, body, headers):
     if not d or ctx.get("BranchId") != d["BranchId"]:
         return None, (403, {"Message": "Este equipo ya no es el principal de la sucursal."})
     b = _s(state)["branches"][d["BranchId"]]
-    if ctx.get("Generation") != b["Generation"] or not b.get("Epoch") or headers.get("x-transfer-epoch") != b["Epoch"]:
+    if not b.get("Epoch"):
+        return None, (409, {"Message": "Los traspasos de esta sucursal no están habilitados. El dueño debe habilitarlos con su cuenta."})
+    if ctx.get("Generation") != b["Generation"] or headers.get("x-transfer-epoch") != b["Epoch"]:
         return None, (409, {"Message": "Los traspasos de esta sucursal se habilitaron en otro equipo. El dueño debe habilitarlos de nuevo."})
     return b, None
 

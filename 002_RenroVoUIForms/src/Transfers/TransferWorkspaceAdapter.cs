@@ -57,8 +57,9 @@ namespace RenroVo.UI.Transfers
             if (cloud?.Branch == null) return new List<CloudBranch>();
             var owner = Owner;
             if (owner != null) return Services.Nube.Branches(owner).Where(b => b.BusinessId == cloud.Branch.BusinessId).ToList();
-            var list = Transfers.ListarSucursales();
-            list.Insert(0, cloud.Branch);
+            // When the transfer service refuses (transfers not enabled here), this branch is still listed.
+            var list = new List<CloudBranch> { cloud.Branch };
+            try { list.AddRange(Transfers.ListarSucursales()); } catch (CloudRequestException) { }
             return list;
         }
 
