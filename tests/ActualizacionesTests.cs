@@ -14,9 +14,16 @@ namespace RenroVo.Tests
 {
     public class ActualizacionesTests
     {
+        /// <summary>El release.json que publica una versión con ese instalador.</summary>
+        private static string ReleaseJson(string version, byte[] instalador) =>
+            "{\"Version\":\"" + version + "\",\"Size\":" + instalador.Length +
+            ",\"Sha256\":\"" + BitConverter.ToString(SHA256.Create().ComputeHash(instalador)).Replace("-", "") + "\"}";
+
         private static UpdateManifest Manifiesto(string version, byte[] instalador) =>
-            UpdateTrust.Verify(Encoding.UTF8.GetBytes("{\"Version\":\"" + version + "\",\"Size\":" + instalador.Length +
-                ",\"Sha256\":\"" + BitConverter.ToString(SHA256.Create().ComputeHash(instalador)).Replace("-", "") + "\"}"));
+            UpdateTrust.Verify(Encoding.UTF8.GetBytes(ReleaseJson(version, instalador)));
+
+        private static string Actualizador() =>
+            Path.Combine(Ayudantes.Raiz(), "001_RenroVoUpdater", "bin", "Debug", "net48", "RenroVo.Updater.exe");
 
         [Fact]
         public void UnInstaladorQueNoCoincideConSuHuellaSeRechaza()
@@ -42,9 +49,7 @@ namespace RenroVo.Tests
         [Fact]
         public void ElActualizadorConArgumentosEquivocadosTerminaSinHacerNada()
         {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "001_RenroVoUpdater"))) dir = dir.Parent;
-            var exe = Path.Combine(dir.FullName, "001_RenroVoUpdater", "bin", "Debug", "net48", "RenroVo.Updater.exe");
+            var exe = Actualizador();
             var pendiente = Ayudantes.CarpetaTemporal();
             string pid = Process.GetCurrentProcess().Id.ToString(), programa = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RenroVo.exe");
             var casos = new[]
@@ -69,14 +74,11 @@ namespace RenroVo.Tests
         [Fact]
         public void ElActualizadorEsperaAQueCierreElProgramaQueNoInicio()
         {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "001_RenroVoUpdater"))) dir = dir.Parent;
-            var exe = Path.Combine(dir.FullName, "001_RenroVoUpdater", "bin", "Debug", "net48", "RenroVo.Updater.exe");
+            var exe = Actualizador();
             var pendiente = Ayudantes.CarpetaTemporal();
             var instalador = Encoding.ASCII.GetBytes("instalador 9.0.0");
             File.WriteAllBytes(Path.Combine(pendiente, "RenroVo-Setup-9.0.0.exe"), instalador);
-            File.WriteAllText(Path.Combine(pendiente, "release.json"), "{\"Version\":\"9.0.0\",\"Size\":" + instalador.Length +
-                ",\"Sha256\":\"" + BitConverter.ToString(SHA256.Create().ComputeHash(instalador)).Replace("-", "") + "\"}");
+            File.WriteAllText(Path.Combine(pendiente, "release.json"), ReleaseJson("9.0.0", instalador));
             string token = Guid.NewGuid().ToString("N"), listo = Path.Combine(pendiente, "ready-" + token);
             // El "punto de venta" lo inicia la prueba, no el actualizador.
             using (var programa = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))

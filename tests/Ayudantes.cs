@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using RenroVo.App;
+using RenroVo.Core.Dtos;
 using RenroVo.Core.Models;
 using RenroVo.Data;
 using RenroVo.Data.Database;
@@ -97,6 +100,19 @@ namespace RenroVo.Tests
             s.Session.Iniciar(u, s.Auth.ObtenerPermisos(u.Id));
             s.Session.CajaActual = s.Caja.AbrirCaja(u.Id, fondo);
             return u;
+        }
+
+        /// <summary>Una línea de venta del producto a su precio.</summary>
+        public static List<VentaLinea> Carrito(Producto p, decimal cantidad) => new List<VentaLinea>
+        {
+            new VentaLinea { ProductoId = p.Id, Nombre = p.Nombre, Unidad = p.Unidad, PrecioUnitario = p.PrecioVenta, PrecioNormal = p.PrecioVenta, Cantidad = cantidad }
+        };
+
+        /// <summary>Repite la condición hasta que se cumple (10 s a lo más), como quien espera el trabajo en segundo plano.</summary>
+        public static async Task Hasta(Func<Task<bool>> condicion)
+        {
+            for (int i = 0; i < 100; i++) { if (await condicion()) return; System.Threading.Thread.Sleep(100); }
+            throw new TimeoutException("La condición no se cumplió.");
         }
 
         public static Producto Producto(AppServices s, string clave, decimal precio, decimal existencia, string unidad = "kg")

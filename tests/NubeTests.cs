@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using RenroVo.Core.Dtos;
@@ -68,7 +67,7 @@ namespace RenroVo.Tests
                 Func<string[]> envios = () => { using (var c = s.Factory.CreateOpenConnection()) return c.Query<string>("SELECT fecha || ' ' || estado FROM informes_envios").ToArray(); };
                 var aceptado = new[] { DateTime.Today.ToString("yyyy-MM-dd") + "/" + DateTime.Today.ToString("yyyy-MM-dd") + " aceptado" };
                 // El arranque también corre un Tick en segundo plano: se repite hasta que el envío queda aceptado, y una vez más.
-                for (int i = 0; i < 100 && !envios().SequenceEqual(aceptado); i++) { s.Informes.Tick(manana); Thread.Sleep(100); }
+                await Ayudantes.Hasta(() => { s.Informes.Tick(manana); return Task.FromResult(envios().SequenceEqual(aceptado)); });
                 s.Informes.Tick(manana);
                 Assert.Equal(aceptado, envios());
                 Assert.Equal(1, nube.Correos("Informe diario"));

@@ -178,7 +178,7 @@ namespace RenroVo.Tests
             var u = Ayudantes.Vendedor(s);
             var producto = Ayudantes.Producto(s, "701", 100m, 10m, "pieza");
             foreach (var nombre in new[] { "Doña Rosa", "Don Beto" })
-                s.Ventas.RegistrarVenta(new List<VentaLinea> { new VentaLinea { ProductoId = producto.Id, Nombre = producto.Nombre, Unidad = "pieza", PrecioUnitario = 100m, PrecioNormal = 100m, Cantidad = 1m } },
+                s.Ventas.RegistrarVenta(Ayudantes.Carrito(producto, 1m),
                     new List<PagoInput> { new PagoInput(MetodoPago.Credito, 100m) }, 0m, u.Id, s.Session.CajaActual.Id, null,
                     s.Clientes.Crear(new Cliente { Nombre = nombre, LimiteCredito = 1000m }), out decimal cambio);
             using (var p = new Pantalla())

@@ -13,11 +13,6 @@ namespace RenroVo.Tests
 {
     public class ServiciosTests
     {
-        private static List<VentaLinea> Carrito(Producto p, decimal cantidad) => new List<VentaLinea>
-        {
-            new VentaLinea { ProductoId = p.Id, Nombre = p.Nombre, Unidad = p.Unidad, PrecioUnitario = p.PrecioVenta, PrecioNormal = p.PrecioVenta, Cantidad = cantidad }
-        };
-
         [Fact]
         public void VentaConEfectivoDeMasDevuelveElCambioYElCorteCuentaElEfectivoNeto()
         {
@@ -26,7 +21,7 @@ namespace RenroVo.Tests
             var p = Ayudantes.Producto(s, "101", 200m, 10m);
 
             decimal cambio;
-            var venta = s.Ventas.RegistrarVenta(Carrito(p, 1.5m), new List<PagoInput> { new PagoInput(MetodoPago.Efectivo, 500m) },
+            var venta = s.Ventas.RegistrarVenta(Ayudantes.Carrito(p, 1.5m), new List<PagoInput> { new PagoInput(MetodoPago.Efectivo, 500m) },
                 0m, u.Id, s.Session.CajaActual.Id, null, null, out cambio);
 
             Assert.Equal(300m, venta.Total);
@@ -35,7 +30,7 @@ namespace RenroVo.Tests
             Assert.Equal(300m, resumen.TotalEfectivo);
             Assert.Equal(800m, resumen.EfectivoEsperado);
             Assert.Equal(8.5m, s.Productos.ObtenerPorId(p.Id).Existencia);
-            Assert.Throws<InvalidOperationException>(() => s.Ventas.RegistrarVenta(Carrito(p, 1m),
+            Assert.Throws<InvalidOperationException>(() => s.Ventas.RegistrarVenta(Ayudantes.Carrito(p, 1m),
                 new List<PagoInput> { new PagoInput(MetodoPago.Efectivo, 100m) }, 0m, u.Id, s.Session.CajaActual.Id, null, null, out cambio));
         }
 
@@ -47,12 +42,12 @@ namespace RenroVo.Tests
             s.Config.Guardar("impuesto.activo", "1");
             s.Config.Guardar("impuesto.tasa", "0.16");
             s.Config.Guardar("impuesto.incluido", "1");
-            var incluido = s.Ventas.CalcularTotales(Carrito(p, 1m), 0m);
+            var incluido = s.Ventas.CalcularTotales(Ayudantes.Carrito(p, 1m), 0m);
             Assert.Equal(116m, incluido.Total);
             Assert.Equal(16m, incluido.Impuesto);
 
             s.Config.Guardar("impuesto.incluido", "0");
-            var encima = s.Ventas.CalcularTotales(Carrito(p, 1m), 16m);
+            var encima = s.Ventas.CalcularTotales(Ayudantes.Carrito(p, 1m), 16m);
             Assert.Equal(100m, encima.Subtotal - encima.Descuento);
             Assert.Equal(116m, encima.Total);
             Assert.Equal(0m, s.Ventas.CalcularTotales(new List<VentaLinea>(), 0m).Total);
@@ -140,14 +135,14 @@ namespace RenroVo.Tests
             int cliente = s.Clientes.Crear(new Cliente { Nombre = "Doña Rosa", LimiteCredito = 1000m });
 
             decimal cambio;
-            s.Ventas.RegistrarVenta(Carrito(p, 3m), new List<PagoInput> { new PagoInput(MetodoPago.Credito, 300m) },
+            s.Ventas.RegistrarVenta(Ayudantes.Carrito(p, 3m), new List<PagoInput> { new PagoInput(MetodoPago.Credito, 300m) },
                 0m, u.Id, s.Session.CajaActual.Id, null, cliente, out cambio);
             Assert.Equal(300m, s.Cuentas.Saldo(cliente));
             Assert.Equal(700m, s.Cuentas.CreditoDisponible(cliente));
 
             s.Cuentas.RegistrarAbono(cliente, 120m, MetodoPago.Efectivo, u.Id, s.Session.CajaActual.Id, "abono");
             Assert.Equal(180m, s.Cuentas.Saldo(cliente));
-            Assert.Throws<InvalidOperationException>(() => s.Ventas.RegistrarVenta(Carrito(p, 7m),
+            Assert.Throws<InvalidOperationException>(() => s.Ventas.RegistrarVenta(Ayudantes.Carrito(p, 7m),
                 new List<PagoInput> { new PagoInput(MetodoPago.Credito, 900m) }, 0m, u.Id, s.Session.CajaActual.Id, null, cliente, out cambio));
         }
 

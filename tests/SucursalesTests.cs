@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Dapper;
@@ -13,12 +12,6 @@ namespace RenroVo.Tests
 {
     public class SucursalesTests
     {
-        private static async Task Hasta(Func<Task<bool>> condicion)
-        {
-            for (int i = 0; i < 100; i++) { if (await condicion()) return; Thread.Sleep(100); }
-            throw new TimeoutException("La condición no se cumplió.");
-        }
-
         [Fact]
         public async Task ElStockEnviadoDeUnaSucursalLlegaALaOtraYElRespaldoSeRecupera()
         {
@@ -44,7 +37,7 @@ namespace RenroVo.Tests
                 Assert.Equal(norte.Id, a.Traspasos.ListarSucursales().Single().Id);
                 a.Traspasos.Enviar(norte.Id, arrachera.Id, 3.5m, "pedido");
                 Assert.Equal(6.5m, a.Productos.ObtenerPorId(arrachera.Id).Existencia);
-                await Hasta(async () => { await a.Traspasos.TickAsync(); await b.Traspasos.TickAsync(); return b.Traspasos.Pendientes().Count == 1; });
+                await Ayudantes.Hasta(async () => { await a.Traspasos.TickAsync(); await b.Traspasos.TickAsync(); return b.Traspasos.Pendientes().Count == 1; });
                 b.Traspasos.Recibir(b.Traspasos.Pendientes().Single().Id);
                 Assert.Equal(3.5m, b.Productos.ObtenerPorId(enB.Id).Existencia);
 
