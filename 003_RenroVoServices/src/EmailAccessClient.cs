@@ -28,6 +28,17 @@ namespace RenroVo.Services
             // Only these five operations can be posted. Any other path throws before a request is
             // made.
             if (path != "email/start" && path != "email/confirm" && path != "reset/start" && path != "reset/confirm" && path != "reset/receipt") throw new ArgumentException("Operación de recuperación no válida.");
+            return await Post(client, path, value, "El servicio de recuperación no está disponible. Inténtalo más tarde.",
+                "No hay conexión con el servicio de correo. Tus accesos siguen sin cambios.",
+                "El servicio tardó demasiado. Puedes volver a intentarlo; tus accesos siguen sin cambios.").ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Posts value as JSON and decodes the answer. unavailable, offline and slow are the
+        /// calling service's messages for an unreadable answer, no connection and a timeout.
+        /// </summary>
+        internal static async Task<AccessResponse> Post<T>(HttpClient client, string path, T value, string unavailable, string offline, string slow)
+        {
             try
             {
                 using (ByteArrayContent content = new ByteArrayContent(WireJson.Encode(value)))
@@ -41,7 +52,7 @@ namespace RenroVo.Services
                         // show its own Message. A body that cannot be decoded gives the generic
                         // unavailable message.
                         try { answer = WireJson.Decode<AccessResponse>(read); }
-                        catch { throw new InvalidOperationException("El servicio de recuperación no está disponible. Inténtalo más tarde."); }
+                        catch { throw new InvalidOperationException(unavailable); }
                         if (!response.IsSuccessStatusCode) throw new InvalidOperationException(answer.Message ?? "No fue posible completar la solicitud.");
                         return answer;
                     }
@@ -49,13 +60,13 @@ namespace RenroVo.Services
             }
             catch (HttpRequestException)
             {
-                // Network failures are turned into a message telling the user their access was
-                // left unchanged.
-                throw new InvalidOperationException("No hay conexión con el servicio de correo. Tus accesos siguen sin cambios.");
+                // Network failures are turned into the caller's offline message (for access: their
+                // access was left unchanged).
+                throw new InvalidOperationException(offline);
             }
             catch (TaskCanceledException)
             {
-                throw new InvalidOperationException("El servicio tardó demasiado. Puedes volver a intentarlo; tus accesos siguen sin cambios.");
+                throw new InvalidOperationException(slow);
             }
         }
         public void Dispose() { client.Dispose(); }

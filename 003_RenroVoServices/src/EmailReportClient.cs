@@ -1,6 +1,5 @@
 using System;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Kodomo.Access;
 
@@ -22,30 +21,9 @@ namespace RenroVo.Services
         public async Task<AccessResponse> Send<T>(string path, T value)
         {
             if (path != "reports/verify/start" && path != "reports/verify/confirm" && path != "reports/send") throw new ArgumentException("Operación de informes no válida.");
-            try
-            {
-                using (ByteArrayContent content = new ByteArrayContent(WireJson.Encode(value)))
-                {
-                    content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    using (HttpResponseMessage response = await client.PostAsync(path, content).ConfigureAwait(false))
-                    {
-                        byte[] read = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                        AccessResponse answer;
-                        try { answer = WireJson.Decode<AccessResponse>(read); }
-                        catch { throw new InvalidOperationException("El servicio de informes no está disponible. Inténtalo más tarde."); }
-                        if (!response.IsSuccessStatusCode) throw new InvalidOperationException(answer.Message ?? "No fue posible completar la solicitud.");
-                        return answer;
-                    }
-                }
-            }
-            catch (HttpRequestException)
-            {
-                throw new InvalidOperationException("No hay conexión con el servicio de informes. Se volverá a intentar más tarde.");
-            }
-            catch (TaskCanceledException)
-            {
-                throw new InvalidOperationException("El servicio de informes tardó demasiado. Se volverá a intentar más tarde.");
-            }
+            return await EmailAccessClient.Post(client, path, value, "El servicio de informes no está disponible. Inténtalo más tarde.",
+                "No hay conexión con el servicio de informes. Se volverá a intentar más tarde.",
+                "El servicio de informes tardó demasiado. Se volverá a intentar más tarde.").ConfigureAwait(false);
         }
         public void Dispose() { client.Dispose(); }
     }
