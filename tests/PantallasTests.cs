@@ -196,5 +196,83 @@ namespace RenroVo.Tests
                     p.Mostrar(f, _ => Pantalla.Boton(f, "Cerrar").PerformClick());
             }
         });
+        /// <summary>Un clic en el encabezado de la columna, como el del usuario.</summary>
+        private static void ClicEnEncabezado(DataGridView g, int columna) =>
+            typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(g, new object[] { new DataGridViewCellMouseEventArgs(columna, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)) });
+
+        [Fact]
+        public void TrasUnClicEnElEncabezadoComprasYPendientesAbrenLaFilaElegida() => Ayudantes.EnHiloDeVentanas(() =>
+        {
+            var s = Ayudantes.Servicios();
+            var u = Ayudantes.Vendedor(s);
+            var producto = Ayudantes.Producto(s, "801", 100m, 10m, "pieza");
+            foreach (var cantidad in new[] { 1, 5 })
+            {
+                s.Compras.RegistrarCompra(null, new List<CompraLinea> { new CompraLinea { ProductoId = producto.Id, Nombre = producto.Nombre, Cantidad = cantidad, CostoUnitario = 50m } }, null, true, u.Id);
+                var pendiente = new Pendiente { Numero = cantidad, UsuarioId = u.Id };
+                pendiente.Lineas.AddRange(Ayudantes.Carrito(producto, cantidad));
+                s.Pendientes.Guardar(pendiente);
+            }
+            using (var p = new Pantalla())
+            {
+                string compra = null;
+                p.Mostrar(new ComprasForm(s), f =>
+                {
+                    var grid = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                    ClicEnEncabezado(grid, 0);
+                    grid.CurrentCell = grid.Rows[0].Cells[0];
+                    compra = "Compra #" + grid.Rows[0].Cells[0].Value + " ";
+                    typeof(DataGridView).GetMethod("OnCellDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
+                    f.Close();
+                });
+                Assert.StartsWith(compra, p.Mensajes.Single());
+
+                string ticket = null;
+                var pendientes = new TicketsPendientesForm(s, 0);
+                p.Mostrar(pendientes, f =>
+                {
+                    var grid = Pantalla.Todos(f).OfType<DataGridView>().Single();
+                    ClicEnEncabezado(grid, 0);
+                    grid.CurrentCell = grid.Rows[0].Cells[0];
+                    ticket = Convert.ToString(grid.Rows[0].Cells[0].Value);
+                    Pantalla.Boton(f, "↥ Recuperar").PerformClick();
+                });
+                Assert.Equal(ticket, "#" + pendientes.PendienteSeleccionado.Numero);
+            }
+        });
+
+        [Fact]
+        public void ElAvisoDeLaNubeNoTapaLaListaDeProductos() => Ayudantes.EnHiloDeVentanas(() =>
+        {
+            var s = Ayudantes.Servicios();
+            Ayudantes.Vendedor(s);
+            int finDeLaLista = 0, aviso = 0;
+            using (var p = new Pantalla())
+                p.Mostrar(new ProductosForm(s), f =>
+                {
+                    finDeLaLista = Pantalla.Todos(f).OfType<DataGridView>().Single().Bottom;
+                    aviso = Pantalla.Control<LinkLabel>(f, "InventarioInformesNube").Top;
+                    f.Close();
+                });
+            Assert.True(finDeLaLista <= aviso);
+        });
+
+        [Fact]
+        public void UnaBasculaQueFallaAlTomarElPesoSoloDaUnAviso() => Ayudantes.EnHiloDeVentanas(() =>
+        {
+            var s = Ayudantes.Servicios();
+            Ayudantes.Vendedor(s);
+            using (var p = new Pantalla())
+            {
+                p.Mostrar(new EtiquetaForm(s, () => throw new IOException("El puerto COM3 no existe.")), f =>
+                {
+                    Pantalla.Boton(f, "Tomar de la báscula").PerformClick();
+                    f.Close();
+                });
+                Assert.Contains("El puerto COM3 no existe.", p.Mensajes.Single());
+            }
+        });
     }
 }

@@ -32,6 +32,8 @@ namespace RenroVo.UI.Forms
             _grid.Columns.Add("Correo", "Correo");
             _grid.Columns.Add("Limite", "Límite de crédito");
             _grid.Columns.Add("Notas", "Notas");
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            foreach (DataGridViewColumn col in _grid.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.Columns["Limite"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             _grid.CellDoubleClick += (a, e) => { if (e.RowIndex >= 0) Editar(); };
 
@@ -72,8 +74,9 @@ namespace RenroVo.UI.Forms
         {
             var c = nuevo ? null : Seleccionado();
             if (!nuevo && c == null) { MessageBox.Show("Seleccione un cliente.", "Mi Carnicería"); return; }
-            using (var f = new ClienteEditForm(_s, c))
-                if (f.ShowDialog(this) == DialogResult.OK) Cargar();
+            // The list reloads even after Cancelar: a refused Guardar already wrote into the list's object.
+            using (var f = new ClienteEditForm(_s, c)) f.ShowDialog(this);
+            Cargar();
         }
 
         private void Eliminar()

@@ -59,6 +59,8 @@ namespace RenroVo.UI.Forms
             _gridTickets = new DataGridView { Name = "gridTickets", Dock = DockStyle.Left, Width = 480 };
             UiTheme.EstiloGrid(_gridTickets);
             foreach (var c in new[] { "Folio", "Fecha", "Cajero", "Total", "Estado" }) _gridTickets.Columns.Add(c, c);
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            foreach (DataGridViewColumn col in _gridTickets.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             // Mono also raises SelectionChanged while the form is being disposed.
             _gridTickets.SelectionChanged += (a, b) => { if (!Disposing && !IsDisposed) CargarDetalle(); };
 

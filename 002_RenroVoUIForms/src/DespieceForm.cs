@@ -196,6 +196,8 @@ namespace RenroVo.UI.Forms
         private DataGridViewTextBoxColumn Col(string name, string header, int w, bool right)
         {
             var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w };
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            c.SortMode = DataGridViewColumnSortMode.NotSortable;
             // Only the cut name stretches. The other columns keep fixed widths because auto-sizing
             // is turned off for the grid.
             if (name == "Corte")

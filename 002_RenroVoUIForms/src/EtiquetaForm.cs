@@ -153,7 +153,15 @@ namespace RenroVo.UI.Forms
                 return;
             }
 
-            decimal peso = _leerBascula();
+            decimal peso;
+            try { peso = _leerBascula(); }
+            catch (Exception ex)
+            {
+                // A failed read, e.g. a disconnected scale, is shown here instead of escaping the click.
+                MessageBox.Show("No se pudo leer la báscula: " + ex.Message, "Mi Carnicería",
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             if (peso <= 0m)
             {
                 MessageBox.Show("La báscula no está marcando peso. Coloque el producto e intente de nuevo.",

@@ -32,6 +32,8 @@ namespace RenroVo.UI.Forms {
         private Label _lblDetalle;
         private Button _btnCancelar;
         private List<Despiece> _datos = new List<Despiece>();
+        /// <summary>One struck-through font for every cancelled row, made on first use.</summary>
+        private Font _fuenteCancelado;
 
         /// <summary>
         /// Refrescar needs the pickers and grids, so it must run after ConstruirUi builds them.
@@ -239,7 +241,7 @@ namespace RenroVo.UI.Forms {
                 _gLista.Rows[i].Tag = d;
                 if (d.Cancelado) {
                     _gLista.Rows[i].DefaultCellStyle.ForeColor = UiTheme.TextoSuave;
-                    _gLista.Rows[i].DefaultCellStyle.Font = new Font(_gLista.Font, FontStyle.Strikeout);
+                    _gLista.Rows[i].DefaultCellStyle.Font = _fuenteCancelado ?? (_fuenteCancelado = new Font(_gLista.Font, FontStyle.Strikeout));
                 } else if (d.UtilidadEsperada <= 0) {
                     _gLista.Rows[i].DefaultCellStyle.ForeColor = UiTheme.Peligro;
                 }

@@ -403,6 +403,8 @@ namespace RenroVo.UI.Forms
             }
             catch (Exception ex)
             {
+                // A failure after Iniciar (the register lookup or the audit) must not leave a session behind.
+                _s.Session.Cerrar();
                 MessageBox.Show("Error al iniciar sesión:\n" + ex.Message,
                     "Mi Carnicería", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }

@@ -56,6 +56,8 @@ namespace RenroVo.UI.Forms
             _grid.Columns.Add("Cantidad", "Cantidad");
             _grid.Columns.Add("Costo", "Costo unitario");
             _grid.Columns.Add("Subtotal", "Subtotal");
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            foreach (DataGridViewColumn col in _grid.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.Columns["Producto"].FillWeight = 250;
 
             var abajo = new Panel { Dock = DockStyle.Bottom, Height = 132 };

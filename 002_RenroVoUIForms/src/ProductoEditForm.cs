@@ -223,8 +223,11 @@ namespace RenroVo.UI.Forms
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
             try
             {
+                // Image.FromStream needs its stream for the image's whole lifetime, so a copy that
+                // does not is returned.
                 using (var ms = new MemoryStream(File.ReadAllBytes(path)))
-                    return Image.FromStream(ms);
+                using (var img = Image.FromStream(ms))
+                    return new Bitmap(img);
             }
             catch { return null; }
         }

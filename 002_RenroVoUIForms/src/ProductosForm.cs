@@ -65,7 +65,6 @@ namespace RenroVo.UI.Forms
                 }
                 using (AccountCloudForm form = new AccountCloudForm(_s, null, "informes")) form.ShowDialog(this);
             };
-            Controls.Add(nubeInformesBanner);
 
             _grid = new DataGridView { Dock = DockStyle.Fill };
             UiTheme.EstiloGrid(_grid);
@@ -112,8 +111,9 @@ namespace RenroVo.UI.Forms
             botones.Controls.Add(btnEtiquetas);
 
             // WinForms docks from the last-added control backwards. Adding the grid before the
-            // button bar and the filters lets it fill only the space those leave.
+            // banner, the button bar and the filters lets it fill only the space those leave.
             Controls.Add(_grid);
+            Controls.Add(nubeInformesBanner);
             Controls.Add(botones);
             Controls.Add(filtros);
 
@@ -133,6 +133,8 @@ namespace RenroVo.UI.Forms
         private DataGridViewTextBoxColumn Col(string name, string header, int w, bool fill = false)
         {
             DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w };
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            c.SortMode = DataGridViewColumnSortMode.NotSortable;
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             return c;
         }
@@ -229,10 +231,10 @@ namespace RenroVo.UI.Forms
             }
             try
             {
-                // The delta is taken against the stock loaded at the last Cargar, not a fresh
-                // read. For example, if 10 was shown and 7 is entered, AjustarInventario receives
-                // -3.
-                decimal delta = nueva.Value - p.Existencia;
+                // The delta is taken against the stock read now, since a sale may have changed it
+                // after the last Cargar. For example, if 10 is in stock and 7 is entered,
+                // AjustarInventario receives -3.
+                decimal delta = nueva.Value - (_s.Productos.ObtenerPorId(p.Id) ?? p).Existencia;
                 // If the adjustment throws, no audit entry is written and the grid is not
                 // reloaded. The exception text is shown as a warning instead.
                 _s.Productos.AjustarInventario(p.Id, delta, "ajuste", motivo!, _s.Session.UsuarioActual.Id);
@@ -387,6 +389,8 @@ namespace RenroVo.UI.Forms
         private DataGridViewTextBoxColumn Col(string name, string header, int w, bool fill = false, bool right = false)
         {
             DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w };
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            c.SortMode = DataGridViewColumnSortMode.NotSortable;
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             if (right) c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             return c;

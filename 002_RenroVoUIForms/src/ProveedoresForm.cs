@@ -32,6 +32,8 @@ namespace RenroVo.UI.Forms
             _grid.Columns.Add("Telefono", "Teléfono");
             _grid.Columns.Add("Direccion", "Dirección");
             _grid.Columns.Add("Notas", "Notas");
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            foreach (DataGridViewColumn col in _grid.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.CellDoubleClick += (a, e) => { if (e.RowIndex >= 0) Editar(); };
 
             var pie = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 62, Padding = new Padding(8) };

@@ -62,6 +62,8 @@ namespace RenroVo.UI.Forms
             _grid.Columns.Add("Archivo", "Archivo");
             _grid.Columns.Add("Fecha", "Fecha");
             _grid.Columns.Add("Tamano", "Tamaño");
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            foreach (DataGridViewColumn col in _grid.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.Columns["Archivo"].FillWeight = 200;
 
             var pie = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 62, Padding = new Padding(8) };

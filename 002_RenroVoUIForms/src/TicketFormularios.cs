@@ -169,6 +169,8 @@ namespace RenroVo.UI.Forms
         private DataGridViewTextBoxColumn Col(string name, string header, int w, bool fill = false, bool right = false)
         {
             var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w };
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            c.SortMode = DataGridViewColumnSortMode.NotSortable;
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             if (right) c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             return c;

@@ -98,7 +98,9 @@ namespace RenroVo.UI.Forms
                 _usuario.Nombre = _txtNombre.Text;
                 _usuario.NombreUsuario = _txtUsuario.Text;
                 _usuario.RolId = ((ItemRol)_cboRol.SelectedItem).Id;
-                if (_esNuevo)
+                // Crear sets the Id, so a Guardar repeated after a failed audit updates that user
+                // instead of creating it again.
+                if (_usuario.Id == 0)
                 {
                     // The PIN is passed as typed, possibly empty, since the field is optional.
                     int id = _s.Usuarios.Crear(_usuario, _txtPassword.Text, _txtPin.Text);

@@ -32,6 +32,8 @@ namespace RenroVo.UI.Forms
             _grid = new DataGridView { Name = "gridUsuarios", Dock = DockStyle.Fill };
             UiTheme.EstiloGrid(_grid);
             foreach (var c in new[] { "Nombre", "Usuario", "Rol", "Estado", "PIN" }) _grid.Columns.Add(c, c);
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            foreach (DataGridViewColumn col in _grid.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.CellDoubleClick += (a, e) => { if (e.RowIndex >= 0) Editar(); };
             _grid.SelectionChanged += (a, e) => { var u = Seleccionado(); _btnActivar.Text = u != null && !u.Activo ? "Activar" : "Desactivar"; };
 

@@ -72,6 +72,8 @@ namespace RenroVo.UI.Forms
         private Label _lblUsuario, _lblPeso, _lblTotal, _lblFotoNombre, _lblSinFoto, _lblNotif;
         private Button _btnCliente;
         private FlowLayoutPanel _panelTabs;
+        /// <summary>One font for every tab button, so rebuilding the tabs makes no new fonts.</summary>
+        private readonly Font _fuenteTab = new Font("Segoe UI", 10, FontStyle.Bold);
         private PictureBox _foto;
         private Label _lblStatusIzq;
         private Label _lblReloj;
@@ -434,6 +436,8 @@ namespace RenroVo.UI.Forms
             };
             panelFoto.Controls.Add(_foto);
             panelFoto.Controls.Add(_lblSinFoto);
+            // Both fill the panel: the label goes on top, and MostrarFoto hides it when there is a photo.
+            _lblSinFoto.BringToFront();
 
             // Producto seleccionado
             _lblFotoNombre = new Label
@@ -622,6 +626,8 @@ namespace RenroVo.UI.Forms
         private DataGridViewTextBoxColumn Col(string name, string header, int width, bool fill, bool readOnly, bool right = false)
         {
             var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = width, ReadOnly = readOnly };
+            // A header click must not re-sort the rows: each row index is an index into the list behind the grid.
+            c.SortMode = DataGridViewColumnSortMode.NotSortable;
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             if (right) c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             return c;
@@ -758,7 +764,10 @@ namespace RenroVo.UI.Forms
 
         private void RefrescarTabs()
         {
+            // The removed buttons are disposed once the click that may have called this returns.
+            var viejos = _panelTabs.Controls.Cast<Control>().ToArray();
             _panelTabs.Controls.Clear();
+            if (viejos.Length > 0 && IsHandleCreated) BeginInvoke(new Action(() => { foreach (var c in viejos) c.Dispose(); }));
             for (int i = 0; i < _tickets.Count; i++)
             {
                 // A copy is taken because the handlers below run after the loop has finished, and
@@ -776,7 +785,7 @@ namespace RenroVo.UI.Forms
                     Cursor = Cursors.Hand,
                     BackColor = activo ? UiTheme.Exito : Color.FromArgb(230, 233, 237),
                     ForeColor = activo ? Color.White : UiTheme.Texto,
-                    Font = new Font("Segoe UI", 10, FontStyle.Bold)
+                    Font = _fuenteTab
                 };
                 btn.FlatAppearance.BorderSize = 0;
                 btn.Click += delegate { CambiarTicket(idx); };
@@ -1236,7 +1245,10 @@ namespace RenroVo.UI.Forms
             try
             {
                 byte[] bytes = File.ReadAllBytes(path);
-                using (var ms = new MemoryStream(bytes)) return Image.FromStream(ms);
+                // Image.FromStream needs its stream for the image's whole lifetime, so a copy that
+                // does not is returned.
+                using (var ms = new MemoryStream(bytes))
+                using (var img = Image.FromStream(ms)) return new Bitmap(img);
             }
             catch { return null; }
         }
@@ -1310,18 +1322,24 @@ namespace RenroVo.UI.Forms
                 var venta = _s.Ventas.RegistrarVenta(Carrito, pagos, TicketActivo.DescuentoGeneral,
                     _s.Session.UsuarioActual.Id, _s.Session.CajaActual.Id, TicketActivo.PendienteId,
                     TicketActivo.ClienteId, out cambio);
-                _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "venta", "ventas", venta.Id.ToString(),
-                    "Folio " + venta.Folio + " total " + UiTheme.Money(venta.Total));
+                try
+                {
+                    _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "venta", "ventas", venta.Id.ToString(),
+                        "Folio " + venta.Folio + " total " + UiTheme.Money(venta.Total));
 
-                // Si la venta fue a cr\u00e9dito o parcial, el ticket registra a qui\u00e9n se le carg\u00f3.
-                venta.ClienteNombre = TicketActivo.ClienteNombre;
-                var ticket = _s.Ventas.ConstruirTicket(venta, _s.Session.UsuarioActual.Nombre, efectivo, cambio);
-                ImprimirOPrevia(ticket, cambio);
-
-                // The ticket is emptied only after the sale has been registered. If RegistrarVenta
-                // throws, the lines stay so the sale can be retried.
-                CerrarTicketSilencioso(_activo);
-                _txtBusqueda.Focus();
+                    // Si la venta fue a cr\u00e9dito o parcial, el ticket registra a qui\u00e9n se le carg\u00f3.
+                    venta.ClienteNombre = TicketActivo.ClienteNombre;
+                    var ticket = _s.Ventas.ConstruirTicket(venta, _s.Session.UsuarioActual.Nombre, efectivo, cambio);
+                    ImprimirOPrevia(ticket, cambio);
+                }
+                finally
+                {
+                    // The ticket is emptied once the sale has been registered, even if the audit,
+                    // the ticket or its printing fails after it. If RegistrarVenta throws, the lines
+                    // stay so the sale can be retried.
+                    CerrarTicketSilencioso(_activo);
+                    _txtBusqueda.Focus();
+                }
             }
             catch (Exception ex)
             {

@@ -168,6 +168,7 @@ namespace RenroVo.App
                 string ruta = Path.Combine(AppPaths.ImagenesDirectory, Limpia(nombre) + ".png");
                 using (var bmp = new Bitmap(420, 420))
                 using (var g = Graphics.FromImage(bmp))
+                using (var centro = Center())
                 {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
@@ -175,18 +176,19 @@ namespace RenroVo.App
                         ControlPaint.Light(color, 0.2f), ControlPaint.Dark(color, 0.15f), 60f))
                         g.FillRectangle(fondo, 0, 0, 420, 420);
                     // Translucent white disc (alpha 40) behind the icon.
-                    g.FillEllipse(new SolidBrush(Color.FromArgb(40, 255, 255, 255)), 110, 60, 200, 200);
+                    using (var disco = new SolidBrush(Color.FromArgb(40, 255, 255, 255)))
+                        g.FillEllipse(disco, 110, 60, 200, 200);
                     using (var fIcono = new Font("Segoe UI Emoji", 80))
                         g.DrawString(icono ?? "🥩", fIcono, Brushes.White,
-                            new RectangleF(130, 70, 180, 180), Center());
+                            new RectangleF(130, 70, 180, 180), centro);
                     using (var fNombre = new Font("Segoe UI", 26, FontStyle.Bold))
                         g.DrawString(nombre, fNombre, Brushes.White,
-                            new RectangleF(20, 270, 380, 100), Center());
+                            new RectangleF(20, 270, 380, 100), centro);
                     // Prices of 0 are left off the picture.
                     if (precio > 0)
                     using (var fPrecio = new Font("Segoe UI", 30, FontStyle.Bold))
                         g.DrawString("$" + precio.ToString("N2"), fPrecio, Brushes.White,
-                            new RectangleF(20, 360, 380, 50), Center());
+                            new RectangleF(20, 360, 380, 50), centro);
                     bmp.Save(ruta, System.Drawing.Imaging.ImageFormat.Png);
                 }
                 return ruta;
