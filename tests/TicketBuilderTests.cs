@@ -48,5 +48,13 @@ namespace RenroVo.Tests
             var pulso = new byte[] { 0x1B, 0x70, 0x00, 25, 250 };
             Assert.Equal(pulso, bytes.Skip(bytes.Length - pulso.Length).ToArray());
         }
+
+        [Fact]
+        public void ElEstadoDeCuentaEligeLaTablaDeAcentosAntesDelTexto()
+        {
+            var bytes = TicketBuilder.BuildEstadoCuentaBytes(new EstadoCuenta { ClienteNombre = "Doña Peña", Saldo = 85m }, "Carnicería", 80);
+            var texto = Array.IndexOf(bytes, (byte)'C');
+            Assert.True(Contiene(bytes.Take(texto).ToArray(), new byte[] { 0x1B, 0x74, 0x13 }));
+        }
     }
 }

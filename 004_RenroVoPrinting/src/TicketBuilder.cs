@@ -411,6 +411,8 @@ namespace RenroVo.Printing
             void Texto(string s) { buf.AddRange(enc.GetBytes(s)); buf.Add((byte)'\n'); }
 
             Cmd(EscPos.Init());
+            // The reset restores the printer's default table, so the CP858 text needs its table.
+            Cmd(EscPos.CodePage858());
             Cmd(EscPos.Align(1));
             if (!string.IsNullOrWhiteSpace(negocio))
                 foreach (var l in Envolver(negocio, w)) Texto(l);
