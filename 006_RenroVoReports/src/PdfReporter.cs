@@ -118,9 +118,10 @@ namespace RenroVo.Reports
 
                 // Conceptos de la venta (ticket); si no caben, siguen en una página
                 // nueva con un renglón que indica el ticket que continúa.
-                foreach (string linePart in EnvolverConceptos(gfx,
+                // The lines are all measured first: a page break disposes the gfx they measure with.
+                foreach (string linePart in new List<string>(EnvolverConceptos(gfx,
                     string.IsNullOrEmpty(v.Conceptos) ? "Sin conceptos registrados" : v.Conceptos,
-                    fNormal, ancho - 16))
+                    fNormal, ancho - 16)))
                 {
                     // A page break in the middle of a ticket adds a bold line naming the folio, so
                     // its continued lines still identify the ticket.
