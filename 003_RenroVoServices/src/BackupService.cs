@@ -50,11 +50,11 @@ namespace RenroVo.Services
             ValidarBaseDatos(archivoRespaldo);
             ValidarVinculoNube(archivoRespaldo);
 
-            // This snapshot of the current database goes to the temp folder before it is
-            // overwritten, so a failed copy or a failed post-copy check can be rolled back.
+            // This snapshot of the current database, when there is one, goes to the temp folder
+            // before it is overwritten, so a failed copy or a failed post-copy check can be rolled back.
             var copiaSeguridad = Path.Combine(Path.GetTempPath(),
                 "renrovo_pre_restauracion_" + Guid.NewGuid().ToString("N") + ".db");
-            CopiarBaseDatos(_dbPath, copiaSeguridad, soloLecturaOrigen: true);
+            if (File.Exists(_dbPath)) CopiarBaseDatos(_dbPath, copiaSeguridad, soloLecturaOrigen: true);
 
             try
             {
@@ -67,7 +67,7 @@ namespace RenroVo.Services
             {
                 // If this rollback copy throws, its exception propagates instead of the original
                 // one.
-                CopiarBaseDatos(copiaSeguridad, _dbPath, soloLecturaOrigen: true);
+                if (File.Exists(copiaSeguridad)) CopiarBaseDatos(copiaSeguridad, _dbPath, soloLecturaOrigen: true);
                 throw;
             }
             finally
