@@ -232,7 +232,7 @@ namespace RenroVo.Data.Repositories
                     Tipo = "abono",
                     Monto = monto,
                     Metodo = metodoTexto,
-                    CajaSesionId = cajaSesionId,
+                    CajaSesionId = metodo == MetodoPago.Efectivo ? cajaSesionId : null,
                     UsuarioId = usuarioId,
                     Nota = nota
                 };

@@ -534,13 +534,13 @@ namespace RenroVo.Data.Repositories
                     new { desde, hasta });
                 foreach (var p in pagos)
                 {
-                    // The method is matched exactly and in lower case. Credit payments are not
-                    // added to any of these totals.
-                    if (p.Metodo == "efectivo")
+                    // The method is matched ignoring case, as cancellation matches it. Credit
+                    // payments are not added to any of these totals.
+                    if (string.Equals(p.Metodo, "efectivo", StringComparison.OrdinalIgnoreCase))
                         reporte.TotalEfectivo += p.Monto;
-                    else if (p.Metodo == "tarjeta")
+                    else if (string.Equals(p.Metodo, "tarjeta", StringComparison.OrdinalIgnoreCase))
                         reporte.TotalTarjeta += p.Monto;
-                    else if (p.Metodo == "transferencia")
+                    else if (string.Equals(p.Metodo, "transferencia", StringComparison.OrdinalIgnoreCase))
                         reporte.TotalTransferencia += p.Monto;
                 }
 
