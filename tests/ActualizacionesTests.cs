@@ -23,7 +23,7 @@ namespace RenroVo.Tests
             UpdateTrust.Verify(Encoding.UTF8.GetBytes(ReleaseJson(version, instalador)));
 
         private static string Actualizador() =>
-            Path.Combine(Ayudantes.Raiz(), "001_RenroVoUpdater", "bin", "Debug", "net48", "RenroVo.Updater.exe");
+            Path.Combine(Ayudantes.Raiz(), "src", "RenroVo", "Updater", "bin", "Debug", "net48", "RenroVo.Updater.exe");
 
         [Fact]
         public void UnInstaladorQueNoCoincideConSuHuellaSeRechaza()
