@@ -56,13 +56,13 @@ namespace RenroVo.Updater
                     finally { foreach (var process in instances) process.Dispose(); }
                     using (var singleInstance = new Mutex(false, "Global\\Dalrarel.RenroVo.POS"))
                     {
-                        bool busy = false;
+                        bool acquired = false;
                         // Here true means the mutex was taken, so no session holds it; an
                         // abandoned mutex is also taken. It is released at once, since it only
                         // checks for an open program.
-                        try { busy = singleInstance.WaitOne(0); }
-                        catch (AbandonedMutexException) { busy = true; }
-                        if (!busy) throw new IOException("Otra sesión tiene abierto Mi Carnicería. Ciérrala antes de actualizar.");
+                        try { acquired = singleInstance.WaitOne(0); }
+                        catch (AbandonedMutexException) { acquired = true; }
+                        if (!acquired) throw new IOException("Otra sesión tiene abierto Mi Carnicería. Ciérrala antes de actualizar.");
                         singleInstance.ReleaseMutex();
                     }
                     // The open handle with FileShare.Read blocks writes to the installer, so the
