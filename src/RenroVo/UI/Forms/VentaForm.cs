@@ -48,7 +48,7 @@ namespace RenroVo.UI.Forms
         /// </summary>
         private List<VentaLinea> Carrito => TicketActivo.Lineas;
 
-        // Sidebar del m\u00f3dulo POS
+        // Sidebar del módulo POS
         private Panel _sidebar;
         private FlowLayoutPanel _navFlow;
         private bool _colapsado;
@@ -103,7 +103,7 @@ namespace RenroVo.UI.Forms
             BackColor = UiTheme.Fondo;
             Font = UiTheme.FuenteBase;
 
-            // Centro (Fill) \u2192 derecha \u2192 sidebar izquierda \u2192 barra inferior \u2192 header; orden = precedencia del dock.
+            // Centro (Fill) → derecha → sidebar izquierda → barra inferior → header; orden = precedencia del dock.
             Controls.Add(ConstruirCentro());
             Controls.Add(ConstruirPanelDerecho());
             Controls.Add(ConstruirSidebar());
@@ -351,7 +351,7 @@ namespace RenroVo.UI.Forms
         }
 
         /// El espacio vertical se reparte entre todos los accesos; si falta, el
-        /// \u00e1rea scrolleable conserva el rat\u00f3n y el teclado como alternativa completa.
+        /// área scrolleable conserva el ratón y el teclado como alternativa completa.
         private void AjustarSidebar()
         {
             if (_sidebar == null || _navFlow == null) return;
@@ -460,7 +460,7 @@ namespace RenroVo.UI.Forms
             _btnCliente.Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
             _btnCliente.Click += delegate { ElegirClienteDelTicket(); };
 
-            // Tickets pendientes (pesta\u00f1as m\u00faltiples)
+            // Tickets pendientes (pestañas múltiples)
             var lblPend = new Label
             {
                 Dock = DockStyle.Top,
@@ -556,7 +556,7 @@ namespace RenroVo.UI.Forms
             panelBusqueda.Controls.Add(_txtBusqueda);
             panelBusqueda.Controls.Add(lblBus);
 
-            // Acciones sobre la l\u00ednea
+            // Acciones sobre la línea
             var barra = new TableLayoutPanel
             {
                 Dock = DockStyle.Top,
@@ -575,7 +575,7 @@ namespace RenroVo.UI.Forms
             barra.Controls.Add(Accion("Eliminar F4", UiTheme.Peligro, QuitarLinea), 4, 0);
             barra.Controls.Add(Accion("Cancelar Esc", Color.FromArgb(108, 117, 125), CancelarTicket), 5, 0);
 
-            // Grilla de la venta: la columna "Mayoreo" elige el precio de cada l\u00ednea y su t\u00edtulo
+            // Grilla de la venta: la columna "Mayoreo" elige el precio de cada línea y su título
             // lo aplica a toda la venta.
             _grid = new DataGridView { Dock = DockStyle.Fill, BackColor = UiTheme.Panel };
             UiTheme.EstiloGrid(_grid);
@@ -639,8 +639,8 @@ namespace RenroVo.UI.Forms
         /// </summary>
         private void AbrirOverlay(Form f) { using (f) f.ShowDialog(this); PostOverlay(); }
 
-        /// <summary>Abre un m\u00f3dulo protegido por permiso: puede pedir autorizaci\u00f3n con otro
-        /// usuario y deja registro de qui\u00e9n autoriz\u00f3.</summary>
+        /// <summary>Abre un módulo protegido por permiso: puede pedir autorización con otro
+        /// usuario y deja registro de quién autorizó.</summary>
         private void Gated(string permiso, string accion, Func<Form> crear)
         {
             if (!PermisoHelper.Asegurar(_s, this, permiso, accion)) return;
@@ -701,7 +701,7 @@ namespace RenroVo.UI.Forms
             ActualizarStatus();
         }
 
-        // ---------------- Tickets / pesta\u00f1as ----------------
+        // ---------------- Tickets / pestañas ----------------
         private void NuevoTicket()
         {
             _tickets.Add(new TicketEnVenta { Numero = ++_contador });
@@ -726,7 +726,7 @@ namespace RenroVo.UI.Forms
             if (index < 0 || index >= _tickets.Count) return;
             var t = _tickets[index];
 
-            // Nunca se cierra (ni borra) un ticket sin pedir confirmaci\u00f3n primero
+            // Nunca se cierra (ni borra) un ticket sin pedir confirmación primero
             bool tieneContenido = t.Lineas.Count > 0 || t.PendienteId.HasValue;
             if (tieneContenido)
             {
@@ -819,7 +819,7 @@ namespace RenroVo.UI.Forms
                 _lblNotif.Text = "\uD83D\uDD14 " + n;
                 _lblNotif.ForeColor = n > 0 ? UiTheme.Peligro : UiTheme.TextoSuave;
             }
-            catch { /* sin conexi\u00f3n */ }
+            catch { /* sin conexión */ }
         }
 
         private void MostrarNotificaciones()
@@ -833,7 +833,7 @@ namespace RenroVo.UI.Forms
             MessageBox.Show(sb.ToString(), "Notificaciones", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
-        // ---------------- B\u00e1scula ----------------
+        // ---------------- Báscula ----------------
         private BasculaSerial _bascula;
         private Timer _basculaTimer;
         private decimal _ultimoPeso;
@@ -901,7 +901,7 @@ namespace RenroVo.UI.Forms
             return _bascula.PesoActual;
         }
 
-        // ---------------- Teclado / l\u00f3gica ----------------
+        // ---------------- Teclado / lógica ----------------
         private void VentaForm_KeyDown(object sender, KeyEventArgs e)
         {
             switch (e.KeyCode)
@@ -951,7 +951,7 @@ namespace RenroVo.UI.Forms
         }
 
         /// cantidadFija: cantidad ya indicada por otro camino (etiqueta de balanza) que no se vuelve
-        /// a preguntar y se suma a la l\u00ednea existente. Si es null, se pesa o se cuenta una pieza.
+        /// a preguntar y se suma a la línea existente. Si es null, se pesa o se cuenta una pieza.
         private void AgregarProducto(Producto p, decimal? cantidadFija = null)
         {
             // Merge rules: a scale-label or weighed quantity is added to an existing line of the
@@ -963,7 +963,7 @@ namespace RenroVo.UI.Forms
             if (cantidadFija.HasValue)
             {
                 // A quantity of zero or less adds nothing.
-                if (cantidadFija.Value <= 0) return;  // cancel\u00f3 el paso anterior
+                if (cantidadFija.Value <= 0) return;  // canceló el paso anterior
                 cantidad = cantidadFija.Value;
             }
             else if (porPeso)
@@ -1204,7 +1204,7 @@ namespace RenroVo.UI.Forms
 
         private void ActualizarStatus()
         {
-            // \u201cCant. Productos\u201d = suma de cantidades (unidades vendidas)
+            // “Cant. Productos” = suma de cantidades (unidades vendidas)
             decimal cantTotal = 0;
             // Pieces and kilograms are added together, so 2 pieces and 1.5 kg show as 3.5.
             foreach (var l in Carrito) cantTotal += l.Cantidad;
@@ -1260,7 +1260,7 @@ namespace RenroVo.UI.Forms
             return c == Math.Truncate(c) ? ((long)c).ToString() : c.ToString("0.###");
         }
 
-        /// <summary>Abre el buscador de clientes: con resultado asigna el cliente al ticket (cobro a cr\u00e9dito),
+        /// <summary>Abre el buscador de clientes: con resultado asigna el cliente al ticket (cobro a crédito),
         /// con "quitar" lo despega; sin resultado, no cambia nada.</summary>
         private void ElegirClienteDelTicket()
         {
@@ -1296,7 +1296,7 @@ namespace RenroVo.UI.Forms
             }
             var totales = _s.Ventas.CalcularTotales(Carrito, TicketActivo.DescuentoGeneral);
 
-            // Cr\u00e9dito de la cuenta del cliente (deuda y crédito autorizado en el m\u00f3dulo Clientes).
+            // Crédito de la cuenta del cliente (deuda y crédito autorizado en el módulo Clientes).
             decimal credito = 0;
             // Credit is offered only when a client is set and the user holds "venta.credito". A
             // failed lookup offers no credit rather than blocking the sale.
@@ -1327,7 +1327,7 @@ namespace RenroVo.UI.Forms
                     _s.Auditoria.Registrar(_s.Session.UsuarioActual.Id, "venta", "ventas", venta.Id.ToString(),
                         "Folio " + venta.Folio + " total " + UiTheme.Money(venta.Total));
 
-                    // Si la venta fue a cr\u00e9dito o parcial, el ticket registra a qui\u00e9n se le carg\u00f3.
+                    // Si la venta fue a crédito o parcial, el ticket registra a quién se le cargó.
                     venta.ClienteNombre = TicketActivo.ClienteNombre;
                     var ticket = _s.Ventas.ConstruirTicket(venta, _s.Session.UsuarioActual.Nombre, efectivo, cambio);
                     ImprimirOPrevia(ticket, cambio);
