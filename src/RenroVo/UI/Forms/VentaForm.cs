@@ -649,9 +649,9 @@ namespace RenroVo.UI.Forms
                 // The scale is stopped while the configuration form is open and restarted in
                 // finally even if the dialog throws. IniciarBascula rereads the settings, so a new
                 // port or baud rate applies as soon as the form closes.
-                bool scanner = f is ConfiguracionForm;
-                if (scanner) DetenerBascula();
-                try { f.ShowDialog(this); } finally { if (scanner) IniciarBascula(); }
+                bool esConfiguracion = f is ConfiguracionForm;
+                if (esConfiguracion) DetenerBascula();
+                try { f.ShowDialog(this); } finally { if (esConfiguracion) IniciarBascula(); }
             }
             PostOverlay();
         }
