@@ -1167,7 +1167,6 @@ namespace RenroVo.UI.Forms
             TicketActivo.RecalcularDescuentos();
             _grid.CellValueChanged -= Grid_CellValueChanged; // evita eventos fantasma al repintar
             _grid.Rows.Clear();
-            decimal cantTotal = 0;
             foreach (var l in Carrito)
             {
                 int r = _grid.Rows.Add(new object[] {
@@ -1181,7 +1180,6 @@ namespace RenroVo.UI.Forms
                 });
                 if (l.Mayoreo) _grid.Rows[r].Cells["Precio"].Style.ForeColor = UiTheme.Exito;
                 else if (l.EsPromocion) _grid.Rows[r].Cells["Precio"].Style.ForeColor = UiTheme.Advertencia;
-                cantTotal += l.Cantidad;
             }
             _grid.CellValueChanged += Grid_CellValueChanged;
 
