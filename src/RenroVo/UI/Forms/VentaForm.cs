@@ -987,15 +987,15 @@ namespace RenroVo.UI.Forms
                 // The price, including any current promotion, is fixed when the line is created;
                 // later additions to the same line keep it.
                 decimal? pv = _s.Promociones.PrecioVigente(p.Id);
-                decimal unit = pv ?? p.PrecioVenta;
+                decimal precio = pv ?? p.PrecioVenta;
                 Carrito.Add(new VentaLinea
                 {
                     ProductoId = p.Id,
                     CodigoBarras = p.CodigoBarras,
                     Nombre = p.Nombre,
                     Unidad = p.Unidad,
-                    PrecioNormal = unit,
-                    PrecioUnitario = unit,
+                    PrecioNormal = precio,
+                    PrecioUnitario = precio,
                     PrecioMayoreo = p.PrecioMayoreo,
                     EsPromocion = pv.HasValue,
                     ImagenPath = p.ImagenPath,
