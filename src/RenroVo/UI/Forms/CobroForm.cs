@@ -98,8 +98,7 @@ namespace RenroVo.UI.Forms
             foreach (var extra in new decimal[] { 50m, 100m, 200m, 500m })
             {
                 // Each quick button adds its own amount to whatever cash is already entered.
-                var e = extra;
-                AgregarRapido(flow, "+" + extra.ToString("0"), () => SumarEfectivo(e), 48);
+                AgregarRapido(flow, "+" + extra.ToString("0"), () => SumarEfectivo(extra), 48);
             }
 
             _lblPagado = new Label { Left = 20, Top = Y(332, 380), Width = 400, Height = 26, Font = UiTheme.FuenteGrande };
