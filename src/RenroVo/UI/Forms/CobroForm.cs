@@ -190,9 +190,9 @@ namespace RenroVo.UI.Forms
                 return;
             }
 
-            if (!TryParseMonto(_txtEfectivo.Text, out var ef)
-                || !TryParseMonto(_txtTarjeta.Text, out var tj)
-                || !TryParseMonto(_txtTransfer.Text, out var trBank)
+            if (!TryParseMonto(_txtEfectivo.Text, out var efectivo)
+                || !TryParseMonto(_txtTarjeta.Text, out var tarjeta)
+                || !TryParseMonto(_txtTransfer.Text, out var transferencia)
                 || !TryFiado(out var fiado))
             {
                 _lblPagado.Text = "Revise los importes capturados";
@@ -202,11 +202,11 @@ namespace RenroVo.UI.Forms
                 return;
             }
 
-            var noEfectivo = tj + trBank + fiado;
-            var pagado = ef + noEfectivo;                            // total entregado por todos los metodos
+            var noEfectivo = tarjeta + transferencia + fiado;
+            var pagado = efectivo + noEfectivo;                            // total entregado por todos los metodos
             // Cash must cover only what the other methods leave. Example: total 300, card 100,
             // cash 250 gives 250 - 200 = 50 in change. Cash of 150 gives -50, shown as "Falta".
-            var cambio = ef - Math.Max(0m, _total - noEfectivo);     // efectivo sobrante (positivo) o faltante (negativo)
+            var cambio = efectivo - Math.Max(0m, _total - noEfectivo);     // efectivo sobrante (positivo) o faltante (negativo)
 
             _lblPagado.Text = fiado > 0m
                 ? "Pagado: " + UiTheme.Money(pagado) + "   ·   fiado " + UiTheme.Money(fiado)
@@ -242,9 +242,9 @@ namespace RenroVo.UI.Forms
         /// </summary>
         private void Aceptar()
         {
-            if (!TryParseMonto(_txtEfectivo.Text, out var ef)
-                || !TryParseMonto(_txtTarjeta.Text, out var tj)
-                || !TryParseMonto(_txtTransfer.Text, out var trBank)
+            if (!TryParseMonto(_txtEfectivo.Text, out var efectivo)
+                || !TryParseMonto(_txtTarjeta.Text, out var tarjeta)
+                || !TryParseMonto(_txtTransfer.Text, out var transferencia)
                 || !TryFiado(out var fiado))
             {
                 MessageBox.Show("Capture importes numéricos válidos y no negativos.", "Mi Carnicería",
@@ -253,7 +253,7 @@ namespace RenroVo.UI.Forms
             }
             // This runs after parsing because every empty field has already parsed as 0. When the
             // total is 0, this leaves every amount at 0 and Pagos ends up empty.
-            if (TodoVacio()) ef = _total;   // sin escribir nada = pago exacto en efectivo
+            if (TodoVacio()) efectivo = _total;   // sin escribir nada = pago exacto en efectivo
 
             if (fiado > _creditoDisponible + 0.0001m)
             {
@@ -261,7 +261,7 @@ namespace RenroVo.UI.Forms
                     "Mi Carnicería", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            if (tj + trBank + fiado > _total + 0.0001m)
+            if (tarjeta + transferencia + fiado > _total + 0.0001m)
             {
                 MessageBox.Show("Los pagos con tarjeta, transferencia o fiado no pueden superar el total.", "Mi Carnicería",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -269,7 +269,7 @@ namespace RenroVo.UI.Forms
             }
             // Cash may exceed what is owed. The excess is change, which the line above already
             // limits to cash.
-            if (ef + tj + trBank + fiado + 0.0001m < _total)
+            if (efectivo + tarjeta + transferencia + fiado + 0.0001m < _total)
             {
                 MessageBox.Show("El pago es menor al total.", "Mi Carnicería",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -279,13 +279,13 @@ namespace RenroVo.UI.Forms
             // Pagos is only assigned here, so it stays null when the dialog is cancelled. Methods
             // with 0 are left out.
             Pagos = new List<PagoInput>();
-            if (ef > 0)     Pagos.Add(new PagoInput(MetodoPago.Efectivo, ef));
-            if (tj > 0)     Pagos.Add(new PagoInput(MetodoPago.Tarjeta, tj));
-            if (trBank > 0) Pagos.Add(new PagoInput(MetodoPago.Transferencia, trBank));
-            if (fiado > 0)  Pagos.Add(new PagoInput(MetodoPago.Credito, fiado));
+            if (efectivo > 0)      Pagos.Add(new PagoInput(MetodoPago.Efectivo, efectivo));
+            if (tarjeta > 0)       Pagos.Add(new PagoInput(MetodoPago.Tarjeta, tarjeta));
+            if (transferencia > 0) Pagos.Add(new PagoInput(MetodoPago.Transferencia, transferencia));
+            if (fiado > 0)         Pagos.Add(new PagoInput(MetodoPago.Credito, fiado));
             // This is all the cash handed over, change included, not just the part applied to the
             // total.
-            EfectivoRecibido = ef;
+            EfectivoRecibido = efectivo;
             DialogResult = DialogResult.OK;
             Close();
         }
