@@ -57,13 +57,13 @@ namespace RenroVo.UI.Forms
             if (string.IsNullOrWhiteSpace(_txtDesc.Text)) { MessageBox.Show("La descripción es obligatoria.", "Mi Carnicería"); return; }
             // Price and quantity must parse in the current culture and be strictly greater than
             // zero. On the first failure a message is shown and the dialog stays open.
-            if (!decimal.TryParse(_txtPrecio.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out var pr) || pr <= 0)
+            if (!decimal.TryParse(_txtPrecio.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out var precio) || precio <= 0)
             { MessageBox.Show("Precio inválido.", "Mi Carnicería"); return; }
-            if (!decimal.TryParse(_txtCant.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out var cn) || cn <= 0)
+            if (!decimal.TryParse(_txtCant.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out var cantidad) || cantidad <= 0)
             { MessageBox.Show("Cantidad inválida.", "Mi Carnicería"); return; }
             // The public properties are set only after every check passes, so callers should read
             // them only when the result is OK.
-            Descripcion = _txtDesc.Text.Trim(); Precio = pr; Cantidad = cn;
+            Descripcion = _txtDesc.Text.Trim(); Precio = precio; Cantidad = cantidad;
             DialogResult = DialogResult.OK; Close();
         }
     }
