@@ -42,8 +42,8 @@ namespace RenroVo.UI.Forms
             BackColor = UiTheme.Panel;
             Font = UiTheme.FuenteBase;
 
-            var c = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = UiTheme.Header };
-            c.Controls.Add(new Label
+            var cabecera = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = UiTheme.Header };
+            cabecera.Controls.Add(new Label
             {
                 Text = "  Devoluciones",
                 ForeColor = Color.White,
@@ -52,25 +52,25 @@ namespace RenroVo.UI.Forms
                 TextAlign = ContentAlignment.MiddleLeft
             });
 
-            var f = new Panel { Dock = DockStyle.Top, Height = 50, Padding = new Padding(10, 8, 10, 8) };
-            f.Controls.Add(new Label { Text = "Del:", Left = 6, Top = 16, Width = 32 });
+            var filtros = new Panel { Dock = DockStyle.Top, Height = 50, Padding = new Padding(10, 8, 10, 8) };
+            filtros.Controls.Add(new Label { Text = "Del:", Left = 6, Top = 16, Width = 32 });
             // The range starts as the last seven days up to today.
             _dtDesde = new DateTimePicker { Left = 40, Top = 12, Width = 120, Format = DateTimePickerFormat.Short, Value = DateTime.Today.AddDays(-7) };
-            f.Controls.Add(new Label { Text = "Al:", Left = 170, Top = 16, Width = 26 });
+            filtros.Controls.Add(new Label { Text = "Al:", Left = 170, Top = 16, Width = 26 });
             _dtHasta = new DateTimePicker { Left = 198, Top = 12, Width = 120, Format = DateTimePickerFormat.Short, Value = DateTime.Today };
-            f.Controls.Add(_dtDesde);
-            f.Controls.Add(_dtHasta);
-            f.Controls.Add(new Label { Text = "# Ticket:", Left = 332, Top = 16, Width = 60 });
+            filtros.Controls.Add(_dtDesde);
+            filtros.Controls.Add(_dtHasta);
+            filtros.Controls.Add(new Label { Text = "# Ticket:", Left = 332, Top = 16, Width = 60 });
             _txtFolio = new TextBox { Left = 396, Top = 12, Width = 140 };
             // Typing only filters the loaded tickets. Changing the dates has no effect until
             // Buscar reloads.
             _txtFolio.TextChanged += (a, b) => FiltrarLista();
-            f.Controls.Add(_txtFolio);
+            filtros.Controls.Add(_txtFolio);
             var btnBuscar = new Button { Text = "Buscar", Left = 548, Top = 10, Width = 100, Height = 30 };
             UiTheme.EstiloBoton(btnBuscar, UiTheme.Acento);
             btnBuscar.Height = 30;
             btnBuscar.Click += (a, b) => Cargar();
-            f.Controls.Add(btnBuscar);
+            filtros.Controls.Add(btnBuscar);
 
             _gridLista = new DataGridView
             {
@@ -126,15 +126,15 @@ namespace RenroVo.UI.Forms
             bot.Controls.Add(btnCerrar);
             bot.Controls.Add(_lblTotal);
 
-            // Docked controls added later are laid out first. The header (c) goes on top, then the
+            // Docked controls added later are laid out first. The header goes on top, then the
             // filter bar, then the bottom bar, the list and its label. The detail grid, added
             // first, fills what is left.
             Controls.Add(_gridDetalle);
             Controls.Add(lblDet);
             Controls.Add(_gridLista);
             Controls.Add(bot);
-            Controls.Add(f);
-            Controls.Add(c);
+            Controls.Add(filtros);
+            Controls.Add(cabecera);
             CancelButton = btnCerrar;
         }
 
