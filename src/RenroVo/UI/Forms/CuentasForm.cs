@@ -114,8 +114,7 @@ namespace RenroVo.UI.Forms
             pBtns.Controls.Add(_btnAbonar);
             pBtns.Controls.Add(_btnEstado);
             pBtns.Controls.Add(Boton("Actualizar", UiTheme.Acento, Refrescar));
-            var btnClose = Boton("Cerrar", UiTheme.TextoSuave, Close);
-            pBtns.Controls.Add(btnClose);
+            pBtns.Controls.Add(Boton("Cerrar", UiTheme.TextoSuave, Close));
 
             // The header is added last so it docks first and spans the full width. The buttons
             // then take the bottom, the list the left, and the detail panel fills the middle.
