@@ -314,7 +314,7 @@ namespace RenroVo.UI.Forms
             Nav("⇄", "Traspasos entre sucursales", () => Gated("traspasos.ver", "Traspasos", () => new TraspasosForm(new TransferWorkspaceAdapter(_s), owner => { using (var accountBackup = new CloudBackupForm(_s, null, null, true, true, null)) return accountBackup.ShowDialog(owner) == DialogResult.OK ? accountBackup.VerifiedAccount : null; }, true)));
             Nav("\uD83D\uDCBE", "Respaldo", () => Gated("respaldo.administrar", "Respaldo", () => new RespaldoForm(_s)));
             Nav("\uD83D\uDD12", "Licencia", () => AbrirOverlay(new ActivacionForm(new Services.LicenseService())));
-            Nav("💬", "Centro de soporte", () => { using (var ticketForm = new CentroSoporteForm(_s)) ticketForm.ShowDialog(this); });
+            Nav("💬", "Centro de soporte", () => { using (var soporte = new CentroSoporteForm(_s)) soporte.ShowDialog(this); });
             Nav("↓", "Actualizaciones", () => UpdateCoordinator.Show(this, _s));
             // The flow panel is added before the header so the header docks to the top first and
             // the buttons fill the space below it.
