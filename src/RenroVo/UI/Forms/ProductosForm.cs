@@ -102,9 +102,9 @@ namespace RenroVo.UI.Forms
             // shown and nothing opens.
             Button btnEtiquetas = Boton("Etiquetas precio", UiTheme.Primario, (a, b) =>
             {
-                Producto? p0 = Seleccionado();
-                if (p0 == null) { MessageBox.Show(this, "Selecciona un producto para imprimir sus etiquetas de precio."); return; }
-                using (EtiquetasForm f = new EtiquetasForm(p0)) { f.ShowDialog(this); }
+                Producto? p = Seleccionado();
+                if (p == null) { MessageBox.Show(this, "Selecciona un producto para imprimir sus etiquetas de precio."); return; }
+                using (EtiquetasForm f = new EtiquetasForm(p)) { f.ShowDialog(this); }
             });
             // Overrides the 132 width that Boton gives every other button.
             btnEtiquetas.Width = 164;
@@ -146,11 +146,11 @@ namespace RenroVo.UI.Forms
         /// </summary>
         private void Cargar()
         {
-            string b = _txtBuscar!.Text.Trim();
+            string busqueda = _txtBuscar!.Text.Trim();
             if (_chkBajoStock!.Checked)
                 _datos = _s.Productos.ListarBajoStock();
-            else if (b.Length > 0)
-                _datos = _s.Productos.Buscar(b, 500);
+            else if (busqueda.Length > 0)
+                _datos = _s.Productos.Buscar(busqueda, 500);
             else
                 _datos = _s.Productos.Listar(true);
 
