@@ -367,22 +367,22 @@ namespace RenroVo.UI.Forms
             _grid.Columns.Add(Col("Vigencia", "Vigencia", 130));
             _grid.CellDoubleClick += (a, e) => { if (e.RowIndex >= 0) Editar(); };
 
-            FlowLayoutPanel bot = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60, Padding = new Padding(8) };
-            bot.Controls.Add(Boton("Nueva", UiTheme.Primario, () => Nuevo()));
-            bot.Controls.Add(Boton("Editar", UiTheme.Acento, () => Editar()));
-            bot.Controls.Add(Boton("Eliminar", UiTheme.Peligro, () => Eliminar()));
+            FlowLayoutPanel botones = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60, Padding = new Padding(8) };
+            botones.Controls.Add(Boton("Nueva", UiTheme.Primario, () => Nuevo()));
+            botones.Controls.Add(Boton("Editar", UiTheme.Acento, () => Editar()));
+            botones.Controls.Add(Boton("Eliminar", UiTheme.Peligro, () => Eliminar()));
 
-            Controls.Add(_grid); Controls.Add(bot); Controls.Add(bar);
+            Controls.Add(_grid); Controls.Add(botones); Controls.Add(bar);
             Cargar();
         }
 
         /// <summary>
         /// Wraps the parameterless action so it can be attached to the button's Click event.
         /// </summary>
-        private Button Boton(string t, Color c, Action a)
+        private Button Boton(string texto, Color color, Action accion)
         {
-            Button b = new Button { Text = t, Width = 150, Height = 42, Margin = new Padding(4) };
-            UiTheme.EstiloBoton(b, c); b.Click += (s, e) => a();
+            Button b = new Button { Text = texto, Width = 150, Height = 42, Margin = new Padding(4) };
+            UiTheme.EstiloBoton(b, color); b.Click += (s, e) => accion();
             return b;
         }
 
@@ -406,8 +406,8 @@ namespace RenroVo.UI.Forms
             {
                 // Each date is shown as day/month, with a dash for an open end. For example, a
                 // start of 1 March with no end shows "01/03 a —".
-                string ff = (p.Desde.HasValue ? p.Desde.Value.ToString("dd/MM") : "—") + " a " + (p.Hasta.HasValue ? p.Hasta.Value.ToString("dd/MM") : "—");
-                _grid.Rows.Add(p.Nombre, p.ProductoNombre, UiTheme.Money(p.PrecioPromo), p.Activa ? "Sí" : "No", ff);
+                string vigencia = (p.Desde.HasValue ? p.Desde.Value.ToString("dd/MM") : "—") + " a " + (p.Hasta.HasValue ? p.Hasta.Value.ToString("dd/MM") : "—");
+                _grid.Rows.Add(p.Nombre, p.ProductoNombre, UiTheme.Money(p.PrecioPromo), p.Activa ? "Sí" : "No", vigencia);
             }
         }
 
