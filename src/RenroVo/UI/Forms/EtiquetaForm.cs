@@ -291,8 +291,8 @@ namespace RenroVo.UI.Forms
 
         private void RefrescarInterno()
         {
-            EtiquetaData e = Construir();
-            if (e == null)
+            EtiquetaData etiqueta = Construir();
+            if (etiqueta == null)
             {
                 // With both a product and a weight present, the reason for the null is already in
                 // the warning label, so the amount line stays blank.
@@ -302,11 +302,11 @@ namespace RenroVo.UI.Forms
                 return;
             }
 
-            _lblImporte.Text = "Importe: " + UiTheme.Money(e.Importe) + "   ·   " +
-                               e.Peso.ToString("0.###") + " " + e.Unidad + " × " + UiTheme.Money(e.PrecioUnitario);
+            _lblImporte.Text = "Importe: " + UiTheme.Money(etiqueta.Importe) + "   ·   " +
+                               etiqueta.Peso.ToString("0.###") + " " + etiqueta.Unidad + " × " + UiTheme.Money(etiqueta.PrecioUnitario);
             // The preview text is converted from "\n" to Environment.NewLine so the multiline box
             // breaks lines.
-            _txtVista.Text = _s.Printer.VistaPreviaEtiqueta(e).Replace("\n", Environment.NewLine);
+            _txtVista.Text = _s.Printer.VistaPreviaEtiqueta(etiqueta).Replace("\n", Environment.NewLine);
             // Puts the caret at the top so the preview starts from its first line with nothing
             // selected.
             _txtVista.SelectionStart = 0;
@@ -317,8 +317,8 @@ namespace RenroVo.UI.Forms
         {
             // The label is rebuilt at print time rather than reusing the preview, so it reflects
             // the current price and scale settings.
-            EtiquetaData e = Construir();
-            if (e == null)
+            EtiquetaData etiqueta = Construir();
+            if (etiqueta == null)
             {
                 MessageBox.Show(_lblAviso.Text.Length > 0 ? _lblAviso.Text
                         : "Elija el producto y capture el peso antes de imprimir.",
@@ -343,7 +343,7 @@ namespace RenroVo.UI.Forms
                 // If a copy fails, the earlier copies have already printed. The return below keeps
                 // the weight for a retry.
                 for (int i = 0; i < copias; i++)
-                    _s.Printer.ImprimirEtiqueta(e, imp);
+                    _s.Printer.ImprimirEtiqueta(etiqueta, imp);
             }
             catch (Exception ex)
             {
