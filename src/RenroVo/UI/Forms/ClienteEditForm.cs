@@ -12,7 +12,7 @@ namespace RenroVo.UI.Forms
     public class ClienteEditForm : Form
     {
         private readonly AppServices _s;
-        private readonly Cliente _c;
+        private readonly Cliente _cliente;
         private readonly bool _esNuevo;
 
         private TextBox _txtNombre, _txtTel, _txtCorreo, _txtNotas, _txtLimite;
@@ -22,7 +22,7 @@ namespace RenroVo.UI.Forms
             _s = s;
             // A null cliente means creation, and the new one starts active.
             _esNuevo = cliente == null;
-            _c = cliente ?? new Cliente { Activo = true };
+            _cliente = cliente ?? new Cliente { Activo = true };
 
             Text = _esNuevo ? "Nuevo cliente" : "Editar cliente";
             StartPosition = FormStartPosition.CenterParent;
@@ -51,13 +51,13 @@ namespace RenroVo.UI.Forms
             AcceptButton = btnOk;
             CancelButton = btnCan;
 
-            _txtNombre.Text = _c.Nombre;
-            _txtTel.Text = _c.Telefono;
-            _txtCorreo.Text = _c.Correo;
-            _txtNotas.Text = _c.Notas;
+            _txtNombre.Text = _cliente.Nombre;
+            _txtTel.Text = _cliente.Telefono;
+            _txtCorreo.Text = _cliente.Correo;
+            _txtNotas.Text = _cliente.Notas;
             // Formatted with the current culture so the parse in Guardar reads the same decimal
             // and group separators back.
-            _txtLimite.Text = _c.LimiteCredito.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture);
+            _txtLimite.Text = _cliente.LimiteCredito.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture);
         }
 
         private TextBox Campo(string etq, ref int y)
@@ -77,10 +77,10 @@ namespace RenroVo.UI.Forms
         {
             try
             {
-                _c.Nombre = _txtNombre.Text;
-                _c.Telefono = _txtTel.Text.Trim();
-                _c.Correo = _txtCorreo.Text.Trim();
-                _c.Notas = _txtNotas.Text.Trim();
+                _cliente.Nombre = _txtNombre.Text;
+                _cliente.Telefono = _txtTel.Text.Trim();
+                _cliente.Correo = _txtCorreo.Text.Trim();
+                _cliente.Notas = _txtNotas.Text.Trim();
                 // Límite de crédito: si se deja vacío, 0 = "no se le fía a este cliente".
                 string txt = (_txtLimite.Text ?? "").Replace("$", "").Replace(" ", "").Trim();
                 decimal lim = 0m;
@@ -92,9 +92,9 @@ namespace RenroVo.UI.Forms
                     return;
                 }
                 if (lim < 0m) { MessageBox.Show("El límite de crédito no puede ser negativo.", "Mi Carnicería", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-                _c.LimiteCredito = lim;
-                if (_esNuevo) _s.Clientes.Crear(_c);
-                else _s.Clientes.Actualizar(_c);
+                _cliente.LimiteCredito = lim;
+                if (_esNuevo) _s.Clientes.Crear(_cliente);
+                else _s.Clientes.Actualizar(_cliente);
                 // Only reached after a successful save, so the caller sees OK only then.
                 DialogResult = DialogResult.OK;
                 Close();

@@ -16,7 +16,7 @@ namespace RenroVo.UI.Forms
     public class EtiquetasForm : Form
     {
         private const float Margen = 2f;
-        private readonly Producto _p;
+        private readonly Producto _producto;
         private readonly ComboBox _cboImpresora;
         private readonly TextBox _txtAncho, _txtAlto, _txtCopias;
         private readonly CheckBox _chkBarras;
@@ -25,7 +25,7 @@ namespace RenroVo.UI.Forms
 
         public EtiquetasForm(Producto producto)
         {
-            _p = producto;
+            _producto = producto;
             Text = "Etiquetas de precio";
             Icon = UiTheme.AppIcon;
             StartPosition = FormStartPosition.CenterParent;
@@ -35,7 +35,7 @@ namespace RenroVo.UI.Forms
             BackColor = UiTheme.Panel;
             Font = UiTheme.FuenteBase;
 
-            Controls.Add(new Label { Text = _p.Nombre, Left = 20, Top = 14, Width = 520, Height = 26, Font = UiTheme.FuenteGrande, AutoEllipsis = true });
+            Controls.Add(new Label { Text = _producto.Nombre, Left = 20, Top = 14, Width = 520, Height = 26, Font = UiTheme.FuenteGrande, AutoEllipsis = true });
             Controls.Add(new Label { Text = "Impresora", Left = 20, Top = 52, Width = 120 });
             _cboImpresora = new ComboBox { Left = 150, Top = 48, Width = 390, DropDownStyle = ComboBoxStyle.DropDownList };
             try
@@ -54,7 +54,7 @@ namespace RenroVo.UI.Forms
             _txtAncho = Campo("Ancho (mm)", 88, "50");
             _txtAlto = Campo("Alto (mm)", 124, "30");
             _txtCopias = Campo("Copias", 160, "1");
-            _chkBarras = new CheckBox { Text = "Código de barras", Left = 150, Top = 194, Width = 250, Checked = !string.IsNullOrWhiteSpace(_p.CodigoBarras) };
+            _chkBarras = new CheckBox { Text = "Código de barras", Left = 150, Top = 194, Width = 250, Checked = !string.IsNullOrWhiteSpace(_producto.CodigoBarras) };
             _chkBarras.CheckedChanged += (a, b) => _vista.Invalidate();
             Controls.Add(_chkBarras);
 
@@ -111,7 +111,7 @@ namespace RenroVo.UI.Forms
             float k = dpi / 25.4f;   // puntos por mm
             float util = ancho - 2 * Margen;
             bool barras = _chkBarras.Checked;
-            bool[] modulos = barras ? ProductLabel.Encode(_p.CodigoBarras) : null;
+            bool[] modulos = barras ? ProductLabel.Encode(_producto.CodigoBarras) : null;
             float modulo = barras ? ProductLabel.ModuleWidth(modulos.Length, util, dpi) : 0f;
             // Sin código, el texto usa todo el alto de la etiqueta.
             float altoTexto = barras ? alto * 0.55f : alto - 2 * Margen;
@@ -124,11 +124,11 @@ namespace RenroVo.UI.Forms
             using (var centro = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter })
             {
                 g.Clear(Color.White);
-                string precio = UiTheme.Money(_p.PrecioVenta) + (Core.Unidades.EsPorPeso(_p.Unidad) ? " / kg" : "");
-                using (var fNombre = Fuente(g, _p.Nombre, altoTexto * 0.26f * k, util * k))
+                string precio = UiTheme.Money(_producto.PrecioVenta) + (Core.Unidades.EsPorPeso(_producto.Unidad) ? " / kg" : "");
+                using (var fNombre = Fuente(g, _producto.Nombre, altoTexto * 0.26f * k, util * k))
                 using (var fPrecio = Fuente(g, precio, altoTexto * 0.42f * k, util * k))
                 {
-                    g.DrawString(_p.Nombre, fNombre, Brushes.Black, new RectangleF(Margen * k, Margen * k, util * k, altoTexto * 0.4f * k), centro);
+                    g.DrawString(_producto.Nombre, fNombre, Brushes.Black, new RectangleF(Margen * k, Margen * k, util * k, altoTexto * 0.4f * k), centro);
                     g.DrawString(precio, fPrecio, Brushes.Black, new RectangleF(Margen * k, (Margen + altoTexto * 0.38f) * k, util * k, altoTexto * 0.62f * k), centro);
                 }
                 if (barras)
@@ -137,7 +137,7 @@ namespace RenroVo.UI.Forms
                     for (int i = 0; i < modulos.Length; i++)
                         if (modulos[i]) g.FillRectangle(Brushes.Black, (x + i * modulo) * k, y * k, modulo * k, altoBarras * k);
                     using (var fCodigo = new Font("Segoe UI", 2.2f * k, GraphicsUnit.Pixel))
-                        g.DrawString(_p.CodigoBarras, fCodigo, Brushes.Black, new RectangleF(Margen * k, (y + altoBarras) * k, util * k, 3f * k), centro);
+                        g.DrawString(_producto.CodigoBarras, fCodigo, Brushes.Black, new RectangleF(Margen * k, (y + altoBarras) * k, util * k, 3f * k), centro);
                 }
             }
             return bmp;
@@ -163,7 +163,7 @@ namespace RenroVo.UI.Forms
                 if (copias < 1 || copias > 500) throw new ArgumentException("Las copias deben ser de 1 a 500.");
                 using (var doc = new PrintDocument())
                 {
-                    doc.DocumentName = "Etiqueta " + _p.Nombre;
+                    doc.DocumentName = "Etiqueta " + _producto.Nombre;
                     doc.PrinterSettings.PrinterName = (string)_cboImpresora.SelectedItem;
                     doc.DefaultPageSettings.PaperSize = new PaperSize("Etiqueta", ProductLabel.PaperUnits(ancho), ProductLabel.PaperUnits(alto));
                     doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);

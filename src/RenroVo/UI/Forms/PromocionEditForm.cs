@@ -11,7 +11,7 @@ namespace RenroVo.UI.Forms
     public class PromocionEditForm : Form
     {
         private readonly AppServices _s;
-        private readonly Promocion _p;
+        private readonly Promocion _promocion;
         private readonly bool _esNueva;
         private readonly TextBox _txtNombre, _txtPrecio;
         private readonly Label _lblProducto;
@@ -22,7 +22,7 @@ namespace RenroVo.UI.Forms
         {
             _s = s;
             _esNueva = promocion == null;
-            _p = promocion ?? new Promocion { Activa = true };
+            _promocion = promocion ?? new Promocion { Activa = true };
 
             Text = _esNueva ? "Nueva promoción" : "Editar promoción";
             Icon = UiTheme.AppIcon;
@@ -34,20 +34,20 @@ namespace RenroVo.UI.Forms
             Font = UiTheme.FuenteBase;
 
             Controls.Add(new Label { Text = "Nombre *", Left = 24, Top = 16, Width = 372 });
-            _txtNombre = new TextBox { Left = 24, Top = 38, Width = 372, Text = _p.Nombre };
+            _txtNombre = new TextBox { Left = 24, Top = 38, Width = 372, Text = _promocion.Nombre };
             Controls.Add(new Label { Text = "Producto *", Left = 24, Top = 76, Width = 372 });
-            _lblProducto = new Label { Left = 24, Top = 102, Width = 240, Height = 24, AutoEllipsis = true, Text = _p.ProductoId > 0 ? _p.ProductoNombre : "(elige un producto)" };
+            _lblProducto = new Label { Left = 24, Top = 102, Width = 240, Height = 24, AutoEllipsis = true, Text = _promocion.ProductoId > 0 ? _promocion.ProductoNombre : "(elige un producto)" };
             var btnProducto = new Button { Text = "Elegir…", Left = 276, Top = 96, Width = 120, Height = 32 };
             UiTheme.EstiloBoton(btnProducto, UiTheme.Acento);
             btnProducto.Click += (a, b) => ElegirProducto();
             Controls.Add(new Label { Text = "Precio de promoción *", Left = 24, Top = 140, Width = 372 });
-            _txtPrecio = new TextBox { Left = 24, Top = 162, Width = 160, Text = _esNueva ? "" : _p.PrecioPromo.ToString("0.00", CultureInfo.CurrentCulture) };
-            _chkActiva = new CheckBox { Text = "Activa", Left = 24, Top = 200, Width = 200, Checked = _p.Activa };
+            _txtPrecio = new TextBox { Left = 24, Top = 162, Width = 160, Text = _esNueva ? "" : _promocion.PrecioPromo.ToString("0.00", CultureInfo.CurrentCulture) };
+            _chkActiva = new CheckBox { Text = "Activa", Left = 24, Top = 200, Width = 200, Checked = _promocion.Activa };
             // Sin marcar, la fecha no limita la promoción.
             Controls.Add(new Label { Text = "Desde", Left = 24, Top = 236, Width = 180 });
-            _dtDesde = Fecha(24, _p.Desde);
+            _dtDesde = Fecha(24, _promocion.Desde);
             Controls.Add(new Label { Text = "Hasta", Left = 216, Top = 236, Width = 180 });
-            _dtHasta = Fecha(216, _p.Hasta);
+            _dtHasta = Fecha(216, _promocion.Hasta);
 
             var ok = new Button { Text = "Guardar", Left = 24, Top = 336, Width = 180, Height = 44 };
             var cancelar = new Button { Text = "Cancelar", Left = 216, Top = 336, Width = 180, Height = 44, DialogResult = DialogResult.Cancel };
@@ -72,8 +72,8 @@ namespace RenroVo.UI.Forms
             using (var f = new BuscarProductoForm(_s))
             {
                 if (f.ShowDialog(this) != DialogResult.OK || f.Seleccionado == null) return;
-                _p.ProductoId = f.Seleccionado.Id;
-                _p.ProductoNombre = f.Seleccionado.Nombre;
+                _promocion.ProductoId = f.Seleccionado.Id;
+                _promocion.ProductoNombre = f.Seleccionado.Nombre;
                 _lblProducto.Text = f.Seleccionado.Nombre + "   (" + UiTheme.Money(f.Seleccionado.PrecioVenta) + ")";
                 if (string.IsNullOrWhiteSpace(_txtNombre.Text)) _txtNombre.Text = "Promo " + f.Seleccionado.Nombre;
             }
@@ -86,14 +86,14 @@ namespace RenroVo.UI.Forms
                 var txt = (_txtPrecio.Text ?? "").Replace("$", "").Replace(" ", "").Trim();
                 if (!decimal.TryParse(txt, NumberStyles.Number, CultureInfo.CurrentCulture, out var precio))
                     throw new ArgumentException("El precio de promoción debe ser un número.");
-                _p.Nombre = (_txtNombre.Text ?? "").Trim();
-                _p.PrecioPromo = precio;
-                _p.Activa = _chkActiva.Checked;
-                _p.Desde = _dtDesde.Checked ? _dtDesde.Value.Date : (DateTime?)null;
+                _promocion.Nombre = (_txtNombre.Text ?? "").Trim();
+                _promocion.PrecioPromo = precio;
+                _promocion.Activa = _chkActiva.Checked;
+                _promocion.Desde = _dtDesde.Checked ? _dtDesde.Value.Date : (DateTime?)null;
                 // Hasta cubre todo ese día.
-                _p.Hasta = _dtHasta.Checked ? _dtHasta.Value.Date.AddDays(1).AddTicks(-1) : (DateTime?)null;
-                if (_esNueva) _p.Id = _s.Promociones.Crear(_p);
-                else _s.Promociones.Actualizar(_p);
+                _promocion.Hasta = _dtHasta.Checked ? _dtHasta.Value.Date.AddDays(1).AddTicks(-1) : (DateTime?)null;
+                if (_esNueva) _promocion.Id = _s.Promociones.Crear(_promocion);
+                else _s.Promociones.Actualizar(_promocion);
                 DialogResult = DialogResult.OK;
                 Close();
             }

@@ -93,7 +93,7 @@ namespace RenroVo.UI.Forms
     public class ProveedorEditForm : Form
     {
         private readonly AppServices _s;
-        private readonly Proveedor _p;
+        private readonly Proveedor _proveedor;
         private readonly bool _esNuevo;
         private TextBox _txtNombre, _txtContacto, _txtTelefono, _txtDireccion, _txtNotas;
 
@@ -101,7 +101,7 @@ namespace RenroVo.UI.Forms
         {
             _s = s;
             _esNuevo = proveedor == null;
-            _p = proveedor ?? new Proveedor { Activo = true };
+            _proveedor = proveedor ?? new Proveedor { Activo = true };
             Text = _esNuevo ? "Nuevo proveedor" : "Editar proveedor";
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -111,11 +111,11 @@ namespace RenroVo.UI.Forms
             Font = UiTheme.FuenteBase;
 
             int y = 16;
-            _txtNombre = Campo("txtNombre", "Nombre *", _p.Nombre, ref y);
-            _txtContacto = Campo("txtContacto", "Contacto", _p.Contacto, ref y);
-            _txtTelefono = Campo("txtTelefono", "Teléfono", _p.Telefono, ref y);
-            _txtDireccion = Campo("txtDireccion", "Dirección", _p.Direccion, ref y);
-            _txtNotas = Campo("txtNotas", "Notas", _p.Notas, ref y);
+            _txtNombre = Campo("txtNombre", "Nombre *", _proveedor.Nombre, ref y);
+            _txtContacto = Campo("txtContacto", "Contacto", _proveedor.Contacto, ref y);
+            _txtTelefono = Campo("txtTelefono", "Teléfono", _proveedor.Telefono, ref y);
+            _txtDireccion = Campo("txtDireccion", "Dirección", _proveedor.Direccion, ref y);
+            _txtNotas = Campo("txtNotas", "Notas", _proveedor.Notas, ref y);
 
             var btnOk = new Button { Name = "btnGuardar", Text = "Guardar", Left = 24, Top = 332, Width = 180, Height = 44 };
             var btnCan = new Button { Name = "btnCancelar", Text = "Cancelar", Left = 216, Top = 332, Width = 160, Height = 44, DialogResult = DialogResult.Cancel };
@@ -142,13 +142,13 @@ namespace RenroVo.UI.Forms
         {
             try
             {
-                _p.Nombre = _txtNombre.Text;
-                _p.Contacto = _txtContacto.Text.Trim();
-                _p.Telefono = _txtTelefono.Text.Trim();
-                _p.Direccion = _txtDireccion.Text.Trim();
-                _p.Notas = _txtNotas.Text.Trim();
-                if (_esNuevo) _p.Id = _s.Proveedores.Crear(_p);
-                else _s.Proveedores.Actualizar(_p);
+                _proveedor.Nombre = _txtNombre.Text;
+                _proveedor.Contacto = _txtContacto.Text.Trim();
+                _proveedor.Telefono = _txtTelefono.Text.Trim();
+                _proveedor.Direccion = _txtDireccion.Text.Trim();
+                _proveedor.Notas = _txtNotas.Text.Trim();
+                if (_esNuevo) _proveedor.Id = _s.Proveedores.Crear(_proveedor);
+                else _s.Proveedores.Actualizar(_proveedor);
                 DialogResult = DialogResult.OK;
                 Close();
             }
