@@ -43,9 +43,9 @@ namespace RenroVo.UI.Forms
             int y = 16;
             _txtNombre = Campo("Nombre completo *", ref y);
             _txtUsuario = Campo("Nombre de usuario *", ref y);
-            var lblR = new Label { Text = "Rol *", Left = 24, Top = y, Width = 352 }; y += 22;
+            var lblRol = new Label { Text = "Rol *", Left = 24, Top = y, Width = 352 }; y += 22;
             _cboRol = new ComboBox { Left = 24, Top = y, Width = 352, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList };
-            Controls.Add(lblR); Controls.Add(_cboRol); y += 40;
+            Controls.Add(lblRol); Controls.Add(_cboRol); y += 40;
             if (_esNuevo)
             {
                 _txtPassword = Campo("Contraseña *", ref y);
