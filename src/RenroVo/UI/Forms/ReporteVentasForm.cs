@@ -96,7 +96,7 @@ namespace RenroVo.UI.Forms
                 DateTime desde = _dtDesde.Value.Date, hasta = _dtHasta.Value.Date;
                 if (hasta < desde) { MessageBox.Show("La fecha final es anterior a la inicial.", "Mi Carnicería"); return; }
                 var rep = desde == hasta ? _s.Reportes.VentasDelDia(desde) : _s.Reportes.VentasRango(desde, hasta);
-                var neg = _s.Reportes.ResumenNegocio(desde, hasta);
+                var resumen = _s.Reportes.ResumenNegocio(desde, hasta);
                 Reporte = rep;
 
                 _lblTotales.Text = "Ventas: " + rep.NumeroVentas + "    Total vendido: " + UiTheme.Money(rep.TotalVendido) +
@@ -119,20 +119,20 @@ namespace RenroVo.UI.Forms
                     _gridProductos.Rows.Add(p.Nombre, p.CantidadVendida.ToString("0.###"), UiTheme.Money(p.ImporteTotal), UiTheme.Money(p.UtilidadEstimada));
 
                 var sb = new StringBuilder();
-                sb.AppendLine("Periodo: " + neg.Desde.ToString("dd/MM/yyyy") + " al " + neg.Hasta.ToString("dd/MM/yyyy"));
-                sb.AppendLine("Ventas: " + neg.NumeroVentas + "   Total: " + UiTheme.Money(neg.TotalVendido));
-                sb.AppendLine("Ticket promedio: " + UiTheme.Money(neg.TicketPromedio));
-                sb.AppendLine("Utilidad estimada: " + UiTheme.Money(neg.UtilidadEstimada) + "   Margen: " + neg.MargenPorcentaje.ToString("0.#") + " %");
-                if (!string.IsNullOrEmpty(neg.ProductoEstrella))
-                    sb.AppendLine("Producto estrella: " + neg.ProductoEstrella + " (" + neg.ProductoEstrellaCantidad.ToString("0.###") + ", " + UiTheme.Money(neg.ProductoEstrellaImporte) + ")");
-                if (!string.IsNullOrEmpty(neg.MejorDiaNombre))
-                    sb.AppendLine("Mejor día: " + neg.MejorDiaNombre + " (" + UiTheme.Money(neg.MejorDiaTotal) + ")");
+                sb.AppendLine("Periodo: " + resumen.Desde.ToString("dd/MM/yyyy") + " al " + resumen.Hasta.ToString("dd/MM/yyyy"));
+                sb.AppendLine("Ventas: " + resumen.NumeroVentas + "   Total: " + UiTheme.Money(resumen.TotalVendido));
+                sb.AppendLine("Ticket promedio: " + UiTheme.Money(resumen.TicketPromedio));
+                sb.AppendLine("Utilidad estimada: " + UiTheme.Money(resumen.UtilidadEstimada) + "   Margen: " + resumen.MargenPorcentaje.ToString("0.#") + " %");
+                if (!string.IsNullOrEmpty(resumen.ProductoEstrella))
+                    sb.AppendLine("Producto estrella: " + resumen.ProductoEstrella + " (" + resumen.ProductoEstrellaCantidad.ToString("0.###") + ", " + UiTheme.Money(resumen.ProductoEstrellaImporte) + ")");
+                if (!string.IsNullOrEmpty(resumen.MejorDiaNombre))
+                    sb.AppendLine("Mejor día: " + resumen.MejorDiaNombre + " (" + UiTheme.Money(resumen.MejorDiaTotal) + ")");
                 sb.AppendLine();
-                sb.AppendLine(neg.MesActualNombre + ": " + UiTheme.Money(neg.MesActualTotal) + "   " + neg.MesAnteriorNombre + ": " + UiTheme.Money(neg.MesAnteriorTotal) +
-                    "   Variación: " + (neg.VariacionPorcentaje > 0 ? "+" : "") + neg.VariacionPorcentaje.ToString("0.#") + " %");
+                sb.AppendLine(resumen.MesActualNombre + ": " + UiTheme.Money(resumen.MesActualTotal) + "   " + resumen.MesAnteriorNombre + ": " + UiTheme.Money(resumen.MesAnteriorTotal) +
+                    "   Variación: " + (resumen.VariacionPorcentaje > 0 ? "+" : "") + resumen.VariacionPorcentaje.ToString("0.#") + " %");
                 sb.AppendLine();
                 sb.AppendLine("Venta por día de la semana:");
-                foreach (var d in neg.PorDiaSemana)
+                foreach (var d in resumen.PorDiaSemana)
                     sb.AppendLine("  " + (d.Nombre ?? "").PadRight(12) + d.NumeroVentas.ToString().PadLeft(6) + " ventas  " + UiTheme.Money(d.Total));
                 _txtResumen.Text = sb.ToString().Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
             }
