@@ -96,10 +96,10 @@ namespace RenroVo.UI.Forms
             _cboProveedor.Items.Clear();
             // Its null Id means no supplier filter. As item 0 it is the default after every
             // reload.
-            _cboProveedor.Items.Add(new ItemProv(null, "(Todos los proveedores)"));
+            _cboProveedor.Items.Add(new ItemProveedor(null, "(Todos los proveedores)"));
             var lista = _s.Proveedores.Listar(true);
             foreach (var p in lista)
-                _cboProveedor.Items.Add(new ItemProv(p.Id, p.Nombre));
+                _cboProveedor.Items.Add(new ItemProveedor(p.Id, p.Nombre));
             _cboProveedor.SelectedIndex = 0;
         }
 
@@ -107,7 +107,7 @@ namespace RenroVo.UI.Forms
         {
             // A null SelectedItem or the "all" entry both give a null supplier Id, which means no
             // filter.
-            int? provId = (_cboProveedor.SelectedItem as ItemProv)?.Id;
+            int? provId = (_cboProveedor.SelectedItem as ItemProveedor)?.Id;
             _datos = _s.Compras.Listar(_dtDesde.Value, _dtHasta.Value, provId);
             // Rows are cleared and rebuilt from _datos to keep grid rows aligned with the list.
             _grid.Rows.Clear();
@@ -155,11 +155,11 @@ namespace RenroVo.UI.Forms
         /// <summary>
         /// A combo item that keeps the supplier Id; ToString supplies the text the combo displays.
         /// </summary>
-        private class ItemProv
+        private class ItemProveedor
         {
             public int? Id { get; private set; }
             public string Nombre { get; private set; }
-            public ItemProv(int? id, string nombre) { Id = id; Nombre = nombre; }
+            public ItemProveedor(int? id, string nombre) { Id = id; Nombre = nombre; }
             public override string ToString() => Nombre;
         }
     }

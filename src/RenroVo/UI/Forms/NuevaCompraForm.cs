@@ -86,7 +86,7 @@ namespace RenroVo.UI.Forms
             _cboProveedor.SelectedIndex = 0;
             foreach (var p in _s.Proveedores.Listar())
             {
-                int i = _cboProveedor.Items.Add(new ItemProv(p.Id, p.Nombre));
+                int i = _cboProveedor.Items.Add(new ItemProveedor(p.Id, p.Nombre));
                 if (p.Id == elegir) _cboProveedor.SelectedIndex = i;
             }
         }
@@ -137,7 +137,7 @@ namespace RenroVo.UI.Forms
         {
             try
             {
-                int? provId = (_cboProveedor.SelectedItem as ItemProv)?.Id;
+                int? provId = (_cboProveedor.SelectedItem as ItemProveedor)?.Id;
                 var nota = string.IsNullOrWhiteSpace(_txtNota.Text) ? null : _txtNota.Text.Trim();
                 int usuarioId = _s.Session.UsuarioActual.Id;
                 var compra = _s.Compras.RegistrarCompra(provId, _lineas, nota, _chkCosto.Checked, usuarioId);
@@ -151,11 +151,11 @@ namespace RenroVo.UI.Forms
             }
         }
 
-        private sealed class ItemProv
+        private sealed class ItemProveedor
         {
             public readonly int Id;
             private readonly string _nombre;
-            public ItemProv(int id, string nombre) { Id = id; _nombre = nombre; }
+            public ItemProveedor(int id, string nombre) { Id = id; _nombre = nombre; }
             public override string ToString() => _nombre;
         }
     }
