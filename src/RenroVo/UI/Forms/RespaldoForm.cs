@@ -89,8 +89,8 @@ namespace RenroVo.UI.Forms
         /// <summary>La carpeta guardada, o la de por defecto si no hay una.</summary>
         private string Carpeta()
         {
-            string c = _s.Config.RespaldoCarpeta;
-            return string.IsNullOrWhiteSpace(c) ? AppPaths.DefaultBackupsDirectory : c;
+            string carpeta = _s.Config.RespaldoCarpeta;
+            return string.IsNullOrWhiteSpace(carpeta) ? AppPaths.DefaultBackupsDirectory : carpeta;
         }
 
         private void Cargar()
@@ -103,8 +103,8 @@ namespace RenroVo.UI.Forms
 
         private void ElegirCarpeta()
         {
-            using (var d = new FolderBrowserDialog { SelectedPath = Carpeta() })
-                if (d.ShowDialog(this) == DialogResult.OK) _txtCarpeta.Text = d.SelectedPath;
+            using (var dlg = new FolderBrowserDialog { SelectedPath = Carpeta() })
+                if (dlg.ShowDialog(this) == DialogResult.OK) _txtCarpeta.Text = dlg.SelectedPath;
         }
 
         private void GuardarAjustes()
