@@ -9,7 +9,7 @@ namespace RenroVo.UI.Controls
     {
         public static readonly Color Ink = Color.FromArgb(29, 33, 49);
         public static readonly Color Muted = Color.FromArgb(79, 82, 105);
-        private static readonly Color Accent = Color.FromArgb(190, 39, 52);
+        public static readonly Color Accent = Color.FromArgb(190, 39, 52);
 
         public static Font Font(float size, FontStyle style = FontStyle.Regular)
         {

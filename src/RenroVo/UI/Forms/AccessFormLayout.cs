@@ -73,7 +73,7 @@ namespace RenroVo.UI.Forms
 
         public static LinkLabel Link(TableLayoutPanel c, string text)
         {
-            var link = new LinkLabel { Text = text, AutoSize = true, LinkBehavior = LinkBehavior.HoverUnderline, LinkColor = Color.FromArgb(190, 39, 52), Margin = new Padding(0, 8, 0, 0) };
+            var link = new LinkLabel { Text = text, AutoSize = true, LinkBehavior = LinkBehavior.HoverUnderline, LinkColor = AccessStyle.Accent, Margin = new Padding(0, 8, 0, 0) };
             Add(c, link);
             return link;
         }

@@ -19,7 +19,6 @@ namespace RenroVo.UI.Forms
         private Label _lblError;
         private Stream _logoStream;
         private Image _logoImage;
-        private readonly Color _lavanda = Color.FromArgb(190, 39, 52);
 
         public LoginForm(AppServices app)
         {
@@ -116,7 +115,7 @@ namespace RenroVo.UI.Forms
                 Text = "DALRAREL SISTEMAS",
                 Dock = DockStyle.Fill,
                 Font = AccessStyle.Font(9F, FontStyle.Bold),
-                ForeColor = _lavanda,
+                ForeColor = AccessStyle.Accent,
                 TextAlign = ContentAlignment.BottomLeft,
                 Margin = Padding.Empty
             }, 0, 3);
@@ -213,7 +212,7 @@ namespace RenroVo.UI.Forms
                 Margin = new Padding(0, 0, 0, 4),
                 TabIndex = 3
             };
-            UiTheme.EstiloBoton(entrar, _lavanda);
+            UiTheme.EstiloBoton(entrar, AccessStyle.Accent);
             entrar.Click += (s, e) => Entrar();
             card.Controls.Add(entrar, 0, 9);
             var recuperar = Enlace("Recuperar mi acceso", 4);
@@ -307,7 +306,7 @@ namespace RenroVo.UI.Forms
                 Text = texto,
                 AutoSize = true,
                 Anchor = AnchorStyles.None,
-                LinkColor = _lavanda,
+                LinkColor = AccessStyle.Accent,
                 ActiveLinkColor = Color.FromArgb(150, 29, 40),
                 LinkBehavior = LinkBehavior.HoverUnderline,
                 Font = AccessStyle.Font(9F, FontStyle.Regular),
