@@ -98,7 +98,7 @@ namespace RenroVo.UI.Forms
                 Text = "Todo listo para\ntu jornada.",
                 Dock = DockStyle.Fill,
                 Font = AccessStyle.Font(25F, FontStyle.Bold),
-                ForeColor = Color.FromArgb(29, 33, 49),
+                ForeColor = AccessStyle.Ink,
                 TextAlign = ContentAlignment.MiddleLeft,
                 Margin = new Padding(0, 16, 0, 0)
             }, 0, 1);
@@ -107,7 +107,7 @@ namespace RenroVo.UI.Forms
                 Text = "Ventas, productos y cuentas.\nTu negocio en un solo lugar.",
                 Dock = DockStyle.Fill,
                 Font = AccessStyle.Font(11F, FontStyle.Regular),
-                ForeColor = Color.FromArgb(79, 82, 105),
+                ForeColor = AccessStyle.Muted,
                 Margin = Padding.Empty
             }, 0, 2);
             pnlIzq.Controls.Add(new Label
@@ -142,7 +142,7 @@ namespace RenroVo.UI.Forms
                 Text = "Bienvenido",
                 Dock = DockStyle.Fill,
                 Font = AccessStyle.Font(24F, FontStyle.Bold),
-                ForeColor = Color.FromArgb(29, 33, 49),
+                ForeColor = AccessStyle.Ink,
                 Margin = Padding.Empty
             }, 0, 0);
             card.Controls.Add(new Label
@@ -169,7 +169,7 @@ namespace RenroVo.UI.Forms
                 Name = "MostrarPassword",
                 Text = "Mostrar contraseña",
                 AutoSize = true,
-                ForeColor = Color.FromArgb(79, 82, 105),
+                ForeColor = AccessStyle.Muted,
                 Font = AccessStyle.Font(9F, FontStyle.Regular),
                 TabIndex = 2,
                 Margin = new Padding(0, 2, 0, 0)
@@ -275,7 +275,7 @@ namespace RenroVo.UI.Forms
                 Text = texto,
                 Dock = DockStyle.Fill,
                 Font = AccessStyle.Font(10F, FontStyle.Bold),
-                ForeColor = Color.FromArgb(29, 33, 49),
+                ForeColor = AccessStyle.Ink,
                 Margin = Padding.Empty
             };
         }
@@ -294,7 +294,7 @@ namespace RenroVo.UI.Forms
                 Font = AccessStyle.Font(13F),
                 BorderStyle = BorderStyle.FixedSingle,
                 BackColor = Color.FromArgb(250, 250, 253),
-                ForeColor = Color.FromArgb(29, 33, 49),
+                ForeColor = AccessStyle.Ink,
                 Margin = new Padding(0, 0, 0, 10)
             };
         }
