@@ -81,8 +81,8 @@ namespace RenroVo.App
             int pulpa = Kg(s, "902", "Pulpa de res (pieza)", despieceId, 130, 0, null, 30, 8, 6, "🐄");
 
             // PIEZAS Y ABARROTES (por unidad)
-            P(s, "7501234500019", "501", "Carbón 3 kg", otrosId, 55, 85, null, 20, 5, 7, "🔥");
-            P(s, "7501234500026", "502", "Salsa botanera 1L", otrosId, 22, 35, null, 24, 6, 7, "🌶");
+            Pieza(s, "7501234500019", "501", "Carbón 3 kg", otrosId, 55, 85, null, 20, 5, 7, "🔥");
+            Pieza(s, "7501234500026", "502", "Salsa botanera 1L", otrosId, 22, 35, null, 24, 6, 7, "🌶");
 
             // PROVEEDORES
             int proSalazar = s.Proveedores.Crear(new Proveedor
@@ -125,7 +125,7 @@ namespace RenroVo.App
         /// <summary>
         /// Same as Kg, but it also sets a barcode and sells by the piece.
         /// </summary>
-        static int P(AppServices s, string codigo, string clave, string nombre, int categoria,
+        static int Pieza(AppServices s, string codigo, string clave, string nombre, int categoria,
             decimal costo, decimal precio, decimal? mayoreo, decimal existencia, decimal minimo,
             int color, string icono)
         {
