@@ -50,13 +50,13 @@ namespace RenroVo.App
             int resId = s.Productos.CrearCategoria("Res");
             int cerdoId = s.Productos.CrearCategoria("Cerdo");
             int polloId = s.Productos.CrearCategoria("Pollo");
-            int embId = s.Productos.CrearCategoria("Embutidos");
+            int embutidosId = s.Productos.CrearCategoria("Embutidos");
             int despieceId = s.Productos.CrearCategoria("Piezas para despiece");
             int otrosId = s.Productos.CrearCategoria("Otros");
 
             // RES (fresco por kg)
             int bistecRes = Kg(s, "101", "Bistec de res", resId, 145, 199, 185, 18, 5, 0, "🥩");
-            int bolaRes = Kg(s, "102", "Molida de res", resId, 105, 149, 139, 22, 6, 0, "🥩");
+            int molidaRes = Kg(s, "102", "Molida de res", resId, 105, 149, 139, 22, 6, 0, "🥩");
             Kg(s, "103", "Milanesa de res", resId, 155, 215, 199, 12, 4, 1, "🥩");
             int costillaRes = Kg(s, "104", "Costilla de res", resId, 95, 139, null, 15, 5, 1, "🥩");
             int huesoRes = Kg(s, "105", "Hueso con tuétano", resId, 25, 45, null, 10, 3, 5, "🦴");
@@ -64,7 +64,7 @@ namespace RenroVo.App
             // CERDO
             int bistecCerdo = Kg(s, "201", "Bistec de cerdo", cerdoId, 110, 159, 149, 16, 5, 2, "🥓");
             Kg(s, "202", "Chuleta ahumada", cerdoId, 120, 180, null, 14, 4, 2, "🥓");
-            int bolaCerdo = Kg(s, "203", "Molida de cerdo", cerdoId, 85, 125, 115, 18, 5, 3, "🥩");
+            int molidaCerdo = Kg(s, "203", "Molida de cerdo", cerdoId, 85, 125, 115, 18, 5, 3, "🥩");
             int costillaCerdo = Kg(s, "204", "Costilla de cerdo", cerdoId, 105, 155, null, 12, 4, 3, "🥓");
 
             // POLLO
@@ -72,9 +72,9 @@ namespace RenroVo.App
             Kg(s, "302", "Pierna y muslo", polloId, 55, 85, 78, 25, 8, 4, "🍗");
 
             // EMBUTIDOS
-            Kg(s, "401", "Chorizo", embId, 90, 135, null, 8, 3, 5, "🌭");
-            Kg(s, "402", "Longaniza", embId, 85, 125, null, 7, 3, 5, "🌭");
-            Kg(s, "403", "Tocino", embId, 130, 189, null, 6, 2, 2, "🥓");
+            Kg(s, "401", "Chorizo", embutidosId, 90, 135, null, 8, 3, 5, "🌭");
+            Kg(s, "402", "Longaniza", embutidosId, 85, 125, null, 7, 3, 5, "🌭");
+            Kg(s, "403", "Tocino", embutidosId, 130, 189, null, 6, 2, 2, "🥓");
 
             // PIEZAS PARA DESPIECE (se destazan a sus cortes)
             int canal = Kg(s, "901", "Pierna de cerdo (canal)", despieceId, 95, 0, null, 40, 10, 6, "🐖");
@@ -112,11 +112,11 @@ namespace RenroVo.App
 
             // Compras / despieces de piezas a proveedores
             SembrarDespiece(s, canal, 20m, 1900m, proSalazar, "Canal del viernes", usuarioId,
-                new[] { bistecCerdo, bolaCerdo, costillaCerdo }, new[] { 8m, 6m, 4.2m });
+                new[] { bistecCerdo, molidaCerdo, costillaCerdo }, new[] { 8m, 6m, 4.2m });
             SembrarDespiece(s, canal, 18m, 1710m, proIbarra, "Canal del martes", usuarioId,
-                new[] { bistecCerdo, bolaCerdo, costillaCerdo }, new[] { 6.5m, 5m, 3m });
+                new[] { bistecCerdo, molidaCerdo, costillaCerdo }, new[] { 6.5m, 5m, 3m });
             SembrarDespiece(s, pulpa, 15m, 1950m, proSalazar, "Pulpa entera", usuarioId,
-                new[] { bistecRes, bolaRes, costillaRes, huesoRes }, new[] { 5m, 4m, 3m, 1.5m });
+                new[] { bistecRes, molidaRes, costillaRes, huesoRes }, new[] { 5m, 4m, 3m, 1.5m });
 
             // Promo price 179 against the regular 199.
             s.Promociones.Crear(new Promocion { Nombre = "Bistec de res en oferta", ProductoId = bistecRes, PrecioPromo = 179m, Activa = true });
