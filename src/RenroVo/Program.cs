@@ -36,17 +36,17 @@ namespace RenroVo
             {
                 // Mono no comparte los mutex con nombre entre procesos: el archivo con el id del
                 // proceso abierto cubre ese caso.
-                var pid = Path.Combine(AppPaths.DataDirectory, "renrovo.pid");
-                if (!nuevo || OtraInstanciaAbierta(pid))
+                var pidArchivo = Path.Combine(AppPaths.DataDirectory, "renrovo.pid");
+                if (!nuevo || OtraInstanciaAbierta(pidArchivo))
                 {
                     // El enlace del correo se entrega al programa que ya está abierto.
                     if (enlace != null) File.WriteAllText(Path.Combine(AppPaths.DataDirectory, ArchivoEnlace), enlace);
                     else MessageBox.Show("Mi Carnicería ya está abierto en este equipo.", "Mi Carnicería", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return 1;
                 }
-                File.WriteAllText(pid, Process.GetCurrentProcess().Id.ToString());
+                File.WriteAllText(pidArchivo, Process.GetCurrentProcess().Id.ToString());
                 try { return Ejecutar(enlace, args.Contains("--demo")); }
-                finally { try { File.Delete(pid); } catch { } mutex.ReleaseMutex(); }
+                finally { try { File.Delete(pidArchivo); } catch { } mutex.ReleaseMutex(); }
             }
         }
 
