@@ -144,26 +144,26 @@ namespace RenroVo.UI.Forms
             };
             y += 24;
             panel.Controls.Add(_lblSeccionEtiqueta);
-            var lblBt = new Label { Text = "¿Qué trae la etiqueta de la báscula?", Left = 16, Top = y, Width = 350 };
+            var lblTipo = new Label { Text = "¿Qué trae la etiqueta de la báscula?", Left = 16, Top = y, Width = 350 };
             y += 22;
             _cboBalanzaTipo = new ComboBox { Left = 16, Top = y, Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
             _cboBalanzaTipo.Items.AddRange(new object[] { "El peso del producto (kg)", "El precio a pagar ($)" });
-            panel.Controls.Add(lblBt); panel.Controls.Add(_cboBalanzaTipo);
+            panel.Controls.Add(lblTipo); panel.Controls.Add(_cboBalanzaTipo);
             y += 40;
-            var lblPre = new Label { Text = "Precisión del valor en la etiqueta", Left = 16, Top = y, Width = 350 };
+            var lblDecimales = new Label { Text = "Precisión del valor en la etiqueta", Left = 16, Top = y, Width = 350 };
             y += 22;
             _cboBalanzaDecimales = new ComboBox { Left = 16, Top = y, Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
             _cboBalanzaDecimales.Items.AddRange(new object[] { "3 decimales — gramos (ej. 1.250 kg)  ·  recomendado", "2 decimales (ej. 1.25)" });
-            panel.Controls.Add(lblPre); panel.Controls.Add(_cboBalanzaDecimales);
+            panel.Controls.Add(lblDecimales); panel.Controls.Add(_cboBalanzaDecimales);
             y += 40;
-            var lblPref = new Label { Text = "Códigos que vienen de la báscula", Left = 16, Top = y, Width = 350 };
+            var lblPrefijoModo = new Label { Text = "Códigos que vienen de la báscula", Left = 16, Top = y, Width = 350 };
             y += 22;
             _cboBalanzaPrefijoModo = new ComboBox { Left = 16, Top = y, Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
             // Index 0 stands for the fixed list "20,21,...,29". The same literal appears in
             // Cargar, ActualizarPrefijoModo and Guardar, and all copies must stay identical.
             _cboBalanzaPrefijoModo.Items.AddRange(new object[] { "Estándar: empiezan con 20 a 29  ·  recomendado", "Personalizado (avanzado)" });
             _cboBalanzaPrefijoModo.SelectedIndexChanged += (_, _) => ActualizarPrefijoModo();
-            panel.Controls.Add(lblPref); panel.Controls.Add(_cboBalanzaPrefijoModo);
+            panel.Controls.Add(lblPrefijoModo); panel.Controls.Add(_cboBalanzaPrefijoModo);
             y += 40;
             _txtBalanzaPrefijos = Campo(panel, "Prefijos personalizados (separados por coma)", ref y);
             _btnBalanzaDefault = new Button { Text = "Restaurar valores recomendados", Left = 16, Top = y, Width = 280, Height = 30 };
@@ -304,9 +304,9 @@ namespace RenroVo.UI.Forms
                 _cboBalanzaPuerto.Items.Add(puertoGuardado);
             if (!string.IsNullOrEmpty(puertoGuardado)) _cboBalanzaPuerto.SelectedItem = puertoGuardado;
             var baudGuardado = c.Get("balanza.baud", "9600");
-            int biBaud = _cboBalanzaBaud.Items.IndexOf(baudGuardado);
+            int idxBaud = _cboBalanzaBaud.Items.IndexOf(baudGuardado);
             // A saved baud rate that is not in the list falls back to 9600.
-            _cboBalanzaBaud.SelectedIndex = biBaud >= 0 ? biBaud : _cboBalanzaBaud.Items.IndexOf("9600");
+            _cboBalanzaBaud.SelectedIndex = idxBaud >= 0 ? idxBaud : _cboBalanzaBaud.Items.IndexOf("9600");
             _cboBalanzaUnidadSerial.SelectedIndex = string.Equals(c.Get("balanza.unidad_serial", "kg"), "g", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
             // Runs last so the enabled and grey states reflect every value loaded above.
             ActualizarModoBalanza();
