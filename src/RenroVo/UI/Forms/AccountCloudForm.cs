@@ -50,14 +50,14 @@ namespace RenroVo.UI.Forms
             accountStatus = Note("ResultadoCuenta");
             send.Click += async (_, __) =>
             {
-                string a = Actions[action.SelectedIndex], m = email.Text, p = password.Text, k = confirm.Text;
-                if (await OnlineSettingsSections.Run(c, accountStatus, () => { var r = s.CuentaCompartida.Start(a, m, p, k); requestId = r.RequestId; return r.Message; }))
+                string kind = Actions[action.SelectedIndex], address = email.Text, typedPassword = password.Text, confirmation = confirm.Text;
+                if (await OnlineSettingsSections.Run(c, accountStatus, () => { var r = s.CuentaCompartida.Start(kind, address, typedPassword, confirmation); requestId = r.RequestId; return r.Message; }))
                     code.Focus();
             };
             verify.Click += async (_, __) =>
             {
-                string id = requestId, k = code.Text;
-                var ok = await OnlineSettingsSections.Run(c, accountStatus, () => { owner = s.CuentaCompartida.Confirm(id, k); return "Cuenta verificada: " + owner.Email + "."; });
+                string id = requestId, typed = code.Text;
+                var ok = await OnlineSettingsSections.Run(c, accountStatus, () => { owner = s.CuentaCompartida.Confirm(id, typed); return "Cuenta verificada: " + owner.Email + "."; });
                 if (ok) { password.Clear(); confirm.Clear(); code.Clear(); LoadBusinesses(); }
                 ShowState();
             };
@@ -78,13 +78,13 @@ namespace RenroVo.UI.Forms
             businesses.SelectedIndexChanged += (_, __) => business.Enabled = bind.Enabled && businesses.SelectedIndex <= 0;
             bind.Click += async (_, __) =>
             {
-                var o = owner;
-                string n = business.Text, b = branch.Text, existing = (businesses.SelectedItem as CloudBranch)?.BusinessId;
+                var verified = owner;
+                string businessName = business.Text, branchName = branch.Text, existing = (businesses.SelectedItem as CloudBranch)?.BusinessId;
                 await OnlineSettingsSections.Run(c, branchStatus, () =>
                 {
-                    var r = existing == null ? s.Nube.BindBranch(o, n, b) : s.Nube.JoinBusiness(o, existing, b);
+                    var r = existing == null ? s.Nube.BindBranch(verified, businessName, branchName) : s.Nube.JoinBusiness(verified, existing, branchName);
                     // Authorized again now that there is a branch, so transfers get enabled.
-                    s.CuentaCompartida.Authorize(o);
+                    s.CuentaCompartida.Authorize(verified);
                     return "Esta base quedó como la sucursal " + r.Name + " de " + r.Business + ".";
                 });
                 ShowState();
@@ -119,13 +119,13 @@ namespace RenroVo.UI.Forms
             };
             save.Click += async (_, __) =>
             {
-                string m = address.Text, f = frequency.SelectedItem as string;
-                if (await OnlineSettingsSections.Run(c, status, () => s.Informes.GuardarConfig(m, f).GetAwaiter().GetResult())) show();
+                string typedAddress = address.Text, chosenFrequency = frequency.SelectedItem as string;
+                if (await OnlineSettingsSections.Run(c, status, () => s.Informes.GuardarConfig(typedAddress, chosenFrequency).GetAwaiter().GetResult())) show();
             };
             verify.Click += async (_, __) =>
             {
-                var k = code.Text;
-                if (await OnlineSettingsSections.Run(c, status, () => { s.Informes.Verificar(k).GetAwaiter().GetResult(); return "Correo de informes confirmado."; }))
+                var typed = code.Text;
+                if (await OnlineSettingsSections.Run(c, status, () => { s.Informes.Verificar(typed).GetAwaiter().GetResult(); return "Correo de informes confirmado."; }))
                 { code.Clear(); show(); }
             };
             show();
@@ -149,10 +149,10 @@ namespace RenroVo.UI.Forms
         /// <summary>The owner's businesses, to add this database to one of them.</summary>
         private async void LoadBusinesses()
         {
-            var o = owner;
-            if (o == null || s.Nube.State() != null) return;
+            var verified = owner;
+            if (verified == null || s.Nube.State() != null) return;
             CloudBranch[] found = null;
-            if (await OnlineSettingsSections.Run(c, branchStatus, () => { found = s.Nube.Branches(o).GroupBy(b => b.BusinessId).Select(g => g.First()).ToArray(); return ""; }))
+            if (await OnlineSettingsSections.Run(c, branchStatus, () => { found = s.Nube.Branches(verified).GroupBy(b => b.BusinessId).Select(g => g.First()).ToArray(); return ""; }))
                 Businesses(found);
             ShowState();
         }

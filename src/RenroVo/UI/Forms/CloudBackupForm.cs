@@ -47,16 +47,16 @@ namespace RenroVo.UI.Forms
             status = AccessFormLayout.Status(c);
             send.Click += async (_, __) =>
             {
-                string m = this.email.Text, p = password.Text;
-                if (await OnlineSettingsSections.Run(c, status, () => { var r = s.CuentaCompartida.Start("login", m, p, null); requestId = r.RequestId; return r.Message; }))
+                string address = this.email.Text, typedPassword = password.Text;
+                if (await OnlineSettingsSections.Run(c, status, () => { var r = s.CuentaCompartida.Start("login", address, typedPassword, null); requestId = r.RequestId; return r.Message; }))
                     code.Focus();
                 ShowState();
             };
             verify.Click += async (_, __) =>
             {
-                string id = requestId, k = code.Text;
+                string id = requestId, typed = code.Text;
                 CloudReply owner = null;
-                if (await OnlineSettingsSections.Run(c, status, () => { owner = s.CuentaCompartida.Confirm(id, k); return "Cuenta verificada: " + owner.Email + "."; }))
+                if (await OnlineSettingsSections.Run(c, status, () => { owner = s.CuentaCompartida.Confirm(id, typed); return "Cuenta verificada: " + owner.Email + "."; }))
                 {
                     password.Clear(); code.Clear();
                     VerifiedAccount = owner;
@@ -71,8 +71,8 @@ namespace RenroVo.UI.Forms
             };
             primary.Click += async (_, __) =>
             {
-                var o = VerifiedAccount;
-                await OnlineSettingsSections.Run(c, status, () => { var b = s.Nube.MakePrimary(o); return "Este equipo es ahora el principal de " + b.Name + "."; });
+                var verified = VerifiedAccount;
+                await OnlineSettingsSections.Run(c, status, () => { var b = s.Nube.MakePrimary(verified); return "Este equipo es ahora el principal de " + b.Name + "."; });
                 ShowState();
             };
             ShowState();
