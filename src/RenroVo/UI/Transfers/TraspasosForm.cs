@@ -88,10 +88,10 @@ namespace RenroVo.UI.Transfers
             {
                 foreach (var r in workspace.Transfers.Pendientes().Concat(workspace.Transfers.Recibidos()))
                 {
-                    var q = r.Request;
-                    var estado = (q.Kind == "devolucion" ? "Devolución · " : "") + (r.Phase == "pendiente" ? "Por recibir" : "Recibido");
-                    grid.Rows[grid.Rows.Add(q.Fecha.ToString("dd/MM/yyyy HH:mm"), q.FromBranchName, q.Nombre,
-                        q.Cantidad.ToString("0.###") + " " + q.Unidad, q.Nota, estado)].Tag = r;
+                    var request = r.Request;
+                    var estado = (request.Kind == "devolucion" ? "Devolución · " : "") + (r.Phase == "pendiente" ? "Por recibir" : "Recibido");
+                    grid.Rows[grid.Rows.Add(request.Fecha.ToString("dd/MM/yyyy HH:mm"), request.FromBranchName, request.Nombre,
+                        request.Cantidad.ToString("0.###") + " " + request.Unidad, request.Nota, estado)].Tag = r;
                 }
             }
             catch (Exception ex) { status.ForeColor = UiTheme.Peligro; status.Text = ex.Message; }
