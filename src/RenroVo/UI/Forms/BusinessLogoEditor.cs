@@ -150,16 +150,16 @@ namespace RenroVo.UI.Forms
         {
             using (var bmp = Escalar(img, maxAncho, 240))
             {
-                int wb = (bmp.Width + 7) / 8, h = bmp.Height;
-                var r = new byte[8 + wb * h];
+                int anchoBytes = (bmp.Width + 7) / 8, h = bmp.Height;
+                var r = new byte[8 + anchoBytes * h];
                 r[0] = 0x1D; r[1] = 0x76; r[2] = 0x30; r[3] = 0x00;
-                r[4] = (byte)(wb % 256); r[5] = (byte)(wb / 256); r[6] = (byte)(h % 256); r[7] = (byte)(h / 256);
+                r[4] = (byte)(anchoBytes % 256); r[5] = (byte)(anchoBytes / 256); r[6] = (byte)(h % 256); r[7] = (byte)(h / 256);
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < bmp.Width; x++)
                     {
                         var c = bmp.GetPixel(x, y);
                         if (c.A >= 128 && (c.R * 299 + c.G * 587 + c.B * 114) / 1000 < 128)
-                            r[8 + y * wb + x / 8] |= (byte)(0x80 >> (x % 8));
+                            r[8 + y * anchoBytes + x / 8] |= (byte)(0x80 >> (x % 8));
                     }
                 return Convert.ToBase64String(r);
             }
