@@ -160,11 +160,11 @@ namespace RenroVo.Services
             if (p.StockMinimo < 0) throw new ArgumentException("El stock mínimo no puede ser negativo.");
             if (!string.IsNullOrWhiteSpace(p.CodigoBarras))
             {
-                var ductoConCodigo = _productos.ObtenerPorCodigoIncluyendoInactivos(p.CodigoBarras.Trim());
-                if (ductoConCodigo != null && ductoConCodigo.Id != p.Id)
-                    throw new ArgumentException(ductoConCodigo.Activo
-                        ? "Ya existe un producto con ese código de barras: «" + ductoConCodigo.Nombre + "»."
-                        : "Ese código de barras pertenece al producto «" + ductoConCodigo.Nombre
+                var productoConCodigo = _productos.ObtenerPorCodigoIncluyendoInactivos(p.CodigoBarras.Trim());
+                if (productoConCodigo != null && productoConCodigo.Id != p.Id)
+                    throw new ArgumentException(productoConCodigo.Activo
+                        ? "Ya existe un producto con ese código de barras: «" + productoConCodigo.Nombre + "»."
+                        : "Ese código de barras pertenece al producto «" + productoConCodigo.Nombre
                           + "», que fue eliminado. Puede reactivarlo desde el alta de productos o capture otro código.");
             }
         }
@@ -172,8 +172,8 @@ namespace RenroVo.Services
         public Producto BuscarEliminadoPorCodigo(string codigoBarras)
         {
             if (string.IsNullOrWhiteSpace(codigoBarras)) return null;
-            var ductoConCodigo = _productos.ObtenerPorCodigoIncluyendoInactivos(codigoBarras.Trim());
-            return ductoConCodigo != null && !ductoConCodigo.Activo ? ductoConCodigo : null;
+            var productoConCodigo = _productos.ObtenerPorCodigoIncluyendoInactivos(codigoBarras.Trim());
+            return productoConCodigo != null && !productoConCodigo.Activo ? productoConCodigo : null;
         }
 
         public int Crear(Producto p, int? usuarioId = null)
