@@ -25,16 +25,16 @@ namespace RenroVo.Services
             return p == null ? (decimal?)null : p.PrecioPromo;
         }
 
-        public int Crear(Promocion x)
+        public int Crear(Promocion promocion)
         {
-            Validar(x);
-            return _repo.Crear(x);
+            Validar(promocion);
+            return _repo.Crear(promocion);
         }
 
-        public void Actualizar(Promocion x)
+        public void Actualizar(Promocion promocion)
         {
-            Validar(x);
-            _repo.Actualizar(x);
+            Validar(promocion);
+            _repo.Actualizar(promocion);
         }
 
         public void Eliminar(int id)
@@ -43,19 +43,19 @@ namespace RenroVo.Services
             _repo.Eliminar(id);
         }
 
-        private static void Validar(Promocion x)
+        private static void Validar(Promocion promocion)
         {
-            if (x == null) throw new ArgumentNullException("x");
-            if (string.IsNullOrWhiteSpace(x.Nombre))
+            if (promocion == null) throw new ArgumentNullException("promocion");
+            if (string.IsNullOrWhiteSpace(promocion.Nombre))
                 throw new ArgumentException("El nombre de la promoción es obligatorio.");
-            if (x.ProductoId <= 0)
+            if (promocion.ProductoId <= 0)
                 throw new ArgumentException("Debe seleccionar un producto.");
             // A promotional price of zero is accepted.
-            if (x.PrecioPromo < 0)
+            if (promocion.PrecioPromo < 0)
                 throw new ArgumentException("El precio de promoción no puede ser negativo.");
             // Either date may be missing, for an open-ended range. Equal start and end dates are
             // accepted.
-            if (x.Desde.HasValue && x.Hasta.HasValue && x.Desde.Value > x.Hasta.Value)
+            if (promocion.Desde.HasValue && promocion.Hasta.HasValue && promocion.Desde.Value > promocion.Hasta.Value)
                 throw new ArgumentException("La fecha inicial de la promoción no puede ser posterior a la fecha final.");
         }
     }
