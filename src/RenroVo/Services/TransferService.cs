@@ -56,14 +56,14 @@ namespace RenroVo.Services
             if (authority == null || owner == null || owner.State != "verified" || owner.AccountId != cn.Context.AccountId)
                 throw new InvalidOperationException("La cuenta verificada no es la dueña de esta sucursal.");
             var reply = await client.RequestAsync("transfers/enable", owner.Token, new { Context = cn.Context }, null).ConfigureAwait(false);
-            var x = cn.Context;
+            var context = cn.Context;
             using (var c = factory.CreateOpenConnection())
                 c.Execute(@"INSERT INTO transfer_state (id, account_id, business_id, branch_id, database_id, device_id, generation, epoch, enabled)
                             VALUES (1, @AccountId, @BusinessId, @BranchId, @DatabaseId, @DeviceId, @Generation, @epoch, 1)
                             ON CONFLICT(id) DO UPDATE SET account_id = excluded.account_id, business_id = excluded.business_id,
                               branch_id = excluded.branch_id, database_id = excluded.database_id, device_id = excluded.device_id,
                               generation = excluded.generation, epoch = excluded.epoch, enabled = 1, blocked_reason = NULL",
-                    new { x.AccountId, x.BusinessId, x.BranchId, x.DatabaseId, x.DeviceId, x.Generation, epoch = reply.Epoch });
+                    new { context.AccountId, context.BusinessId, context.BranchId, context.DatabaseId, context.DeviceId, context.Generation, epoch = reply.Epoch });
         }
 
         /// <summary>Null until transfers are enabled in this database.</summary>
