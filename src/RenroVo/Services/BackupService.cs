@@ -88,9 +88,9 @@ namespace RenroVo.Services
         {
             if (!File.Exists(_dbPath)) return;
             const string sql = "SELECT valor FROM configuracion WHERE clave=@k";
-            Func<SqliteConnection, string, string> Read = (k, key) =>
+            Func<SqliteConnection, string, string> Read = (conexion, key) =>
             {
-                using (var c = k.CreateCommand())
+                using (var c = conexion.CreateCommand())
                 {
                     c.CommandText = sql;
                     c.Parameters.AddWithValue("@k", key);
