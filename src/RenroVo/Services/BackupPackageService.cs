@@ -134,7 +134,7 @@ namespace RenroVo.Services
             // Restoring only into an installation without a database keeps two businesses from
             // mixing.
             if (File.Exists(Path.Combine(destination, "renrovo.db"))) throw new InvalidOperationException("Esta instalación ya tiene una base de datos. Recupera en una instalación nueva para evitar mezclar negocios.");
-            var previous = Path.GetDirectoryName(destination);
+            var parent = Path.GetDirectoryName(destination);
             var preserved = destination + ".antes-" + Guid.NewGuid().ToString("N");
             bool moved;
             // Paths are rewritten against destination because stage is moved there below; the
@@ -144,10 +144,10 @@ namespace RenroVo.Services
                 foreach (var tabla in new[] { "productos", "pendientes_detalle" })
                     foreach (var fila in c.Query("SELECT id,imagen_path FROM " + tabla + " WHERE imagen_path IS NOT NULL AND imagen_path<>\u0027\u0027").AsList())
                     {
-                        var cloud = (string)fila.imagen_path;
+                        var stored = (string)fila.imagen_path;
                         // Every stored path must pass SafePath before it is joined to destination.
-                        if (!BackupArchive.SafePath(cloud)) throw new InvalidDataException("Ruta de imagen inválida.");
-                        c.Execute("UPDATE " + tabla + " SET imagen_path=@p WHERE id=@id", new { p = Path.Combine(destination, cloud.Replace('/', Path.DirectorySeparatorChar)), id = (long)fila.id });
+                        if (!BackupArchive.SafePath(stored)) throw new InvalidDataException("Ruta de imagen inválida.");
+                        c.Execute("UPDATE " + tabla + " SET imagen_path=@p WHERE id=@id", new { p = Path.Combine(destination, stored.Replace('/', Path.DirectorySeparatorChar)), id = (long)fila.id });
                     }
                 var imgLogo = c.ExecuteScalar<string>("SELECT valor FROM configuracion WHERE clave=\u0027negocio.logo_path\u0027");
                 if (!string.IsNullOrEmpty(imgLogo))
@@ -168,7 +168,7 @@ namespace RenroVo.Services
             moved = false;
             try
             {
-                Directory.CreateDirectory(previous);
+                Directory.CreateDirectory(parent);
                 // An existing destination is moved aside, not deleted; on success it stays at the
                 // preserved path.
                 if (Directory.Exists(destination)) { Directory.Move(destination, preserved); moved = true; }
