@@ -54,8 +54,8 @@ namespace RenroVo.Services
         /// <summary>RENROVO_CLOUD_URL (a loopback address, e.g. the stub cloud) replaces the host of a service URL.</summary>
         internal static string CloudUrl(string url)
         {
-            return Uri.TryCreate(Environment.GetEnvironmentVariable("RENROVO_CLOUD_URL"), UriKind.Absolute, out var stand) && stand.IsLoopback
-                ? new Uri(stand, new Uri(url).AbsolutePath.TrimStart('/')).ToString() : url;
+            return Uri.TryCreate(Environment.GetEnvironmentVariable("RENROVO_CLOUD_URL"), UriKind.Absolute, out var standIn) && standIn.IsLoopback
+                ? new Uri(standIn, new Uri(url).AbsolutePath.TrimStart('/')).ToString() : url;
         }
 
         public string BoundAccount => Get("nube.cuenta-id");
