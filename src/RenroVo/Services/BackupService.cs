@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-
+using System.Linq;
 using Dapper;
 using System.IO;
 using System.IO.Compression;
@@ -210,7 +210,7 @@ namespace RenroVo.Services
                 .GetFiles("renrovo_*.db");
             // Files are ordered by last write time, not by the timestamp in the name, so a copied
             // or touched file can sort out of place.
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(archivos, f => f.LastWriteTime));
+            return archivos.OrderByDescending(f => f.LastWriteTime).ToList();
         }
 
         /// <summary>
