@@ -8,7 +8,6 @@ namespace RenroVo.Printing
         public const byte ESC = 0x1B;
         public const byte GS = 0x1D;
         public const byte LF = 0x0A;
-        public const byte Lf = LF;
 
         public static byte[] Init() => new byte[] { ESC, 0x40 };
         public static byte[] FontA() => new byte[] { ESC, 0x4D, 0x00 };

@@ -483,11 +483,11 @@ namespace RenroVo.UI.Forms
                 data.AddRange(EscPos.CodePage858());
                 data.AddRange(EscPos.Align(1));
                 data.AddRange(enc.GetBytes("MI CARNICERÍA"));
-                data.Add(EscPos.Lf);
+                data.Add(EscPos.LF);
                 data.AddRange(enc.GetBytes("Prueba de impresion"));
-                data.Add(EscPos.Lf);
+                data.Add(EscPos.LF);
                 data.AddRange(enc.GetBytes("Acentos: áéíóú ñ"));
-                data.Add(EscPos.Lf);
+                data.Add(EscPos.LF);
                 data.AddRange(EscPos.Feed(3));
                 data.AddRange(EscPos.Cut());
                 // Uses the current checkbox state, saved or not. The drawer command is sent after
