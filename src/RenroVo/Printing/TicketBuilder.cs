@@ -166,7 +166,7 @@ namespace RenroVo.Printing
             var buf = new List<byte>();
             void Cmd(byte[] b) { buf.AddRange(b); }
             // Each text call ends the line with a bare LF, with no CR.
-            void Texto(string s) { buf.AddRange(enc.GetBytes(s)); buf.Add((byte)'\n'); }
+            void Texto(string s) { buf.AddRange(enc.GetBytes(s)); buf.Add(EscPos.LF); }
 
             Cmd(EscPos.Init());
             Cmd(EscPos.FontA());
@@ -185,7 +185,7 @@ namespace RenroVo.Printing
                     // A GS v 0 raster starts with 1D 76 30 00, then width in bytes and height in
                     // dots, each as two little-endian bytes. Example: 30 00 64 00 means 48 bytes
                     // by 100 dots, so the total length must be 8 + 48*100 = 4808.
-                    if (raster.Length >= 8 && raster[0] == 0x1D && raster[1] == 0x76 && raster[2] == 0x30 && raster[3] == 0x00)
+                    if (raster.Length >= 8 && raster[0] == EscPos.GS && raster[1] == 0x76 && raster[2] == 0x30 && raster[3] == 0x00)
                     {
                         int wb = raster[4] + raster[5] * 256;
                         int hp = raster[6] + raster[7] * 256;
@@ -297,7 +297,7 @@ namespace RenroVo.Printing
             Encoding enc = ObtenerEncoding();
             var buf = new List<byte>();
             void Cmd(byte[] b) { buf.AddRange(b); }
-            void Texto(string s) { buf.AddRange(enc.GetBytes(s)); buf.Add((byte)'\n'); }
+            void Texto(string s) { buf.AddRange(enc.GetBytes(s)); buf.Add(EscPos.LF); }
 
             Cmd(EscPos.Init());
             Cmd(EscPos.FontA());
@@ -322,7 +322,7 @@ namespace RenroVo.Printing
                 Cmd(EscPos.CodigoBarrasEan13(e.CodigoBarras));
                 // The barcode is not text, so a bare LF ends its line. The blank Texto before it
                 // separates the barcode from the lines above.
-                buf.Add((byte)'\n');
+                buf.Add(EscPos.LF);
             }
 
             Cmd(EscPos.Align(1));
@@ -408,7 +408,7 @@ namespace RenroVo.Printing
             Encoding enc = ObtenerEncoding();
             var buf = new List<byte>();
             void Cmd(byte[] b) { buf.AddRange(b); }
-            void Texto(string s) { buf.AddRange(enc.GetBytes(s)); buf.Add((byte)'\n'); }
+            void Texto(string s) { buf.AddRange(enc.GetBytes(s)); buf.Add(EscPos.LF); }
 
             Cmd(EscPos.Init());
             // The reset restores the printer's default table, so the CP858 text needs its table.
