@@ -187,14 +187,14 @@ namespace RenroVo.Printing
                     // by 100 dots, so the total length must be 8 + 48*100 = 4808.
                     if (raster.Length >= 8 && raster[0] == EscPos.GS && raster[1] == 0x76 && raster[2] == 0x30 && raster[3] == 0x00)
                     {
-                        int wb = raster[4] + raster[5] * 256;
-                        int hp = raster[6] + raster[7] * 256;
+                        int anchoBytes = raster[4] + raster[5] * 256;
+                        int altoPuntos = raster[6] + raster[7] * 256;
                         // The width cap is 48 bytes (384 dots) on 58mm and 72 bytes (576 dots)
                         // otherwise. The largest accepted raster is 8 + 72*240 = 17288 bytes,
                         // which fits within the 18000 bytes that 24000 Base64 characters can
                         // decode to.
-                        if (wb > 0 && wb <= (d.AnchoMm == 58 ? 48 : 72) && hp > 0 && hp <= 240
-                            && raster.Length == 8 + wb * hp)
+                        if (anchoBytes > 0 && anchoBytes <= (d.AnchoMm == 58 ? 48 : 72) && altoPuntos > 0 && altoPuntos <= 240
+                            && raster.Length == 8 + anchoBytes * altoPuntos)
                         {
                             Cmd(raster);
                             Texto(""); // una línea en blanco entre el logo y el nombre
