@@ -362,17 +362,17 @@ namespace RenroVo.Printing
 
         private static int AnchoEstado(int anchoMm) { return anchoMm == 58 ? 32 : 48; }
 
-        private static List<string> EstadoLineas(EstadoCuenta e, int w)
+        private static List<string> EstadoLineas(EstadoCuenta e, int ancho)
         {
             var lines = new List<string>();
-            lines.Add(Centrar("ESTADO DE CUENTA", w));
-            lines.Add(new string('-', w));
-            AgregarEnvuelto(lines, "Cliente: " + e.ClienteNombre, w);
-            if (!string.IsNullOrWhiteSpace(e.Telefono)) AgregarEnvuelto(lines, "Tel: " + e.Telefono, w);
+            lines.Add(Centrar("ESTADO DE CUENTA", ancho));
+            lines.Add(new string('-', ancho));
+            AgregarEnvuelto(lines, "Cliente: " + e.ClienteNombre, ancho);
+            if (!string.IsNullOrWhiteSpace(e.Telefono)) AgregarEnvuelto(lines, "Tel: " + e.Telefono, ancho);
             // The date is the current clock time in 12-hour format with the culture's AM/PM
             // marker. Bytes and preview built at different moments can show different times.
             lines.Add("Fecha: " + System.DateTime.Now.ToString("dd/MM/yyyy h:mm tt"));
-            lines.Add(new string('-', w));
+            lines.Add(new string('-', ancho));
 
             // The running balance starts at zero and adds each movement's Efecto in list order, so
             // the movements must arrive in chronological order. The sign shown comes from Tipo,
@@ -389,22 +389,22 @@ namespace RenroVo.Printing
                         : "Pago" + (string.IsNullOrEmpty(m.Metodo) ? "" : " " + m.Metodo));
                 lines.Add(m.Fecha.ToString("dd/MM/yy") + " " + etiqueta);
                 lines.Add(DosColumnas("   " + (cargo ? "+" : "-") + m.Monto.ToString("N2"),
-                    "saldo " + corrido.ToString("N2"), w));
+                    "saldo " + corrido.ToString("N2"), ancho));
             }
-            lines.Add(new string('=', w));
+            lines.Add(new string('=', ancho));
             // The currency symbol is fixed here, and the movement lines carry no symbol.
-            lines.Add(DosColumnas("DEBE", "$" + e.Saldo.ToString("N2"), w));
+            lines.Add(DosColumnas("DEBE", "$" + e.Saldo.ToString("N2"), ancho));
             // The limit line appears only when a positive credit limit is set.
             if (e.LimiteCredito > 0)
                 lines.Add(DosColumnas("Limite " + e.LimiteCredito.ToString("N2"),
-                    "le queda " + e.CreditoDisponible.ToString("N2"), w));
+                    "le queda " + e.CreditoDisponible.ToString("N2"), ancho));
             return lines;
         }
 
         /// <summary>Arma el estado de cuenta en bytes ESC/POS listos para la térmica.</summary>
         public static byte[] BuildEstadoCuentaBytes(EstadoCuenta e, string negocio, int anchoMm)
         {
-            int w = AnchoEstado(anchoMm);
+            int ancho = AnchoEstado(anchoMm);
             Encoding enc = ObtenerEncoding();
             var buf = new List<byte>();
             void Cmd(byte[] b) { buf.AddRange(b); }
@@ -415,9 +415,9 @@ namespace RenroVo.Printing
             Cmd(EscPos.CodePage858());
             Cmd(EscPos.Align(1));
             if (!string.IsNullOrWhiteSpace(negocio))
-                foreach (var l in Envolver(negocio, w)) Texto(l);
+                foreach (var l in Envolver(negocio, ancho)) Texto(l);
             Cmd(EscPos.Align(0));
-            foreach (var l in EstadoLineas(e, w)) Texto(l);
+            foreach (var l in EstadoLineas(e, ancho)) Texto(l);
             Cmd(EscPos.Feed(3));
             Cmd(EscPos.Cut());
             return buf.ToArray();
@@ -426,11 +426,11 @@ namespace RenroVo.Printing
         /// <summary>Texto plano del estado de cuenta para la vista previa.</summary>
         public static string BuildEstadoCuentaPreview(EstadoCuenta e, string negocio, int anchoMm)
         {
-            int w = AnchoEstado(anchoMm);
+            int ancho = AnchoEstado(anchoMm);
             var sb = new StringBuilder();
             if (!string.IsNullOrWhiteSpace(negocio))
-                foreach (var l in Envolver(negocio, w)) sb.AppendLine(Centrar(l, w));
-            foreach (var l in EstadoLineas(e, w)) sb.AppendLine(l);
+                foreach (var l in Envolver(negocio, ancho)) sb.AppendLine(Centrar(l, ancho));
+            foreach (var l in EstadoLineas(e, ancho)) sb.AppendLine(l);
             return sb.ToString();
         }
     }
