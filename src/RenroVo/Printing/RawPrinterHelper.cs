@@ -88,8 +88,8 @@ namespace RenroVo.Printing
 
                 if (!StartDocPrinter(hPrinter, 1, di))
                 {
-                    int code2 = Marshal.GetLastWin32Error();
-                    throw new InvalidOperationException(MensajeError(nombreImpresora, code2));
+                    int code = Marshal.GetLastWin32Error();
+                    throw new InvalidOperationException(MensajeError(nombreImpresora, code));
                 }
 
                 // The nested finally blocks close in reverse order: EndPagePrinter, then
