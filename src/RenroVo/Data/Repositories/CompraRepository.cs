@@ -17,7 +17,7 @@ namespace RenroVo.Data.Repositories
         /// <summary>
         /// Writes the header, its lines, the stock changes and the inventory movements in one
         /// transaction. If any step throws, the transaction is disposed without commit and nothing
-        /// is kept. The stored total is compкомпра.Total as given; it is never recomputed from the
+        /// is kept. The stored total is compra.Total as given; it is never recomputed from the
         /// lines.
         /// </summary>
         public Compra Registrar(Compra compra, bool actualizarCosto)
