@@ -66,25 +66,25 @@ namespace RenroVo.Data.Repositories
         /// <summary>
         /// Returns the new row id. Activo is stored as 1 or 0.
         /// </summary>
-        public int Crear(Cliente x)
+        public int Crear(Cliente cliente)
         {
             using (var cn = Open())
                 return cn.ExecuteScalar<int>(
                     "INSERT INTO clientes (nombre, telefono, correo, notas, limite_credito, activo) " +
                     "VALUES (@Nombre, @Telefono, @Correo, @Notas, @LimiteCredito, @Activo); " +
                     "SELECT last_insert_rowid();",
-                    new { x.Nombre, x.Telefono, x.Correo, x.Notas, x.LimiteCredito,
-                          Activo = x.Activo ? 1 : 0 });
+                    new { cliente.Nombre, cliente.Telefono, cliente.Correo, cliente.Notas, cliente.LimiteCredito,
+                          Activo = cliente.Activo ? 1 : 0 });
         }
 
-        public void Actualizar(Cliente x)
+        public void Actualizar(Cliente cliente)
         {
             using (var cn = Open())
                 cn.Execute(
                     "UPDATE clientes SET nombre = @Nombre, telefono = @Telefono, correo = @Correo, " +
                     "notas = @Notas, limite_credito = @LimiteCredito, activo = @Activo WHERE id = @Id",
-                    new { x.Nombre, x.Telefono, x.Correo, x.Notas, x.LimiteCredito,
-                          Activo = x.Activo ? 1 : 0, x.Id });
+                    new { cliente.Nombre, cliente.Telefono, cliente.Correo, cliente.Notas, cliente.LimiteCredito,
+                          Activo = cliente.Activo ? 1 : 0, cliente.Id });
         }
 
         public void Eliminar(int id)

@@ -41,21 +41,21 @@ namespace RenroVo.Data.Repositories
                     "ORDER BY pr.id DESC LIMIT 1", new { productoId, ahora });
         }
 
-        public int Crear(Promocion x)
+        public int Crear(Promocion promocion)
         {
             using (var c = Open())
                 return c.ExecuteScalar<int>(
                     "INSERT INTO promociones (nombre, producto_id, precio_promo, activa, desde, hasta) " +
                     "VALUES (@Nombre, @ProductoId, @PrecioPromo, @Activa, @Desde, @Hasta); SELECT last_insert_rowid();",
-                    new { x.Nombre, x.ProductoId, x.PrecioPromo, Activa = x.Activa ? 1 : 0, x.Desde, x.Hasta });
+                    new { promocion.Nombre, promocion.ProductoId, promocion.PrecioPromo, Activa = promocion.Activa ? 1 : 0, promocion.Desde, promocion.Hasta });
         }
 
-        public void Actualizar(Promocion x)
+        public void Actualizar(Promocion promocion)
         {
             using (var c = Open())
                 c.Execute("UPDATE promociones SET nombre = @Nombre, producto_id = @ProductoId, precio_promo = @PrecioPromo, " +
                           "activa = @Activa, desde = @Desde, hasta = @Hasta WHERE id = @Id",
-                          new { x.Nombre, x.ProductoId, x.PrecioPromo, Activa = x.Activa ? 1 : 0, x.Desde, x.Hasta, x.Id });
+                          new { promocion.Nombre, promocion.ProductoId, promocion.PrecioPromo, Activa = promocion.Activa ? 1 : 0, promocion.Desde, promocion.Hasta, promocion.Id });
         }
 
         /// <summary>
