@@ -43,11 +43,11 @@ namespace RenroVo.Data.Repositories
                 var ahora = DateTime.Now;
 
                 // --- Origen: comprobar y bajar la existencia ---
-                var infoOrigen = cn.ExecuteScalar<string>(
+                var nombreOrigen = cn.ExecuteScalar<string>(
                     "SELECT nombre FROM productos WHERE id = @id AND activo = 1",
                     new { id = d.ProductoOrigenId }, tx);
                 // A null name means no row: the product is missing or inactive.
-                if (infoOrigen == null)
+                if (nombreOrigen == null)
                     throw new InvalidOperationException("La pieza de origen ya no existe o fue dada de baja.");
 
                 // Read inside the transaction because the new stock is written as an absolute
@@ -63,7 +63,7 @@ namespace RenroVo.Data.Repositories
                 // Example: stock 10 and cutting 12 is refused; cutting 10 leaves 0.
                 if (existenciaOrigen < d.CantidadOrigen)
                     throw new InvalidOperationException(
-                        "No hay suficiente «" + infoOrigen + "»: hay " + existenciaOrigen +
+                        "No hay suficiente «" + nombreOrigen + "»: hay " + existenciaOrigen +
                         " y se intentan despiezar " + d.CantidadOrigen + ".");
 
                 // --- Comprobar cada corte y leer su precio de venta vigente ---
@@ -105,7 +105,7 @@ namespace RenroVo.Data.Repositories
                 DespieceCosteo.Repartir(d.Salidas, d.CostoOrigen);
 
                 // Set before the insert, which reads ProductoOrigen from d.
-                d.ProductoOrigen = infoOrigen;
+                d.ProductoOrigen = nombreOrigen;
                 d.Fecha = ahora;
 
                 // last_insert_rowid() in the same command returns this row's id; it keys the cuts
