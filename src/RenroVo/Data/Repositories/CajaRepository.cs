@@ -224,8 +224,8 @@ namespace RenroVo.Data.Repositories
 
                 // The totals are read in the same transaction as the ownership check, so the cut
                 // stores figures consistent with the session it closes.
-                ResumenCorte r = CalcularResumen(cn, tx, cajaSesionId);
-                decimal esperado = r.EfectivoEsperado;
+                ResumenCorte resumen = CalcularResumen(cn, tx, cajaSesionId);
+                decimal esperado = resumen.EfectivoEsperado;
                 // Positive means more cash was counted than expected, negative means less.
                 // Example: expected 1,500.00, counted 1,480.00 gives -20.00.
                 decimal diferencia = efectivoReal - esperado;
@@ -253,10 +253,10 @@ namespace RenroVo.Data.Repositories
                     {
                         cajaSesionId,
                         ahora,
-                        r.TotalVentas,
-                        r.TotalEfectivo,
-                        r.TotalTarjeta,
-                        r.TotalTransferencia,
+                        resumen.TotalVentas,
+                        resumen.TotalEfectivo,
+                        resumen.TotalTarjeta,
+                        resumen.TotalTransferencia,
                         esperado,
                         efectivoReal,
                         diferencia,
@@ -272,17 +272,17 @@ namespace RenroVo.Data.Repositories
                     Id = corteId,
                     CajaSesionId = cajaSesionId,
                     Fecha = ahora,
-                    TotalVentas = r.TotalVentas,
-                    TotalEfectivo = r.TotalEfectivo,
-                    TotalTarjeta = r.TotalTarjeta,
-                    TotalTransferencia = r.TotalTransferencia,
+                    TotalVentas = resumen.TotalVentas,
+                    TotalEfectivo = resumen.TotalEfectivo,
+                    TotalTarjeta = resumen.TotalTarjeta,
+                    TotalTransferencia = resumen.TotalTransferencia,
                     EfectivoEsperado = esperado,
                     EfectivoReal = efectivoReal,
                     Diferencia = diferencia,
                     UsuarioId = usuarioId,
-                    UsuarioNombre = r.CajeroNombre,
-                    MontoInicial = r.MontoInicial,
-                    FechaApertura = r.FechaApertura
+                    UsuarioNombre = resumen.CajeroNombre,
+                    MontoInicial = resumen.MontoInicial,
+                    FechaApertura = resumen.FechaApertura
                 };
             }
         }

@@ -432,19 +432,19 @@ namespace RenroVo.Data.Repositories
         {
             using (var cn = Open())
             {
-                var r = new ResumenNegocio { Desde = desde, Hasta = hasta };
+                var resumen = new ResumenNegocio { Desde = desde, Hasta = hasta };
                 var ventas = VentasCompletadas(cn, desde, hasta);
                 var detalles = DetallesCompletados(cn, desde, hasta);
 
-                r.NumeroVentas = ventas.Count;
-                r.TotalVendido = ventas.Sum(v => v.Total);
+                resumen.NumeroVentas = ventas.Count;
+                resumen.TotalVendido = ventas.Sum(v => v.Total);
                 // Example: three sales totalling 450 give an average ticket of 150. With no sales
                 // it is 0 instead of dividing by zero.
-                r.TicketPromedio = r.NumeroVentas > 0 ? r.TotalVendido / r.NumeroVentas : 0;
+                resumen.TicketPromedio = resumen.NumeroVentas > 0 ? resumen.TotalVendido / resumen.NumeroVentas : 0;
 
-                r.UtilidadEstimada = UtilidadTotal(detalles);
+                resumen.UtilidadEstimada = UtilidadTotal(detalles);
                 // Sólo se calcula cuando hubo ventas: es la misma utilidad que apunta el reporte.
-                r.MargenPorcentaje = r.TotalVendido > 0 ? r.UtilidadEstimada / r.TotalVendido * 100m : 0;
+                resumen.MargenPorcentaje = resumen.TotalVendido > 0 ? resumen.UtilidadEstimada / resumen.TotalVendido * 100m : 0;
 
                 // The star product is ranked by amount, while MasVendidos below is ranked by
                 // quantity. Free-text lines are grouped by their description under ProductoId 0.
@@ -455,28 +455,28 @@ namespace RenroVo.Data.Repositories
                     .FirstOrDefault();
                 if (estrella != null)
                 {
-                    r.ProductoEstrella = estrella.Nombre;
-                    r.ProductoEstrellaCantidad = estrella.Cantidad;
-                    r.ProductoEstrellaImporte = estrella.Importe;
+                    resumen.ProductoEstrella = estrella.Nombre;
+                    resumen.ProductoEstrellaCantidad = estrella.Cantidad;
+                    resumen.ProductoEstrellaImporte = estrella.Importe;
                 }
 
                 // PorDiaSemana is indexed by DayOfWeek, so all seven days are added before any
                 // sale is counted.
                 for (int i = 0; i < 7; i++)
-                    r.PorDiaSemana.Add(new VentaPorDiaSemana { DiaSemana = i, Nombre = NombresDia[i] });
+                    resumen.PorDiaSemana.Add(new VentaPorDiaSemana { DiaSemana = i, Nombre = NombresDia[i] });
                 foreach (var v in ventas)
                 {
                     int idx = (int)v.Fecha.DayOfWeek;
-                    r.PorDiaSemana[idx].NumeroVentas++;
-                    r.PorDiaSemana[idx].Total += v.Total;
+                    resumen.PorDiaSemana[idx].NumeroVentas++;
+                    resumen.PorDiaSemana[idx].Total += v.Total;
                 }
                 // The strict comparison keeps the earlier day on a tie, starting from Sunday. With
                 // no sales, MejorDiaNombre is never set.
-                foreach (var dia in r.PorDiaSemana)
-                    if (dia.Total > r.MejorDiaTotal)
+                foreach (var dia in resumen.PorDiaSemana)
+                    if (dia.Total > resumen.MejorDiaTotal)
                     {
-                        r.MejorDiaTotal = dia.Total;
-                        r.MejorDiaNombre = dia.Nombre;
+                        resumen.MejorDiaTotal = dia.Total;
+                        resumen.MejorDiaNombre = dia.Nombre;
                     }
 
                 // Mes actual completo contra el anterior completo.
@@ -485,17 +485,17 @@ namespace RenroVo.Data.Repositories
                 var inicioAnterior = inicioMes.AddMonths(-1);
                 var finAnterior = inicioMes.AddTicks(-1);
 
-                r.MesActualNombre = NombreMes(inicioMes);
-                r.MesAnteriorNombre = NombreMes(inicioAnterior);
-                r.MesActualTotal = TotalRango(cn, inicioMes, finMes);
-                r.MesAnteriorTotal = TotalRango(cn, inicioAnterior, finAnterior);
+                resumen.MesActualNombre = NombreMes(inicioMes);
+                resumen.MesAnteriorNombre = NombreMes(inicioAnterior);
+                resumen.MesActualTotal = TotalRango(cn, inicioMes, finMes);
+                resumen.MesAnteriorTotal = TotalRango(cn, inicioAnterior, finAnterior);
                 // 12,000 against 10,000 gives 20. With no previous month, any current sales count
                 // as 100 and none as 0.
-                r.VariacionPorcentaje = r.MesAnteriorTotal > 0
-                    ? (r.MesActualTotal - r.MesAnteriorTotal) / r.MesAnteriorTotal * 100m
-                    : (r.MesActualTotal > 0 ? 100m : 0m);
+                resumen.VariacionPorcentaje = resumen.MesAnteriorTotal > 0
+                    ? (resumen.MesActualTotal - resumen.MesAnteriorTotal) / resumen.MesAnteriorTotal * 100m
+                    : (resumen.MesActualTotal > 0 ? 100m : 0m);
 
-                return r;
+                return resumen;
             }
         }
 
