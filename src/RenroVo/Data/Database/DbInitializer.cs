@@ -360,9 +360,9 @@ END;
             }
         }
 
-        private static void EjecutarOnline(IDbConnection c, IDbTransaction tx, string sql)
+        private static void EjecutarOnline(IDbConnection conn, IDbTransaction tx, string sql)
         {
-            using(var cmd=c.CreateCommand())
+            using(var cmd=conn.CreateCommand())
             {
                 cmd.Transaction=tx;
                 cmd.CommandText=sql;

@@ -149,9 +149,9 @@ namespace RenroVo.Data.Repositories
                 + "LEFT JOIN usuarios u ON u.id = co.usuario_id "
                 + "WHERE co.fecha BETWEEN @desde AND @hasta " + filtro
                 + "ORDER BY co.id DESC";
-            using (IDbConnection c = Open())
+            using (IDbConnection connection = Open())
             {
-                return c.Query<Compra>(
+                return connection.Query<Compra>(
                     sql, new { desde, hasta, proveedorId }).AsList();
             }
         }

@@ -29,14 +29,14 @@ namespace RenroVo.Data.Repositories
         public void RestablecerAlPuntoInicial()
         {
             using (var cn = Open())
-            using (var t = cn.BeginTransaction())
+            using (var tx = cn.BeginTransaction())
             {
                 // La configuración no se borra; solo se regresa el consecutivo de folios.
                 foreach (var tabla in TablasDatos)
-                    cn.Execute("DELETE FROM " + tabla, transaction: t);
+                    cn.Execute("DELETE FROM " + tabla, transaction: tx);
                 // The next folio starts again at 1.
-                cn.Execute("UPDATE configuracion SET valor = '1' WHERE clave = 'folio.consecutivo'", transaction: t);
-                t.Commit();
+                cn.Execute("UPDATE configuracion SET valor = '1' WHERE clave = 'folio.consecutivo'", transaction: tx);
+                tx.Commit();
             }
             // SQLite does not allow VACUUM inside a transaction, so it runs after the commit on a
             // new connection to shrink the file.
