@@ -324,7 +324,7 @@ END;
             if (_dapperConfigured) return;
             // Convención de nombres: columnas snake_case <-> propiedades PascalCase
             // (movimiento_id <-> MovimientoId). Igual para escribir y para leer.
-            Dapper.DefaultTypeMap.MatchNamesWithUnderscores = true;
+            DefaultTypeMap.MatchNamesWithUnderscores = true;
             _dapperConfigured = true;
         }
 

@@ -31,7 +31,7 @@ namespace RenroVo.Data.Repositories
                     "SELECT " + Campos + " FROM clientes WHERE activo = 1 ORDER BY nombre").AsList();
 
                 // El saldo se calcula de los movimientos y se adjunta a cada cliente.
-                var saldos = new System.Collections.Generic.Dictionary<int, decimal>();
+                var saldos = new Dictionary<int, decimal>();
                 foreach (CuentaMovimiento m in cn.Query<CuentaMovimiento>(
                     "SELECT cliente_id, tipo, monto FROM cuenta_movimientos"))
                 {
@@ -42,7 +42,7 @@ namespace RenroVo.Data.Repositories
                     saldos[m.ClienteId] = actual + m.Efecto;
                 }
 
-                var resultado = new System.Collections.Generic.List<Cliente>();
+                var resultado = new List<Cliente>();
                 foreach (Cliente c in clientes)
                 {
                     decimal s;

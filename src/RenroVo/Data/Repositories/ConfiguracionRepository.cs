@@ -64,7 +64,7 @@ namespace RenroVo.Data.Repositories
             using (IDbConnection connection = Open())
             using (IDbTransaction tx = connection.BeginTransaction())
             {
-                foreach (System.Collections.Generic.KeyValuePair<string, string> par in valores)
+                foreach (KeyValuePair<string, string> par in valores)
                 {
                     connection.Execute(
                         "INSERT INTO configuracion (clave, valor) VALUES (@clave, @valor) "

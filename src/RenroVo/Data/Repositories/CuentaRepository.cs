@@ -175,7 +175,7 @@ namespace RenroVo.Data.Repositories
                 }
 
                 DateTime ahora = DateTime.Now;
-                string metodoTexto = CuentaRepository.TextoMetodo(metodo);
+                string metodoTexto = TextoMetodo(metodo);
 
                 // Un abono en efectivo entra en caja como cualquier otro ingreso.
                 if (metodo == MetodoPago.Efectivo)

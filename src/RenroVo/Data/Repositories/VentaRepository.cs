@@ -502,7 +502,7 @@ namespace RenroVo.Data.Repositories
         /// <summary>
         /// The totals are summed in memory, so a range with no sales gives 0.
         /// </summary>
-        private static decimal TotalRango(System.Data.IDbConnection c, DateTime desde, DateTime hasta)
+        private static decimal TotalRango(IDbConnection c, DateTime desde, DateTime hasta)
         {
             return c.Query<decimal>(
                 "SELECT total FROM ventas WHERE fecha BETWEEN @desde AND @hasta AND estado = 'completada'",
@@ -580,7 +580,7 @@ namespace RenroVo.Data.Repositories
         }
 
         // Ventas del rango con el nombre del usuario que las hizo (lo usan el reporte y el resumen).
-        private static List<VentaResumen> VentasCompletadas(System.Data.IDbConnection c, DateTime desde, DateTime hasta)
+        private static List<VentaResumen> VentasCompletadas(IDbConnection c, DateTime desde, DateTime hasta)
         {
             return c.Query<VentaResumen>(
                 @"SELECT v.id, v.folio, v.fecha, v.usuario_id, u.nombre AS UsuarioNombre,
@@ -595,7 +595,7 @@ namespace RenroVo.Data.Repositories
 
         // Las partidas de las ventas completadas del rango, con lo que hace falta para la utilidad
         // estimada y el uso por producto.
-        private static List<DetalleReporteFila> DetallesCompletados(System.Data.IDbConnection c, DateTime desde, DateTime hasta)
+        private static List<DetalleReporteFila> DetallesCompletados(IDbConnection c, DateTime desde, DateTime hasta)
         {
             return c.Query<DetalleReporteFila>(
                 @"SELECT dv.venta_id,
