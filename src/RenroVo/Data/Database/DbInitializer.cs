@@ -72,8 +72,7 @@ namespace RenroVo.Data.Database
                 // The schema script runs before the migrations. On a new file user_version is 0,
                 // so every step runs, and AgregarColumnaSiFalta skips the columns the schema
                 // already created.
-                var schema = LeerSchema();
-                Ejecutar(conn, schema);
+                Ejecutar(conn, LeerSchema());
 
                 AplicarMigraciones(conn);
                 // The product-code indexes and triggers are created in their own transaction,
