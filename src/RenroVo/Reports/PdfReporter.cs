@@ -21,7 +21,7 @@ namespace RenroVo.Reports
         public static void GenerarReporteVentas(ReporteVentas rep, string negocioNombre, string monedaSimbolo, string rutaArchivo)
         {
             // A null or empty symbol falls back to "$".
-            string m = string.IsNullOrEmpty(monedaSimbolo) ? "$" : monedaSimbolo;
+            string moneda = string.IsNullOrEmpty(monedaSimbolo) ? "$" : monedaSimbolo;
 
             PdfDocument doc = new PdfDocument();
             doc.Info.Title = "Reporte de ventas";
@@ -83,12 +83,12 @@ namespace RenroVo.Reports
             linea("Número de ventas:", rep.NumeroVentas.ToString());
             // Unlike the CSV, "N2" uses the current culture, including its thousands and decimal
             // separators.
-            linea("Total vendido:", m + rep.TotalVendido.ToString("N2"));
-            linea("Total descuentos:", m + rep.TotalDescuentos.ToString("N2"));
-            linea("Efectivo:", m + rep.TotalEfectivo.ToString("N2"));
-            linea("Tarjeta:", m + rep.TotalTarjeta.ToString("N2"));
-            linea("Transferencia:", m + rep.TotalTransferencia.ToString("N2"));
-            linea("Utilidad estimada:", m + rep.UtilidadEstimada.ToString("N2"));
+            linea("Total vendido:", moneda + rep.TotalVendido.ToString("N2"));
+            linea("Total descuentos:", moneda + rep.TotalDescuentos.ToString("N2"));
+            linea("Efectivo:", moneda + rep.TotalEfectivo.ToString("N2"));
+            linea("Tarjeta:", moneda + rep.TotalTarjeta.ToString("N2"));
+            linea("Transferencia:", moneda + rep.TotalTransferencia.ToString("N2"));
+            linea("Utilidad estimada:", moneda + rep.UtilidadEstimada.ToString("N2"));
             y += 10;
 
             // Tabla de ventas
@@ -111,8 +111,8 @@ namespace RenroVo.Reports
                     v.Folio,
                     v.Fecha.ToString("dd/MM/yyyy HH:mm"),
                     v.UsuarioNombre,
-                    m + v.Descuento.ToString("N2"),
-                    m + v.Total.ToString("N2")
+                    moneda + v.Descuento.ToString("N2"),
+                    moneda + v.Total.ToString("N2")
                 };
                 DibujarFila(gfx, celdas, anchos, ancho, ref y, fNormal, false);
 
@@ -156,7 +156,7 @@ namespace RenroVo.Reports
                 foreach (ProductoVendido p in rep.MasVendidos)
                 {
                     if (!cabe(14)) { nuevaPagina(); DibujarFila(gfx, c2, an2, ancho, ref y, fNegrita, true); }
-                    string[] celdas = { p.Nombre, p.CantidadVendida.ToString("0.###"), m + p.ImporteTotal.ToString("N2"), m + p.UtilidadEstimada.ToString("N2") };
+                    string[] celdas = { p.Nombre, p.CantidadVendida.ToString("0.###"), moneda + p.ImporteTotal.ToString("N2"), moneda + p.UtilidadEstimada.ToString("N2") };
                     DibujarFila(gfx, celdas, an2, ancho, ref y, fNormal, false);
                 }
             }
