@@ -150,14 +150,14 @@ namespace RenroVo.Reports
                 gfx.DrawString("Productos más vendidos", fSub, XBrushes.Black,
                     new XRect(Margen, y, ancho, 16), XStringFormats.TopLeft);
                 y += 18;
-                double[] an2 = { 0.50, 0.18, 0.16, 0.16 };
-                string[] c2 = { "Producto", "Cantidad", "Importe", "Utilidad" };
-                DibujarFila(gfx, c2, an2, ancho, ref y, fNegrita, true);
+                double[] anchosVendidos = { 0.50, 0.18, 0.16, 0.16 };
+                string[] colsVendidos = { "Producto", "Cantidad", "Importe", "Utilidad" };
+                DibujarFila(gfx, colsVendidos, anchosVendidos, ancho, ref y, fNegrita, true);
                 foreach (ProductoVendido p in rep.MasVendidos)
                 {
-                    if (!cabe(14)) { nuevaPagina(); DibujarFila(gfx, c2, an2, ancho, ref y, fNegrita, true); }
+                    if (!cabe(14)) { nuevaPagina(); DibujarFila(gfx, colsVendidos, anchosVendidos, ancho, ref y, fNegrita, true); }
                     string[] celdas = { p.Nombre, p.CantidadVendida.ToString("0.###"), moneda + p.ImporteTotal.ToString("N2"), moneda + p.UtilidadEstimada.ToString("N2") };
-                    DibujarFila(gfx, celdas, an2, ancho, ref y, fNormal, false);
+                    DibujarFila(gfx, celdas, anchosVendidos, ancho, ref y, fNormal, false);
                 }
             }
 
