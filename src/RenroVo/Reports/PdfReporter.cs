@@ -232,7 +232,7 @@ namespace RenroVo.Reports
         }
 
         /// <summary>Dibuja una fila de tabla con anchos relativos. Avanza 'y'.</summary>
-        private static void DibujarFila(XGraphics gfx, string[] celdas, double[] cols, double ancho, ref double y, XFont fuente, bool encabezado)
+        private static void DibujarFila(XGraphics gfx, string[] celdas, double[] anchos, double ancho, ref double y, XFont fuente, bool encabezado)
         {
             double x = Margen;
             // The row height of 14 matches the cabe(14) checks made by callers before each row.
@@ -242,14 +242,14 @@ namespace RenroVo.Reports
                 gfx.DrawRectangle(XBrushes.LightGray, Margen, y, ancho, altoFila);
             }
             // Any extra cells or extra widths are ignored.
-            for (int i = 0; i < celdas.Length && i < cols.Length; i++)
+            for (int i = 0; i < celdas.Length && i < anchos.Length; i++)
             {
-                double w = ancho * cols[i];
+                double anchoCelda = ancho * anchos[i];
                 // The first column is left-aligned and the rest are right-aligned; each cell has 2
                 // pt of padding on each side.
                 XStringFormat fmt = (i == 0) ? XStringFormats.CenterLeft : XStringFormats.CenterRight;
-                gfx.DrawString(celdas[i] ?? "", fuente, XBrushes.Black, new XRect(x + 2, y, w - 4, altoFila), fmt);
-                x += w;
+                gfx.DrawString(celdas[i] ?? "", fuente, XBrushes.Black, new XRect(x + 2, y, anchoCelda - 4, altoFila), fmt);
+                x += anchoCelda;
             }
             y += altoFila;
         }
