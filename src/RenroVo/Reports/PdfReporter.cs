@@ -71,13 +71,13 @@ namespace RenroVo.Reports
             y += 22;
 
             // Resumen totales
-            Action<string, string> linea = delegate(string etq, string val)
+            Action<string, string> linea = delegate(string etiqueta, string valor)
             {
                 if (!cabe(14)) nuevaPagina();
                 // The label is limited to the left 60% of the width; the value is right-aligned to
                 // the right margin.
-                gfx.DrawString(etq, fNormal, XBrushes.Black, new XRect(Margen, y, ancho * 0.6, 14), XStringFormats.TopLeft);
-                gfx.DrawString(val, fNegrita, XBrushes.Black, new XRect(Margen, y, ancho, 14), XStringFormats.TopRight);
+                gfx.DrawString(etiqueta, fNormal, XBrushes.Black, new XRect(Margen, y, ancho * 0.6, 14), XStringFormats.TopLeft);
+                gfx.DrawString(valor, fNegrita, XBrushes.Black, new XRect(Margen, y, ancho, 14), XStringFormats.TopRight);
                 y += 15;
             };
             linea("Número de ventas:", rep.NumeroVentas.ToString());
