@@ -119,7 +119,7 @@ namespace RenroVo.Reports
                 // Conceptos de la venta (ticket); si no caben, siguen en una página
                 // nueva con un renglón que indica el ticket que continúa.
                 // The lines are all measured first: a page break disposes the gfx they measure with.
-                foreach (string linePart in new List<string>(EnvolverConceptos(gfx,
+                foreach (string renglon in new List<string>(EnvolverConceptos(gfx,
                     string.IsNullOrEmpty(v.Conceptos) ? "Sin conceptos registrados" : v.Conceptos,
                     fNormal, ancho - 16)))
                 {
@@ -134,7 +134,7 @@ namespace RenroVo.Reports
                     }
                     // x = 48 indents 8 pt past the margin; the width ancho - 16 must match the
                     // width given to EnvolverConceptos, otherwise the wrapped lines overflow.
-                    gfx.DrawString(linePart, fNormal, XBrushes.Black,
+                    gfx.DrawString(renglon, fNormal, XBrushes.Black,
                         new XRect(48, y, ancho - 16, 14), XStringFormats.TopLeft);
                     y += 14;
                 }
