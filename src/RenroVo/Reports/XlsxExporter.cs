@@ -20,37 +20,37 @@ namespace RenroVo.Reports
 
         public static void ExportarReporteVentas(ReporteVentas rep, string moneda, string ruta)
         {
-            var h = new SheetData();
-            Fila(h, T("Reporte de ventas", Negrita));
-            Fila(h, T("Desde"), F(rep.Desde));
-            Fila(h, T("Hasta"), F(rep.Hasta));
-            Fila(h);
-            Fila(h, T("Número de ventas"), N(rep.NumeroVentas));
-            Fila(h, T("Total vendido"), N(rep.TotalVendido, Moneda));
-            Fila(h, T("Total descuentos"), N(rep.TotalDescuentos, Moneda));
-            Fila(h, T("Efectivo"), N(rep.TotalEfectivo, Moneda));
-            Fila(h, T("Tarjeta"), N(rep.TotalTarjeta, Moneda));
-            Fila(h, T("Transferencia"), N(rep.TotalTransferencia, Moneda));
-            Fila(h, T("Utilidad estimada"), N(rep.UtilidadEstimada, Moneda));
-            Fila(h);
-            Encabezado(h, "Folio", "Fecha", "Cajero", "Conceptos (cantidad x descripción; precio unitario = importe de línea)", "Descuento", "Total", "Estado");
+            var datos = new SheetData();
+            Fila(datos, T("Reporte de ventas", Negrita));
+            Fila(datos, T("Desde"), F(rep.Desde));
+            Fila(datos, T("Hasta"), F(rep.Hasta));
+            Fila(datos);
+            Fila(datos, T("Número de ventas"), N(rep.NumeroVentas));
+            Fila(datos, T("Total vendido"), N(rep.TotalVendido, Moneda));
+            Fila(datos, T("Total descuentos"), N(rep.TotalDescuentos, Moneda));
+            Fila(datos, T("Efectivo"), N(rep.TotalEfectivo, Moneda));
+            Fila(datos, T("Tarjeta"), N(rep.TotalTarjeta, Moneda));
+            Fila(datos, T("Transferencia"), N(rep.TotalTransferencia, Moneda));
+            Fila(datos, T("Utilidad estimada"), N(rep.UtilidadEstimada, Moneda));
+            Fila(datos);
+            Encabezado(datos, "Folio", "Fecha", "Cajero", "Conceptos (cantidad x descripción; precio unitario = importe de línea)", "Descuento", "Total", "Estado");
             foreach (VentaResumen v in rep.Ventas)
-                Fila(h, T(v.Folio), F(v.Fecha), T(v.UsuarioNombre), T(v.Conceptos), N(v.Descuento, Moneda), N(v.Total, Moneda), T(v.Estado));
-            Fila(h);
-            Fila(h, T("Productos más vendidos", Negrita));
-            Encabezado(h, "Producto", "Cantidad", "Importe", "Utilidad estimada");
+                Fila(datos, T(v.Folio), F(v.Fecha), T(v.UsuarioNombre), T(v.Conceptos), N(v.Descuento, Moneda), N(v.Total, Moneda), T(v.Estado));
+            Fila(datos);
+            Fila(datos, T("Productos más vendidos", Negrita));
+            Encabezado(datos, "Producto", "Cantidad", "Importe", "Utilidad estimada");
             foreach (ProductoVendido p in rep.MasVendidos)
-                Fila(h, T(p.Nombre), N(p.CantidadVendida), N(p.ImporteTotal, Moneda), N(p.UtilidadEstimada, Moneda));
-            Guardar(ruta, "Ventas", h, moneda);
+                Fila(datos, T(p.Nombre), N(p.CantidadVendida), N(p.ImporteTotal, Moneda), N(p.UtilidadEstimada, Moneda));
+            Guardar(ruta, "Ventas", datos, moneda);
         }
 
         public static void ExportarInventario(List<Producto> productos, string negocio, string moneda, string ruta)
         {
             if (productos == null) productos = new List<Producto>();
-            var h = new SheetData();
-            Fila(h, T(string.IsNullOrEmpty(negocio) ? "Inventario" : "Inventario - " + negocio, Negrita));
-            Fila(h);
-            Encabezado(h, "Código de barras", "Clave", "Nombre", "Categoría", "Unidad", "Existencia", "Stock mínimo", "Costo", "Precio venta", "Precio mayoreo", "Valor inventario", "Activo");
+            var datos = new SheetData();
+            Fila(datos, T(string.IsNullOrEmpty(negocio) ? "Inventario" : "Inventario - " + negocio, Negrita));
+            Fila(datos);
+            Encabezado(datos, "Código de barras", "Clave", "Nombre", "Categoría", "Unidad", "Existencia", "Stock mínimo", "Costo", "Precio venta", "Precio mayoreo", "Valor inventario", "Activo");
             decimal totalExistencias = 0m, totalValor = 0m;
             foreach (Producto p in productos)
             {
@@ -58,13 +58,13 @@ namespace RenroVo.Reports
                 decimal valor = p.Existencia * p.Costo;
                 totalExistencias += p.Existencia;
                 totalValor += valor;
-                Fila(h, T(p.CodigoBarras), T(p.Clave), T(p.Nombre), T(p.CategoriaNombre), T(p.Unidad),
+                Fila(datos, T(p.CodigoBarras), T(p.Clave), T(p.Nombre), T(p.CategoriaNombre), T(p.Unidad),
                     N(p.Existencia), N(p.StockMinimo), N(p.Costo, Moneda), N(p.PrecioVenta, Moneda),
                     p.PrecioMayoreo.HasValue ? N(p.PrecioMayoreo.Value, Moneda) : null,
                     N(valor, Moneda), T(p.Activo ? "Sí" : "No"));
             }
-            Fila(h, T("TOTALES", Negrita), null, null, null, null, N(totalExistencias), null, null, null, null, N(totalValor, Moneda), null);
-            Guardar(ruta, "Inventario", h, moneda);
+            Fila(datos, T("TOTALES", Negrita), null, null, null, null, N(totalExistencias), null, null, null, null, N(totalValor, Moneda), null);
+            Guardar(ruta, "Inventario", datos, moneda);
         }
 
         private static void Guardar(string ruta, string nombreHoja, SheetData datos, string moneda)
