@@ -149,9 +149,9 @@ namespace RenroVo.Reports
                 sb.AppendLine();
             }
 
-            List<string> enc = new List<string>();
-            foreach (string h in encabezados) enc.Add(Campo(h));
-            sb.AppendLine(string.Join(",", enc));
+            List<string> celdasEncabezado = new List<string>();
+            foreach (string h in encabezados) celdasEncabezado.Add(Campo(h));
+            sb.AppendLine(string.Join(",", celdasEncabezado));
 
             // Row lengths are not checked against the header; each row is written with as many
             // cells as it has.
