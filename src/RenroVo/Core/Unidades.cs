@@ -15,9 +15,3 @@ namespace RenroVo.Core
         public static string ParaPeso(string unidad) => EsPorPeso(unidad) ? unidad.Trim() : "kg";
     }
 }
-
-namespace RenroVo.Core.Common
-{
-    // VentaForm importa este espacio de nombres; no tiene tipos propios todavía.
-    internal static class CommonNamespace { }
-}

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Kodomo.Access.Backups;
 using RenroVo.App;
-using RenroVo.Core.Common;
 using RenroVo.Core.Dtos;
 using RenroVo.Core.Models;
 using RenroVo.Data;
