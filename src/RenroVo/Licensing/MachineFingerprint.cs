@@ -126,15 +126,15 @@ namespace RenroVo.Licensing
         private static string ConstruirIdentidadHardware()
         {
             // 1) UUID del equipo.
-            string valor1 = ConsultarWmi("Win32_ComputerSystemProduct", "UUID");
+            string uuid = ConsultarWmi("Win32_ComputerSystemProduct", "UUID");
             // The UUID is lower-cased so that case differences do not change the hash. The u= and
             // p= prefixes keep a UUID and a serial with the same text from hashing alike.
-            if (EsIdentificadorUtil(valor1)) return "MTPOS-HW|u=" + valor1.Trim().ToLowerInvariant();
+            if (EsIdentificadorUtil(uuid)) return "MTPOS-HW|u=" + uuid.Trim().ToLowerInvariant();
 
             // 2) Serie de placa base.
-            string valor2 = ConsultarWmi("Win32_BaseBoard", "SerialNumber");
+            string seriePlaca = ConsultarWmi("Win32_BaseBoard", "SerialNumber");
             // The board serial keeps its original case.
-            if (EsIdentificadorUtil(valor2)) return "MTPOS-HW|p=" + valor2.Trim();
+            if (EsIdentificadorUtil(seriePlaca)) return "MTPOS-HW|p=" + seriePlaca.Trim();
 
             return null;
         }
