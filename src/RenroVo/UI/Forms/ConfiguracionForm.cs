@@ -15,11 +15,11 @@ namespace RenroVo.UI.Forms
     /// </summary>
     public class ConfiguracionForm : Form
     {
+        private readonly AppServices _s;
         /// <summary>
         /// Every field below is assigned in ConstruirUi, which the constructor calls before
         /// anything reads them, so the null! initializers are never observed.
         /// </summary>
-        private readonly AppServices _s;
         private BusinessLogoEditor _logo = null!;
         private TextBox _txtNombre = null!, _txtSucursal = null!, _txtDireccion = null!, _txtTelefono = null!, _txtRfc = null!, _txtMensaje = null!, _txtMoneda = null!, _txtTasa = null!, _txtCarpeta = null!, _txtBalanzaPrefijos = null!;
         private ComboBox _cboAncho = null!, _cboImpresora = null!;

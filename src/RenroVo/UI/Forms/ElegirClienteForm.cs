@@ -9,12 +9,12 @@ namespace RenroVo.UI.Forms
     // Selector de cliente para anotar un ticket a cuenta. Filtra por nombre o teléfono.
     public class ElegirClienteForm : Form
     {
-        /// <summary>
-        /// Clients are loaded once. The search box filters that list in memory.
-        /// </summary>
         private readonly AppServices _s;
         private TextBox _txtBuscar;
         private DataGridView _grid;
+        /// <summary>
+        /// Clients are loaded once. The search box filters that list in memory.
+        /// </summary>
         private List<Cliente> _todos;
 
         public Cliente Seleccionado { get; private set; }   // null = sin cliente (mostrador)

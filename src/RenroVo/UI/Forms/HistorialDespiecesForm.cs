@@ -18,10 +18,6 @@ namespace RenroVo.UI.Forms {
     /// </summary>
     public class HistorialDespiecesForm : Form
     {
-        /// <summary>
-        /// Rows come from this list, which always holds the last successful load; the row Tags
-        /// point at its items.
-        /// </summary>
         private readonly AppServices _s;
         private DateTimePicker _desde;
         private DateTimePicker _hasta;
@@ -31,6 +27,10 @@ namespace RenroVo.UI.Forms {
         private Label _lblResumen;
         private Label _lblDetalle;
         private Button _btnCancelar;
+        /// <summary>
+        /// Rows come from this list, which always holds the last successful load; the row Tags
+        /// point at its items.
+        /// </summary>
         private List<Despiece> _datos = new List<Despiece>();
         /// <summary>One struck-through font for every cancelled row, made on first use.</summary>
         private Font _fuenteCancelado;
